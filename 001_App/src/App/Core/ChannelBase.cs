@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Concurrent;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace App.Core {
+    internal abstract partial class ChannelBase {
+        private const long MaxMessageSize = 1024 * 1024 * 500;
+        private readonly bool handleReceivedMessages;
+        private readonly bool handleSentMessages;
+        private readonly ConcurrentQueue<QueuedMessage> messagesToSend = new ConcurrentQueue<QueuedMessage>();
+
+        private readonly SemaphoreSlim receiveLock = new SemaphoreSlim(0);
+        private readonly SemaphoreSlim runningHandlersLock = new SemaphoreSlim(0);
+        private readonly SemaphoreSlim sendLock = new SemaphoreSlim(0);
+        private int currentBufferSize;
+        private volatile bool handleMessagesAreFinishing;
+        private Task receiveMessagesTask;
+        private Task sendMessagesTask;
+
+        /// <summary>
+        ///     Creates a new channel
+        /// </summary>
+        /// <param name="_handleReceivedMessages">Indicates whether a background task should be started that sends the queued messages</param>
+        /// <param name="_handleSentMessages">Indicates whether a background task should be started that keeps the connection alive</param>
+        public ChannelBase(bool _handleReceivedMessages, bool _handleSentMessages) {
+            this.handleReceivedMessages = _handleReceivedMessages;
+            this.handleSentMessages = _handleSentMessages;
+            if (_handleReceivedMessages) {
+                receiveMessagesTask = Task.Run(HandleReceiveMessages);
+            }
+
+            if (_handleSentMessages) {
+                sendMessagesTask = Task.Run(HandleSendMessages);
+            }
+        }
+
+        public static readonly Encoding Utf8 = Encoding.UTF8;
+
+        /// <summary>
+        ///     Handler that is called when a new connection is opened by the client
+        /// </summary>
+        public Func<string, Task> HandleConnectionOpenAsync { get; set; }
+
+        /// <summary>
+        ///     Handler that is called when the client sends a message to the server
+        /// </summary>
+        public Func<string, Task> HandleMessageAsync { get; set; }
+
+        /// <summary>
+        ///     Handler that is called when the connection is closed
+        /// </summary>
+        public Func<Task> HandleClose { get; set; }
+
+        private async Task HandleReceiveMessages() {
+            try {
+                while (true) {
+                    // Each release of receiveLock stands for exactly one queued item. An empty
+                    // queue after a successful wait means the two counts disagree, so the loop
+                    // stops with an exception.
+                    await receiveLock.WaitAsync();
+                    if (messagesToSend.TryDequeue(out var message) == false) {
+                        throw new InvalidOperationException();
+                    }
+
+                    // The terminator is queued only by Close and ends the loop without sending
+                    // anything.
+                    if (message.isTerminator) {
+                        break;
+                    }
+
+                    // The buffered byte count drops as soon as a message leaves the queue, before
+                    // its send finishes or fails.
+                    Interlocked.Add(ref currentBufferSize, -message.Data.Length);
+                    try {
+                        await SendBytesAsync(message.Data, message.EndOfMessage);
+                    }
+                    catch (Exception exception) {
+                        if (TaskRunner.IsFatal(exception)) {
+                            throw;
+                        }
+                    }
+                }
+            }
+            finally {
+                // Close waits on sendLock, so it must be released on every exit path, including a
+                // fatal exception. receiveLock is disposed only after the loop can no longer wait
+                // on it.
+                sendLock.Release();
+                receiveLock.Dispose();
+            }
+        }
+
+        protected abstract Task SendBytesAsync(byte[] data, bool binary);
+
+        public abstract Task ConnectAsync();
+
+        private async Task HandleSendMessages() {
+            while (true) {
+                // A release wakes the loop at once. KeepAlive runs only after 100 ms pass with no
+                // release.
+                var acquiredLock = await runningHandlersLock.WaitAsync(100);
+
+                // The flag is checked before acquiredLock, so the release made by Close ends the
+                // loop instead of being skipped by the continue.
+                if (this.handleMessagesAreFinishing) {
+                    runningHandlersLock.Dispose();
+                    break;
+                }
+
+                if (acquiredLock) {
+                    continue;
+                }
+
+                KeepAlive();
+            }
+        }
+
+        public abstract void KeepAlive();
+
+        /// <summary>
+        ///     Sends bytes to the client
+        /// </summary>
+        /// <param name="payload">Bytes to send</param>
+        /// <param name="endOfMessage">Flag passed on to the sender</param>
+        public async Task Send(byte[] payload, bool endOfMessage) {
+            // Direct sends are refused while the background queue task is in use.
+            if (this.handleReceivedMessages) {
+                throw new InvalidOperationException(EmbeddedResources2.GetString2(94315));
+            }
+
+            await SendBytesAsync(payload, endOfMessage);
+        }
+
+        protected async Task OpenConnectionAsync(string message) {
+            if (HandleConnectionOpenAsync != null) {
+                await HandleConnectionOpenAsync(message);
+            }
+        }
+
+        protected async Task HandleIncomingMessageAsync(string message) {
+            if (HandleMessageAsync != null) {
+                await HandleMessageAsync(message);
+            }
+        }
+
+        public async Task InitializeAsync() {
+            await TaskRunner.RunSafe(this.InitializeCore);
+        }
+
+        public async Task ShutdownAsync() {
+            await TaskRunner.RunSafe(this.ShutdownCore);
+        }
+
+        /// <summary>
+        ///     Closes the connection
+        /// </summary>
+        public async Task Close() {
+            // HandleClose runs before either background task is stopped.
+            if (HandleClose != null) {
+                await HandleClose();
+            }
+
+            if (this.handleReceivedMessages) {
+                // The terminator and its matching release must go in together. A release without
+                // an item makes the queue task throw.
+                this.messagesToSend.Enqueue(new QueuedMessage { isTerminator = true });
+                this.receiveLock.Release();
+                // This wait returns once the queue task has finished and released sendLock, so
+                // disposing sendLock afterwards races with nothing.
+                await this.sendLock.WaitAsync();
+                this.sendLock.Dispose();
+                this.receiveMessagesTask.Wait();
+            }
+
+            // ReSharper disable once InvertIf
+            if (this.handleSentMessages) {
+                // The flag must be set before the release, because the loop reads it right after
+                // waking.
+                this.handleMessagesAreFinishing = true;
+                this.runningHandlersLock.Release();
+                this.sendMessagesTask.Wait();
+            }
+        }
+
+        /// <summary>
+        /// A value type. The terminator entry leaves Data null, and the loop never reads it.
+        /// </summary>
+        private struct QueuedMessage {
+            /// <summary>
+            ///     Data to send to the client
+            /// </summary>
+            public byte[] Data;
+
+            /// <summary>
+            ///     Flag passed on to the sender
+            /// </summary>
+            public bool EndOfMessage;
+
+            /// <summary>
+            ///     Marks the end of the queue
+            /// </summary>
+            public bool isTerminator;
+        }
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace App.Core
+{
+    /// <summary>
+    /// A long-polling session: the server fills Outbox and the client drains it one message per
+    /// poll request.
+    /// </summary>
+    internal class StreamSession : ChannelBase
+    {
+        internal readonly string Id;
+        internal volatile bool IsClosed;
+        internal volatile bool IsStreaming;
+        internal volatile bool IsAborted;
+        private int counter;
+
+        /// <summary>
+        /// Serializes incoming messages so ReceiveAsync never runs twice at once for this session.
+        /// </summary>
+        internal readonly SemaphoreSlim ReadLock = new SemaphoreSlim(1);
+        internal readonly ConcurrentQueue<SessionHandler.QueuedMessage> Outbox = new ConcurrentQueue<SessionHandler.QueuedMessage>();
+        /// <summary>
+        /// Counts messages in Outbox; starts at zero so a poll blocks until something is queued.
+        /// </summary>
+        internal readonly SemaphoreSlim QueuedItems = new SemaphoreSlim(0);
+        /// <summary>
+        /// Held from enqueue until the message is sent out by a poll, limiting the outbox to one
+        /// pending message.
+        /// </summary>
+        internal readonly SemaphoreSlim WriteLock = new SemaphoreSlim(1);
+
+        internal StreamSession(string userId, bool addService, bool authenticationRequired) :
+            base(addService, authenticationRequired)
+        {
+            this.Id = userId;
+        }
+
+        internal async Task SetWebSocketAsync(string remoteHostAddress)
+        {
+            await OpenAsync(remoteHostAddress);
+        }
+
+        internal async Task ConsumeMessageAsync(string message)
+        {
+            // Checked before and after taking the lock, since the session may close while waiting
+            // for it.
+            if (this.IsClosed)
+            {
+                return;
+            }
+
+            try
+            {
+                await this.ReadLock.WaitAsync();
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+
+            if (this.IsClosed)
+            {
+                return;
+            }
+
+            try
+            {
+                await ReceiveAsync(message);
+            }
+            finally
+            {
+                try
+                {
+                    this.ReadLock.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }
+        }
+
+        internal async Task EnqueueMessageAsync(byte[] message, bool isText)
+        {
+            // Checked again after the wait because the session may abort while the writer is
+            // blocked.
+            if (this.IsAborted)
+            {
+                return;
+            }
+
+            try
+            {
+                await this.WriteLock.WaitAsync();
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+
+            if (this.IsAborted)
+            {
+                return;
+            }
+
+            Outbox.Enqueue(new SessionHandler.QueuedMessage
+            {
+                Payload = message,
+                IsText = isText,
+            });
+
+            // Signals a waiting poll; if the semaphore is already disposed the message stays
+            // unsent.
+            try { this.QueuedItems.Release(); } catch (ObjectDisposedException) { return; } // server is down
+        }
+
+        internal async Task DisposeAsync()
+        {
+            this.MakeInvalidAndDispose();
+        }
+
+        internal override async Task ConnectAsync()
+        {
+            // Taking the read lock first makes the close wait for any message still being
+            // processed.
+            await this.ReadLock.WaitAsync();
+            try
+            {
+                await CloseAsync();
+            }
+            finally
+            {
+                // IsClosed is set before releasing so writers that wake up see the session as
+                // closed and return.
+                this.IsClosed = true;
+                this.ReadLock.Release(EmbeddedResources.GetFlag(20266));
+                // Disposing the lock makes later ConsumeMessageAsync calls fail fast with
+                // ObjectDisposedException, which they catch.
+                this.ReadLock.Dispose();
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+
+
+
+namespace App.Pipeline
+	{
+	class AssemblyInfoAttribute : Attribute
+		{
+		public AssemblyInfoAttribute(string str) { }
+		}
+	}

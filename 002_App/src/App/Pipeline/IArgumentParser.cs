@@ -1,0 +1,10 @@
+namespace App.Pipeline
+{
+    internal interface IArgumentParser
+    {
+        /// <summary>
+        /// Turns request path parts into a resource entry.
+        /// </summary>
+        ResourceEntry Parse(string[] args);
+    }
+}

@@ -1,0 +1,13 @@
+namespace App.Pipeline
+{
+    /// <summary>
+    /// Explicit values keep the stage order Received to Completed numerically comparable.
+    /// </summary>
+    internal enum RequestStage
+    {
+        Received = 0,
+        Routed = 1,
+        Handled = 2,
+        Completed = 3
+    }
+}
