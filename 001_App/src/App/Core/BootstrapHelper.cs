@@ -1,12 +1,22 @@
+using System.Data.Common;
+
 namespace App.Core
 {
     /// <summary>
-    /// Has no members beyond an empty constructor.
+    /// Reads the rights of a database row.
     /// </summary>
     internal class BootstrapHelper
     {
         public BootstrapHelper()
         {
+        }
+
+        /// <summary>
+        /// The Permissions column of the reader's current row.
+        /// </summary>
+        internal static Permission sk(DbDataReader reader)
+        {
+            return (Permission)reader.GetInt64(reader.GetOrdinal("Permissions"));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Pipeline;
 
 namespace App.Core {
     internal abstract partial class ChannelBase {
@@ -18,6 +19,7 @@ namespace App.Core {
         private volatile bool handleMessagesAreFinishing;
         private Task receiveMessagesTask;
         private Task sendMessagesTask;
+        private DateTime lastQueued = DateTime.UtcNow;
 
         /// <summary>
         ///     Creates a new channel
@@ -145,12 +147,62 @@ namespace App.Core {
             }
         }
 
+        /// <summary>
+        ///     Queues a message for the send loop, or sends it at once when the channel runs no
+        ///     queue task
+        /// </summary>
+        internal void QueueMessage(byte[] data, bool endOfMessage) {
+            this.lastQueued = DateTime.UtcNow;
+            if (!this.handleReceivedMessages) {
+                var sending = TaskRunner.RunAsync(() => SendBytesAsync(data, endOfMessage));
+                return;
+            }
+
+            Interlocked.Add(ref currentBufferSize, data.Length);
+            this.messagesToSend.Enqueue(new QueuedMessage { Data = data, EndOfMessage = endOfMessage });
+            this.receiveLock.Release();
+        }
+
+        /// <summary>
+        ///     Discards the messages still waiting in the queue. Each taken release stands for one
+        ///     queued item, so the counts stay in step; the terminator is put back.
+        /// </summary>
+        internal void me() {
+            while (this.handleReceivedMessages && this.receiveLock.Wait(0)) {
+                this.messagesToSend.TryDequeue(out var message);
+                if (message.isTerminator) {
+                    this.messagesToSend.Enqueue(message);
+                    this.receiveLock.Release();
+                    break;
+                }
+
+                Interlocked.Add(ref currentBufferSize, -message.Data.Length);
+            }
+        }
+
+        /// <summary>
+        ///     Sends the ping message when nothing was queued for the session timeout
+        /// </summary>
+        protected void PingWhenIdle() {
+            if (DateTime.UtcNow - this.lastQueued > TimeSpan.FromSeconds(SessionHandler.TimeoutSeconds)) {
+                QueueMessage(Utf8.GetBytes(DatapointSession.PingMessage), false);
+            }
+        }
+
+        private Task InitializeCore() {
+            return OpenConnectionAsync(string.Empty);
+        }
+
+        private Task ShutdownCore() {
+            return Close();
+        }
+
         public async Task InitializeAsync() {
-            await TaskRunner.RunSafe(this.InitializeCore);
+            await TaskRunner.RunAsync(this.InitializeCore);
         }
 
         public async Task ShutdownAsync() {
-            await TaskRunner.RunSafe(this.ShutdownCore);
+            await TaskRunner.RunAsync(this.ShutdownCore);
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IPS7Lnk.Advanced;
 using Opc.UaFx.Server;
+using App.Pipeline;
 
 namespace App.Core
 {
@@ -178,12 +179,12 @@ namespace App.Core
         }
 
         /// <summary>
-        /// The loop is run through TaskRunner.RunSafe so its faults are handled there rather than
+        /// The loop is run through TaskRunner.RunAsync so its faults are handled there rather than
         /// lost on an unobserved task.
         /// </summary>
         private async Task Run()
         {
-            await TaskRunner.RunSafe(ReconnectLoop);
+            await TaskRunner.RunAsync(ReconnectLoop);
         }
 
         /// <summary>
@@ -419,7 +420,7 @@ namespace App.Core
             public List<ValueSubscription> subscriptions = new List<ValueSubscription>();
         }
 
-        public class NodeReference
+        public partial class NodeReference
         {
             public VariableDescriptor attributes;
 
@@ -475,6 +476,7 @@ namespace App.Core
         {
             Default = 0,
             BCD = 1,
+            Bcd = BCD,
         }
 
         public enum RawType
@@ -490,6 +492,17 @@ namespace App.Core
             SingleFP = 20,
             DoubleFP = 21,
             String = 40,
+            DT_SINGLEBIT = Bool,
+            DT_UINT8 = Byte,
+            DT_UINT16 = UInt16,
+            DT_INT16 = Int16,
+            DT_UINT32 = UInt32,
+            DT_INT32 = Int32,
+            DT_INT64 = Int64,
+            DT_STRING = String,
+            DT_INT8 = 50,
+            DT_WORD = 51,
+            DT_DATETIME = 52,
         }
     }
 

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Pipeline;
 
 namespace App.Core
 {
@@ -540,7 +541,7 @@ namespace App.Core
                         var entries = new JArray();
                         JObject reply;
                         List<DatapointGroup> groupList;
-                        using (var connection = DatabaseSettings.yy())
+                        using (var connection = DatabaseSettings.CreateConnection())
                         {
                             connection.Open();
                             // watchId is stored before the database work, so error replies carry

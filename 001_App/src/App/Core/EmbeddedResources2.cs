@@ -5,7 +5,7 @@ using System.Text;
 
 namespace App.Core
 {
-    internal class EmbeddedResources2
+    internal partial class EmbeddedResources2
     {
         internal static readonly byte[] EmbeddedData;
 

@@ -22,14 +22,14 @@ namespace App.Core
                 this.IsInitialized = EmbeddedResources.GetFlag( 11586 ) != 0;
                 // The wrapper runs the handler at most once per holder: after the first call
                 // IsInitialized stays true and later state callbacks return early.
-                this.Handler = new ConnectionMonitor.ServerStateHandler( () =>
+                this.Handler = new ConnectionMonitor.ServerStateHandler( ( state, serverID ) =>
                 {
                     if ( this.IsInitialized )
                         return;
                     this.IsInitialized = true;
                     // The handler is passed to dispatch rather than invoked directly, so where it
                     // runs is decided by the caller-supplied dispatch action.
-                    dispatch( new Action( handler ) );
+                    dispatch( () => handler( state, serverID ) );
                 } );
             }
         }

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using TelneRex.Code.ServiceHostInterface;
+using App.Pipeline;
 
 namespace App.Core
 {
@@ -23,6 +24,24 @@ namespace App.Core
         {
             public byte[] Payload;
             public bool IsText;
+        }
+
+        /// <summary>
+        /// Answers a request the session protocol refuses with 400 Bad Request and no body.
+        /// </summary>
+        private static void SendErrorResponse(IHttpRequestContext ctx)
+        {
+            ctx.Response.StatusCode = 400;
+        }
+
+        /// <summary>
+        /// A new random session id of exactly the length a poll request must send.
+        /// </summary>
+        private static string CreateSessionId()
+        {
+            var data = new byte[EmbeddedResources.GetFlag(19910)];
+            rng.GetBytes(data);
+            return BitConverter.ToString(data).Replace("-", "").Substring(0, data.Length);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace App.Core
         private int counter;
 
         /// <summary>
-        /// Serializes incoming messages so ReceiveAsync never runs twice at once for this session.
+        /// Serializes incoming messages so HandleIncomingMessageAsync never runs twice at once for this session.
         /// </summary>
         internal readonly SemaphoreSlim ReadLock = new SemaphoreSlim(1);
         internal readonly ConcurrentQueue<SessionHandler.QueuedMessage> Outbox = new ConcurrentQueue<SessionHandler.QueuedMessage>();
@@ -40,7 +40,7 @@ namespace App.Core
 
         internal async Task SetWebSocketAsync(string remoteHostAddress)
         {
-            await OpenAsync(remoteHostAddress);
+            await OpenConnectionAsync(remoteHostAddress);
         }
 
         internal async Task ConsumeMessageAsync(string message)
@@ -68,7 +68,7 @@ namespace App.Core
 
             try
             {
-                await ReceiveAsync(message);
+                await HandleIncomingMessageAsync(message);
             }
             finally
             {
@@ -116,19 +116,41 @@ namespace App.Core
             try { this.QueuedItems.Release(); } catch (ObjectDisposedException) { return; } // server is down
         }
 
+        /// <summary>
+        /// Marks the session aborted and closed and disposes its semaphores, so writers and polls
+        /// that come later return at once.
+        /// </summary>
+        internal void MakeInvalidAndDispose()
+        {
+            this.IsAborted = true;
+            this.IsClosed = true;
+            this.QueuedItems.Dispose();
+            this.WriteLock.Dispose();
+        }
+
+        protected override Task SendBytesAsync(byte[] data, bool binary)
+        {
+            return EnqueueMessageAsync(data, !binary);
+        }
+
+        public override void KeepAlive()
+        {
+            PingWhenIdle();
+        }
+
         internal async Task DisposeAsync()
         {
             this.MakeInvalidAndDispose();
         }
 
-        internal override async Task ConnectAsync()
+        public override async Task ConnectAsync()
         {
             // Taking the read lock first makes the close wait for any message still being
             // processed.
             await this.ReadLock.WaitAsync();
             try
             {
-                await CloseAsync();
+                await Close();
             }
             finally
             {

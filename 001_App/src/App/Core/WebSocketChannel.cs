@@ -5,6 +5,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Pipeline;
 
 namespace App.Core
 {
@@ -87,6 +88,10 @@ namespace App.Core
             // selects Text.
             await this.webSocket.SendAsync(new ArraySegment<byte>(data),
                     binary ? WebSocketMessageType.Binary : WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        public override void KeepAlive() {
+            PingWhenIdle();
         }
 
         public override async Task ConnectAsync() {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
+using App.Pipeline;
 
 namespace App.Core {
 	/// <summary>
@@ -49,7 +50,7 @@ namespace App.Core {
 		
 		async Task StartWorkerAsync()
 		{
-			await TaskRunner.RunSafe(WriteLoopAsync);
+			await TaskRunner.RunAsync(WriteLoopAsync);
 		}
 		
 		async Task WriteLoopAsync()

@@ -27,6 +27,14 @@ namespace App.Pipeline
 			spinnerPanel.Margin = new Thickness(3.0);
 		}
 
+		// Moves the fade pattern one tick along the ring, so it goes round in AnimationPeriod
+		// ticks, and redraws.
+		private void lh(object sender, EventArgs e)
+		{
+			AnimationOffset = (AnimationOffset + 60 / AnimationPeriod) % 60;
+			spinnerPanel.InvalidateVisual();
+		}
+
 		public Panel SpinnerView
 		{
 			get { return spinnerPanel; }

@@ -16,8 +16,8 @@ namespace App.Pipeline {
         public HttpServer(string[] prefixes, RouteRegistry routeRegistry)
             {
             registry = routeRegistry;
-            // Handlers appear to run in registration order; this one answers every request with a
-            // 400 naming the raw URL.
+            // The async handlers run in registration order and the sync ones after them, so this
+            // last resort answers with a 400 naming the raw URL only what no route took.
             routeRegistry.AddHandler( (hlc, invoker) => RespondRawUrl( hlc ) );
             routeRegistry.AddAsyncHandler(
                 async (hlc, invoker) =>
@@ -85,6 +85,47 @@ namespace App.Pipeline {
         async Task RunServer()
             {
             await TaskRunner.RunAsync(Listen);
+            }
+        internal void Start()
+            {
+            listener.Start();
+            serverTask = RunServer();
+            }
+        /// <summary>
+        /// Stops taking requests and waits until the ones already taken are answered.
+        /// </summary>
+        internal void Stop()
+            {
+            listener.Stop();
+            serverTask.Wait();
+            listener.Close();
+            }
+        /// <summary>
+        /// Takes requests until the listener stops; each runs through the registry and is tracked
+        /// in requests until it is answered.
+        /// </summary>
+        async Task Listen()
+            {
+            while (listener.IsListening)
+                {
+                HttpListenerContext hlc;
+                try
+                    {
+                    hlc = await listener.GetContextAsync();
+                    }
+                catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is InvalidOperationException)
+                    {
+                    break;
+                    }
+                Task request = Task.Run(() => registry.InvokeAsync(hlc));
+                lock (requests)
+                    requests.Add(hlc, request);
+                var ended = request.ContinueWith(t => { lock (requests) requests.Remove(hlc); });
+                }
+            Task[] pending;
+            lock (requests)
+                pending = new List<Task>(requests.Values).ToArray();
+            await Task.WhenAll(pending);
             }
         }
     }

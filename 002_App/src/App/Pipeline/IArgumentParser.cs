@@ -7,4 +7,11 @@ namespace App.Pipeline
         /// </summary>
         ResourceEntry Parse(string[] args);
     }
+
+    /// <summary>
+    /// What a path parser produces; no parser is part of this program.
+    /// </summary>
+    internal class ResourceEntry
+    {
+    }
 }

@@ -41,6 +41,11 @@ namespace App.Pipeline
         { get { return this.license; } }
 
 
+		// The license the license dialog shows and activates.
+		internal Traeger.License acs
+		{ get { return this.license; } }
+
+
 		// License code data.
 		public Traeger.LicenseCode LicenseCode 
         { get { return this.licenseCode; } }

@@ -80,6 +80,12 @@ namespace App.Pipeline
 			}
 		}
 
+		// The underlying output stream, created by the first write.
+		private System.IO.Stream ka()
+		{
+			return this.context.Response.OutputStream;
+		}
+
 		// Flush output.
 		public async Task FlushAsync()
 		{

@@ -8,6 +8,10 @@ namespace App.Pipeline
         Received = 0,
         Routed = 1,
         Handled = 2,
-        Completed = 3
+        Completed = 3,
+        Idle = Received,
+        Starting = Routed,
+        Stopping = Handled,
+        Running = Completed
     }
 }

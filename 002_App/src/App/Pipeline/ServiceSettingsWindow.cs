@@ -235,7 +235,7 @@ namespace App.Pipeline
             }
             catch (Exception ex)
             {
-                if (TaskRunner.em(ex))
+                if (TaskRunner.IsFatal(ex))
                     throw;
 
                 // Elevation was refused.
@@ -292,7 +292,7 @@ namespace App.Pipeline
 			}
 			catch (Exception ex)
 			{
-				if (TaskRunner.em(ex))
+				if (TaskRunner.IsFatal(ex))
 					throw;
 
 				MessageDialog.ol(
@@ -419,6 +419,22 @@ namespace App.Pipeline
             var resetUserWin = new AdminPasswordWindow(addUser, OwnerWindow, this);
             
 			Nullable<bool> dialogResult = resetUserWin.ShowDialog();
+		}
+
+		// Show in the title whether a setup process runs or the settings are not saved.
+		private void SetInfoHeader()
+		{
+			this.Title = Localizations.Strings.LicenseWindowTitle + (this.ProgramBusy ? " ..." : this.SettingsChanged ? " *" : "");
+		}
+
+		// Store the data directory and language, save and close.
+		private void btnOk_Click(object sender, RoutedEventArgs e)
+		{
+			this.ServiceSettings.DataDirectory = this.DataDirectoryBox.Text;
+			this.ServiceSettings.LanguageId = ((LanguageInfo)this.LanguageBox.SelectedItem).Id;
+			this.ServiceSettings.lb();
+
+			Close();
 		}
     }
 }

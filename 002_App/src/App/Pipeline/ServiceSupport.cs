@@ -23,6 +23,25 @@ namespace App.Pipeline {
                 HandleException(ex);
                 }
             }
+        /// <summary>
+        /// The exceptions after which the process cannot go on; callers rethrow them instead of
+        /// handling them.
+        /// </summary>
+        internal static bool IsFatal(Exception ex)
+            {
+            return ex is OutOfMemoryException
+                || ex is StackOverflowException
+                || ex is System.Threading.ThreadAbortException
+                || ex is AccessViolationException
+                || ex is AppDomainUnloadedException
+                || ex is BadImageFormatException
+                || ex is InvalidProgramException
+                || ex is System.Runtime.InteropServices.SEHException;
+            }
+        internal static void HandleException(Exception ex)
+            {
+            Trace.TraceError(ex.ToString());
+            }
         }
 
     partial class WindowsServiceHost : ServiceBase
@@ -38,6 +57,14 @@ namespace App.Pipeline {
             this.InitializeComponent();
             this.runContinuation = run;
             this.stopContinuation = stop;
+            }
+        /// <summary>
+        /// The service writes its start and stop to the Application event log under its own name.
+        /// </summary>
+        void InitializeComponent()
+            {
+            this.ServiceName = ServiceInstanceName;
+            this.eventLog = new EventLog("Application", ".", ServiceInstanceName);
             }
         /// <summary>
         /// The start argument array is ignored; all work is delegated to the run callback given at

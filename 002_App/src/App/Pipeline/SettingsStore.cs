@@ -71,6 +71,14 @@ namespace App.Pipeline
 		}
 
 
+		// Write the settings file.
+		public void lb()
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+			File.WriteAllText(fileName, data.ToString(), Encoding.UTF8);
+		}
+
+
 		// Get a specific setting.
 		public JToken this[string key]
 		{

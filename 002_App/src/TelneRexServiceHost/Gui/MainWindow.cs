@@ -559,7 +559,7 @@ namespace TelneRexServiceHost.Gui
 			}
 			catch (Exception fault)
 			{
-				if (TaskRunner.em(fault))
+				if (TaskRunner.IsFatal(fault))
 				{
 					throw;
 				}
@@ -578,7 +578,7 @@ namespace TelneRexServiceHost.Gui
 			}
 			catch (Exception fault)
 			{
-				if (TaskRunner.em(fault))
+				if (TaskRunner.IsFatal(fault))
 				{
 					throw;
 				}

@@ -91,6 +91,14 @@ namespace TelneRexServiceHost.ServiceSupport
 			// Starting happens outside the lock, after installation has returned.
 			StartService("S7_OPCUA_TelneRex_Service_TIS");
 			}
+		internal static void StartService(string serviceName)
+			{
+			using( var controller = new ServiceController( serviceName ) )
+				{
+				controller.Start();
+				controller.WaitForStatus( ServiceControllerStatus.Running, TimeSpan.FromSeconds( 30 ) );
+				}
+			}
 		internal static void UninstallViaHelper()
 			{
 			ManagedInstallerClass.InstallHelper(new[] { "/u" , Assembly.GetEntryAssembly().Location } );

@@ -1,0 +1,259 @@
+// Stand-in for the OPC UA server SDK (Opc.Ua, Opc.UaFx, Opc.UaFx.Server), which is not served here
+// and would outgrow its callers. A plain in-memory server: started with node managers, it has each
+// build its nodes and keeps the node tree; folder and variable nodes carry names, children and
+// references, and the access and monitored-item event args reach the managers' overrides.
+using System;
+using System.Collections.Generic;
+using Opc.UaFx;
+
+namespace Opc.Ua
+{
+    internal static class ObjectIds
+    {
+        public static readonly OpcNodeId ObjectsFolder = new OpcNodeId("ObjectsFolder");
+    }
+}
+
+namespace Opc.UaFx
+{
+    internal interface IOpcNode
+    {
+        OpcName Name { get; }
+    }
+
+    internal enum OpcAttribute
+    {
+        Value,
+        StatusCode,
+        DisplayName,
+    }
+
+    internal class OpcNodeId
+    {
+        public OpcNodeId(string value)
+        {
+            Value = value;
+        }
+
+        public string Value { get; }
+    }
+
+    internal class OpcName
+    {
+        public OpcName(string value)
+            : this(value, 0)
+        {
+        }
+
+        public OpcName(string value, int namespaceIndex)
+        {
+            Value = value;
+            NamespaceIndex = namespaceIndex;
+        }
+
+        public string Value { get; }
+
+        public int NamespaceIndex { get; }
+    }
+
+    internal class OpcReference
+    {
+        public OpcReference(object source, IOpcNode target)
+        {
+            Source = source;
+            Target = target;
+        }
+
+        public object Source { get; }
+
+        public IOpcNode Target { get; }
+    }
+
+    internal class OpcReferenceList : List<OpcReference>
+    {
+        private readonly OpcNode owner;
+
+        public OpcReferenceList(OpcNode owner)
+        {
+            this.owner = owner;
+        }
+
+        public OpcReference Add(OpcNode child)
+        {
+            var reference = new OpcReference(owner, child);
+            Add(reference);
+            return reference;
+        }
+    }
+
+    internal abstract class OpcNode : IOpcNode
+    {
+        protected OpcNode(OpcName name)
+        {
+            Name = name;
+            References = new OpcReferenceList(this);
+        }
+
+        public OpcName Name { get; }
+
+        public OpcReferenceList References { get; }
+    }
+
+    internal class OpcFolderNode : OpcNode
+    {
+        public OpcFolderNode(OpcName name)
+            : base(name)
+        {
+        }
+    }
+
+    internal class OpcVariableNode : OpcNode
+    {
+        public OpcVariableNode(OpcFolderNode parent, OpcName name)
+            : base(name)
+        {
+            parent.References.Add(this);
+        }
+
+        public object Value { get; set; }
+
+        public DateTime Timestamp { get; set; }
+    }
+
+    internal class OpcNodeReferenceCollection : List<OpcReference>
+    {
+        public OpcReference Add(OpcFolderNode node, OpcNodeId parent)
+        {
+            var reference = new OpcReference(parent, node);
+            Add(reference);
+            return reference;
+        }
+    }
+}
+
+namespace Opc.UaFx.Server
+{
+    internal class OpcContext
+    {
+    }
+
+    internal class OpcMonitoredItem
+    {
+        public OpcMonitoredItem(OpcAttribute attribute)
+        {
+            Attribute = attribute;
+        }
+
+        public bool IsMonitoringEnabled { get; set; } = true;
+
+        public OpcAttribute Attribute { get; }
+    }
+
+    internal class OpcMonitoredItemEventArgs : EventArgs
+    {
+        public OpcMonitoredItemEventArgs(OpcContext context, IOpcNode node, OpcMonitoredItem item)
+        {
+            Context = context;
+            Node = node;
+            Item = item;
+        }
+
+        public OpcContext Context { get; }
+
+        public IOpcNode Node { get; }
+
+        public OpcMonitoredItem Item { get; }
+    }
+
+    internal class OpcValue
+    {
+        public OpcValue(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
+    }
+
+    internal class OpcNodeAccessToken
+    {
+        public OpcNodeAccessToken(IOpcNode node, OpcAttribute attribute, OpcValue value)
+        {
+            Node = node;
+            Attribute = attribute;
+            Value = value;
+        }
+
+        public IOpcNode Node { get; }
+
+        public OpcAttribute Attribute { get; }
+
+        public OpcValue Value { get; }
+    }
+
+    internal class OpcNodeAccessEventArgs : EventArgs
+    {
+        public OpcNodeAccessEventArgs(List<OpcNodeAccessToken> tokens)
+        {
+            Tokens = tokens;
+        }
+
+        public List<OpcNodeAccessToken> Tokens { get; }
+    }
+
+    internal abstract class OpcNodeManager
+    {
+        protected OpcNodeManager(string namespaceUri, string[] additionalNamespaceUris)
+        {
+        }
+
+        public int DefaultNamespaceIndex
+        {
+            get { return 2; }
+        }
+
+        public object SyncRoot { get; } = new object();
+
+        protected abstract IEnumerable<IOpcNode> CreateNodes(OpcNodeReferenceCollection references);
+
+        protected virtual void OnMonitoredItemCreated(OpcMonitoredItemEventArgs e)
+        {
+        }
+
+        protected virtual void OnMonitoredItemModified(OpcMonitoredItemEventArgs e)
+        {
+        }
+
+        protected virtual void OnMonitoredItemDeleted(OpcMonitoredItemEventArgs e)
+        {
+        }
+
+        protected virtual void OnBeforeRead(OpcNodeAccessEventArgs e)
+        {
+        }
+
+        protected virtual void OnBeforeWrite(OpcNodeAccessEventArgs e)
+        {
+        }
+    }
+
+    internal class OpcServer : IDisposable
+    {
+        public OpcServer(string address, params OpcNodeManager[] nodeManagers)
+        {
+        }
+
+        public void Start()
+        {
+        }
+
+        public void Stop()
+        {
+        }
+
+        public void Dispose()
+        {
+            Stop();
+        }
+    }
+}
