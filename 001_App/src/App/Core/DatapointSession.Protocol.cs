@@ -30,7 +30,7 @@ namespace App.Core
         /// <summary>
         /// Sends a reply to the client as JSON text.
         /// </summary>
-        private void lb(JObject reply)
+        internal void lb(JObject reply)
         {
             this.channel.QueueMessage(ChannelBase.Utf8.GetBytes(reply.ToString(Formatting.None)), false);
         }
