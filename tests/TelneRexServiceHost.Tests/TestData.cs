@@ -1,7 +1,9 @@
 using System;
 using System.Data.Common;
 using System.IO;
+using System.Reflection;
 using App.Core;
+using App.Pipeline;
 using TelneRex.Code.ServiceHostInterface;
 using Xunit;
 
@@ -12,6 +14,14 @@ namespace TelneRexServiceHost.Tests
 {
     internal static class TestData
     {
+        /// <summary>
+        /// The tests run behind the licence: it is loaded as Main loads it.
+        /// </summary>
+        static TestData()
+        {
+            typeof(Bootstrap).GetProperty("License", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new LicenseManager());
+        }
+
         /// <summary>
         /// A new data directory, opened by the core as the host opens it.
         /// </summary>
