@@ -4,6 +4,7 @@
 // references, and the access and monitored-item event args reach the managers' overrides.
 using System;
 using System.Collections.Generic;
+using System.IdentityModel.Selectors;
 using Opc.UaFx;
 
 namespace Opc.Ua
@@ -216,6 +217,16 @@ namespace Opc.UaFx.Server
 
         protected abstract IEnumerable<IOpcNode> CreateNodes(OpcNodeReferenceCollection references);
 
+        internal IEnumerable<IOpcNode> BuildNodes(OpcNodeReferenceCollection references)
+        {
+            return CreateNodes(references);
+        }
+
+        internal void BeforeWrite(OpcNodeAccessEventArgs e)
+        {
+            OnBeforeWrite(e);
+        }
+
         protected virtual void OnMonitoredItemCreated(OpcMonitoredItemEventArgs e)
         {
         }
@@ -239,16 +250,36 @@ namespace Opc.UaFx.Server
 
     internal class OpcServer : IDisposable
     {
+        private readonly OpcNodeManager[] nodeManagers;
+
         public OpcServer(string address, params OpcNodeManager[] nodeManagers)
         {
+            this.nodeManagers = nodeManagers;
         }
+
+        public X509CertificateValidator CertificateValidator { get; set; }
+
+        // The nodes the managers built under the Objects folder, with their children.
+        public List<IOpcNode> Nodes { get; } = new List<IOpcNode>();
 
         public void Start()
         {
+            var references = new OpcNodeReferenceCollection();
+            foreach (OpcNodeManager manager in nodeManagers)
+                Nodes.AddRange(manager.BuildNodes(references));
         }
 
         public void Stop()
         {
+            Nodes.Clear();
+        }
+
+        // A client writes a node's value: the managers see the write before it is done.
+        public void Write(IOpcNode node, object value)
+        {
+            var e = new OpcNodeAccessEventArgs(new List<OpcNodeAccessToken> { new OpcNodeAccessToken(node, OpcAttribute.Value, new OpcValue(value)) });
+            foreach (OpcNodeManager manager in nodeManagers)
+                manager.BeforeWrite(e);
         }
 
         public void Dispose()

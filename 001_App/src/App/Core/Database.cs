@@ -227,7 +227,7 @@ namespace App.Core
         public Exception error;
     }
 
-    internal class OpcUaServerHost
+    internal partial class OpcUaServerHost
     {
         public const string ServerName = "WebHMI OPC UA Server";
 
