@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Text;
 using System.Threading.Tasks;
-using App.Core;
 using Newtonsoft.Json.Linq;
 using TelneRex.Code.ServiceHostInterface;
 using Xunit;
@@ -11,61 +8,15 @@ namespace TelneRexServiceHost.Tests
 {
     public class DatapointProtocolTests : IDisposable
     {
-        private static readonly List<Client> clients = new List<Client>();
-
         public DatapointProtocolTests()
         {
             TestData.NewDataDirectory();
             HostInterface.ResetAdminPassword("secret");
         }
 
-        // Closing the channels logs their users out, as a client that goes away does.
         public void Dispose()
         {
-            foreach (Client client in clients)
-                client.Channel.Close().Wait();
-            clients.Clear();
-        }
-
-        /// <summary>
-        /// A long-polling client, joined to its datapoint session as SessionHandler joins them.
-        /// </summary>
-        private class Client
-        {
-            internal readonly StreamSession Channel = new StreamSession("session", true, true);
-
-            internal readonly DatapointSession Session;
-
-            internal Client()
-            {
-                clients.Add(this);
-                Session = new DatapointSession(Channel);
-                Channel.SetWebSocketAsync("127.0.0.1").Wait();
-            }
-
-            internal async Task<JObject> Send(string messageClass, params JProperty[] properties)
-            {
-                var message = new JObject(properties);
-                message.AddFirst(new JProperty("MessageClass", messageClass));
-                await Channel.ConsumeMessageAsync(message.ToString());
-                return await Reply();
-            }
-
-            // The next reply the session queued for a poll, or null when none comes.
-            internal async Task<JObject> Reply()
-            {
-                if (!await Channel.QueuedItems.WaitAsync(500))
-                    return null;
-                SessionHandler.QueuedMessage message;
-                Channel.Outbox.TryDequeue(out message);
-                Channel.WriteLock.Release();
-                return JObject.Parse(Encoding.UTF8.GetString(message.Payload));
-            }
-
-            internal Task<JObject> LogIn(string loginname, string password, bool forceLogoff = false)
-            {
-                return Send("Login", new JProperty("Loginname", loginname), new JProperty("Password", password), new JProperty("ForceLogoff", forceLogoff));
-            }
+            Client.CloseAll();
         }
 
         [Fact]

@@ -62,17 +62,16 @@ namespace TelneRexServiceHost.Tests
             }
         }
 
-        // The test project does not reference System.IdentityModel, where Validate is declared.
         private static Exception Validate(ListCertificateValidator validator, X509Certificate2 certificate)
         {
             try
             {
-                typeof(ListCertificateValidator).GetMethod("Validate").Invoke(validator, new object[] { certificate });
+                validator.Validate(certificate);
                 return null;
             }
-            catch (TargetInvocationException e)
+            catch (Exception e)
             {
-                return e.InnerException;
+                return e;
             }
         }
 
