@@ -3,7 +3,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Text;
-using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;

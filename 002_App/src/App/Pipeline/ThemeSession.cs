@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Net;
-using System.Net.WebSockets;
 using System.Threading.Tasks;
 using App.Core;
 using TelneRex.Code.ServiceHostInterface;
