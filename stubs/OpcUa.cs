@@ -1,7 +1,8 @@
 // Stand-in for the OPC UA server SDK (Opc.Ua, Opc.UaFx, Opc.UaFx.Server), which is not served here
 // and would outgrow its callers. A plain in-memory server: started with node managers, it has each
-// build its nodes and keeps the node tree; folder and variable nodes carry names, children and
-// references, and the access and monitored-item event args reach the managers' overrides.
+// build its nodes and keeps the node tree of named folders and variables. Of a client's accesses it
+// raises only a write (OpcServer.Write calls the managers' OnBeforeWrite); the other overrides are
+// never called, and CertificateValidator is kept without being consulted.
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Selectors;
@@ -33,10 +34,7 @@ namespace Opc.UaFx
     {
         public OpcNodeId(string value)
         {
-            Value = value;
         }
-
-        public string Value { get; }
     }
 
     internal class OpcName
@@ -49,39 +47,26 @@ namespace Opc.UaFx
         public OpcName(string value, int namespaceIndex)
         {
             Value = value;
-            NamespaceIndex = namespaceIndex;
         }
 
         public string Value { get; }
-
-        public int NamespaceIndex { get; }
     }
 
     internal class OpcReference
     {
-        public OpcReference(object source, IOpcNode target)
+        public OpcReference(IOpcNode target)
         {
-            Source = source;
             Target = target;
         }
-
-        public object Source { get; }
 
         public IOpcNode Target { get; }
     }
 
     internal class OpcReferenceList : List<OpcReference>
     {
-        private readonly OpcNode owner;
-
-        public OpcReferenceList(OpcNode owner)
-        {
-            this.owner = owner;
-        }
-
         public OpcReference Add(OpcNode child)
         {
-            var reference = new OpcReference(owner, child);
+            var reference = new OpcReference(child);
             Add(reference);
             return reference;
         }
@@ -92,7 +77,7 @@ namespace Opc.UaFx
         protected OpcNode(OpcName name)
         {
             Name = name;
-            References = new OpcReferenceList(this);
+            References = new OpcReferenceList();
         }
 
         public OpcName Name { get; }
@@ -125,7 +110,7 @@ namespace Opc.UaFx
     {
         public OpcReference Add(OpcFolderNode node, OpcNodeId parent)
         {
-            var reference = new OpcReference(parent, node);
+            var reference = new OpcReference(node);
             Add(reference);
             return reference;
         }

@@ -23,12 +23,6 @@ namespace IPS7Lnk.Advanced
 
     internal struct PlcAddress : IComparable<PlcAddress>
     {
-        public PlcAddress(int dataBlock, int byteOffset)
-        {
-            DataBlock = dataBlock;
-            ByteOffset = byteOffset;
-        }
-
         public int DataBlock { get; }
 
         public int ByteOffset { get; }

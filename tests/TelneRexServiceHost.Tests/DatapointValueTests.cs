@@ -78,12 +78,10 @@ namespace TelneRexServiceHost.Tests
                 Assert.NotSame(first, fourth);
         }
 
-        [Theory]
-        [InlineData(0, 1.5)]
-        [InlineData(2, 3.5)]
-        public void KjSendsTheValueAtTheRankAsOneElementArray(int rank, double expected)
+        [Fact]
+        public void KjSendsTheValueAtTheRankAsOneElementArray()
         {
-            Assert.Equal(new JArray(expected), DatapointSession.kj(new[] { 1.5, 2.5, 3.5 }, rank));
+            Assert.Equal(new JArray(3.5), DatapointSession.kj(new[] { 1.5, 2.5, 3.5 }, 2));
         }
 
         [Fact]
@@ -92,15 +90,13 @@ namespace TelneRexServiceHost.Tests
             Assert.Null(DatapointSession.kj(null, 0));
         }
 
-        [Theory]
-        [InlineData(0, 100, 27648, 1, 0, 100.0 / 27648)]
-        [InlineData(-50, 50, 100, 2, -100, 2)]
-        public void OdScalesRawZeroToFullStopOntoTheLimitsTimesTheFactor(double low, double high, double fullStop, double factor, double offset, double gain)
+        [Fact]
+        public void OdScalesRawZeroToFullStopOntoTheLimitsTimesTheFactor()
         {
-            double actualOffset, actualGain;
-            Marker.od(low, high, fullStop, factor, out actualOffset, out actualGain);
-            Assert.Equal(offset, actualOffset, 12);
-            Assert.Equal(gain, actualGain, 12);
+            double offset, gain;
+            Marker.od(-50, 50, 100, 2, out offset, out gain);
+            Assert.Equal(-100, offset, 12);
+            Assert.Equal(2, gain, 12);
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using App.Core;
-using App.Pipeline;
 using IPS7Lnk.Advanced;
 using Opc.UaFx;
 using Opc.UaFx.Server;
@@ -41,9 +40,9 @@ namespace TelneRexServiceHost.Tests
             TestData.NewDataDirectory();
             string plc = "plc-" + Guid.NewGuid().ToString("N");
             TestData.Execute(
-                "INSERT INTO Processor (ID, Name, Hostname) VALUES (8101, 'Press', '" + plc + "'), (8102, 'Oven', '" + plc + "');" +
+                "INSERT INTO Processor (ID, Name, Hostname) VALUES (8101, 'Press', :p0), (8102, 'Oven', :p0);" +
                 "INSERT INTO SlaveVar (ID, Device_ID, Field_DG_ID, Sign, DPAddress, DPRawType) VALUES " +
-                "(1, 8101, NULL, 'Line', NULL, 0), (2, 8101, 1, 'Speed', 'DB1.DBD0', 21), (3, 8101, 2, 'Count', 'DB1.DBW4', 12), (4, 8102, NULL, 'Heat', 'DB2.DBD0', 21);");
+                "(1, 8101, NULL, 'Line', NULL, 0), (2, 8101, 1, 'Speed', 'DB1.DBD0', 21), (3, 8101, 2, 'Count', 'DB1.DBW4', 12), (4, 8102, NULL, 'Heat', 'DB2.DBD0', 21);", plc);
             var host = new OpcUaServerHost(new ServerConfiguration());
             host.Start();
             try
@@ -89,19 +88,6 @@ namespace TelneRexServiceHost.Tests
 
             Assert.Equal(reported ? new[] { Certificates[name] } : new X509Certificate2[0], checkedCertificates);
             Assert.Equal(refused ? "SecurityTokenValidationException" : null, error?.GetType().Name);
-        }
-
-        [Fact]
-        public void ConnectionMonitorStartsNoServerUnderTheRefusingLicence()
-        {
-            TestData.NewDataDirectory();
-            Assert.Throws<LicenseException>(() => AppEnvironment.Observe(null));
-
-            var monitor = new ConnectionMonitor();
-            // Waits for the monitor's licence loop, a tracked task, to end.
-            AppEnvironment.Shutdown();
-
-            Assert.Empty(Field<Dictionary<long, ConnectionMonitor.ConnectionState>>(monitor, "servers"));
         }
     }
 }

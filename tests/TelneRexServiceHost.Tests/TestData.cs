@@ -37,7 +37,8 @@ namespace TelneRexServiceHost.Tests
             return directory;
         }
 
-        internal static void Execute(string sql)
+        // The values are the parameters :p0, :p1 and so on.
+        internal static void Execute(string sql, params object[] values)
         {
             using (DbConnection connection = DatabaseSettings.CreateConnection())
             {
@@ -45,6 +46,8 @@ namespace TelneRexServiceHost.Tests
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = sql;
+                    for (int i = 0; i < values.Length; i++)
+                        DatabaseSettings.za(command, "p" + i, values[i]);
                     command.ExecuteNonQuery();
                 }
             }

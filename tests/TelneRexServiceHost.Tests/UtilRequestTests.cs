@@ -17,8 +17,8 @@ namespace TelneRexServiceHost.Tests
         {
             TestData.NewDataDirectory();
             TestData.Execute(
-                "INSERT INTO Processor (ID, Name, Hostname) VALUES (8301, 'Press', 'plc-" + Guid.NewGuid().ToString("N") + "');" +
-                "INSERT INTO SlaveVar (ID, Device_ID, Sign, DPAddress, DPRawType, DPLength) VALUES (1, 8301, 'Count', 'DB1.DBW0', 12, 2), (2, 8301, 'Speed', 'DB1.DBD4', 21, 1);");
+                "INSERT INTO Processor (ID, Name, Hostname) VALUES (8301, 'Press', :p0);" +
+                "INSERT INTO SlaveVar (ID, Device_ID, Sign, DPAddress, DPRawType, DPLength) VALUES (1, 8301, 'Count', 'DB1.DBW0', 12, 2), (2, 8301, 'Speed', 'DB1.DBD4', 21, 1);", "plc-" + Guid.NewGuid().ToString("N"));
             var client = new Client();
 
             JObject first = await client.Send("Util", new JProperty("Processor", 8301), new JProperty("Config", JObject.Parse("{'FbeDataIndex':3,'Commands':{'1':[4,5],'2':[2.5]}}")));

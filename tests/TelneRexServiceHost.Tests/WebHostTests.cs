@@ -39,7 +39,7 @@ namespace TelneRexServiceHost.Tests
                 session.Start(port);
                 try
                 {
-                    // The session protocol's error answer has no body; the last-resort 400 names the URL.
+                    // The core route answers with the session protocol's error response, which has no body.
                     Assert.Equal("400 ", await Answer(HttpMethod.Get, url + "anything"));
                     Assert.Equal("400 Unsupported method PATCH. Cannot respond to request.", await Answer(new HttpMethod("PATCH"), url));
                 }

@@ -28,56 +28,56 @@ namespace App.Core
         /// the PLC's name, the applied index and the values of the row's datapoints by ID, once
         /// each has one.
         /// </summary>
-        internal Task it(JObject request)
+        internal Task it( JObject request )
         {
             var stateMachine = new RequestStateMachine { Builder = AsyncTaskMethodBuilder.Create(), Owner = this, Request = request, State = -1 };
-            stateMachine.Builder.Start(ref stateMachine);
+            stateMachine.Builder.Start( ref stateMachine );
             return stateMachine.Builder.Task;
         }
 
         /// <summary>
         /// The commands name SlaveVar rows by ID, each with the values to write to its datapoint.
         /// </summary>
-        private async Task iu(JObject commands)
+        private async Task iu( JObject commands )
         {
-            using (DbConnection connection = DatabaseSettings.CreateConnection())
+            using ( DbConnection connection = DatabaseSettings.CreateConnection() )
             {
                 await connection.OpenAsync();
-                using (DbCommand command = connection.CreateCommand())
-                    foreach (JProperty item in commands.Properties())
+                using ( DbCommand command = connection.CreateCommand() )
+                    foreach ( JProperty item in commands.Properties() )
                     {
                         var reference = new OpcUaNodeBase.NodeReference();
-                        reference.value.data = item.Value.Select(value => ((JValue) value).Value).ToArray();
-                        DatabaseSettings.za(command, "pID", long.Parse(item.Name, CultureInfo.InvariantCulture));
+                        reference.value.data = item.Value.Select( value => ( (JValue)value ).Value ).ToArray();
+                        DatabaseSettings.za( command, "pID", long.Parse( item.Name, CultureInfo.InvariantCulture ) );
                         command.CommandText = "select * from SlaveVar where ID = :pID";
-                        using (DbDataReader reader = command.ExecuteReader())
+                        using ( DbDataReader reader = command.ExecuteReader() )
                         {
                             reader.Read();
-                            reference.attributes = DatapointSession.GetSlaveVarDescription(reader, "Processor");
+                            reference.attributes = DatapointSession.GetSlaveVarDescription( reader, "Processor" );
                         }
                         command.CommandText = "select * from Processor where ID = (select Device_ID from SlaveVar where ID = :pID)";
-                        using (DbDataReader reader = command.ExecuteReader())
+                        using ( DbDataReader reader = command.ExecuteReader() )
                         {
                             reader.Read();
-                            using (OpcUaNodeBase processor = DatapointSession.GetProcessorDescription(reader, "Processor").ResolveTyped())
-                                processor.vp(new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>> { new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(reference, null) });
+                            using ( OpcUaNodeBase processor = DatapointSession.GetProcessorDescription( reader, "Processor" ).ResolveTyped() )
+                                processor.vp( new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>> { new KeyValuePair<OpcUaNodeBase.NodeReference, int?>( reference, null ) } );
                         }
                         command.Parameters.Clear();
                     }
             }
         }
 
-        private Task ApplyConfig(JObject payload)
+        private Task ApplyConfig( JObject payload )
         {
             var stateMachine = new ConfigApplyStateMachine { Builder = AsyncTaskMethodBuilder.Create(), Owner = this, Payload = payload, State = -1 };
-            stateMachine.Builder.Start(ref stateMachine);
+            stateMachine.Builder.Start( ref stateMachine );
             return stateMachine.Builder.Task;
         }
 
-        private static Task SyncDevices(DeviceSyncState owner, List<OpcUaNodeBase.NodeReference> source)
+        private static Task SyncDevices( DeviceSyncState owner, List<OpcUaNodeBase.NodeReference> source )
         {
             var stateMachine = new DeviceSyncState.SyncDevicesStateMachine { Builder = AsyncTaskMethodBuilder.Create(), Owner = owner, Source = source, State = -1 };
-            stateMachine.Builder.Start(ref stateMachine);
+            stateMachine.Builder.Start( ref stateMachine );
             return stateMachine.Builder.Task;
         }
 

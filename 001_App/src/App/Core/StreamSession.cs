@@ -18,7 +18,8 @@ namespace App.Core
         private int counter;
 
         /// <summary>
-        /// Serializes incoming messages so HandleIncomingMessageAsync never runs twice at once for this session.
+        /// Serializes incoming messages so HandleIncomingMessageAsync never runs twice at once for
+        /// this session.
         /// </summary>
         internal readonly SemaphoreSlim ReadLock = new SemaphoreSlim(1);
         internal readonly ConcurrentQueue<SessionHandler.QueuedMessage> Outbox = new ConcurrentQueue<SessionHandler.QueuedMessage>();

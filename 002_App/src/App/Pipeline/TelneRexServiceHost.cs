@@ -25,9 +25,10 @@ namespace App.Pipeline
         internal const string ServiceRegistrationName = "S7_OPCUA_TelneRex_Service_TIS";
         }
 
-    partial class Bootstrap
+    class Bootstrap
         {
         internal const string AdminCommandArgument = "-RunAdministrativeCommand";
+        internal const string ProgramArgument = "-Program=";
         static LicenseManager license;
         /// <summary>
         /// Both resolvers are attached before any member of this class is used, so embedded
@@ -66,7 +67,6 @@ namespace App.Pipeline
             RunWindow();
             return 0;
             }
-        internal const string ProgramArgument = "-Program=";
         /// <summary>
         /// The command is Base64 text: one of ServiceCommands, InstallService followed by the
         /// configuration. It answers 0, or 1 with the reason on the error output.
