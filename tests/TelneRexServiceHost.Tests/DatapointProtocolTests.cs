@@ -1,5 +1,10 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using App.Pipeline;
+using IPS7Lnk.Advanced;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TelneRex.Code.ServiceHostInterface;
 using Xunit;
@@ -85,6 +90,60 @@ namespace TelneRexServiceHost.Tests
 
             Assert.Null(await client.Send("ViewDatapoints-Cancel"));
             Assert.Null(await client.Send("ViewDatapoints-Update", new JProperty("Updates", new JObject(new JProperty("SynopticID", "1")))));
+        }
+
+        // The row and first value of a one-row push.
+        private static string Pushed(JObject push)
+        {
+            JToken row = push["Synoptic"].Single();
+            return row["DispCommandCommandType"] + " " + row["SynopticRow"][0]["Value"][0];
+        }
+
+        [Fact]
+        public async Task BehindTheLicenceAViewShowsItsRowsWithOptionsPushesPlcChangesAndWritesUpdates()
+        {
+            string plc = "plc-" + Guid.NewGuid().ToString("N");
+            TestData.Execute(
+                "INSERT INTO Processor (ID, Name, Hostname) VALUES (8401, 'Press', :p0);" +
+                "INSERT INTO SlaveVar (ID, Device_ID, Sign, DPAddress, DPRawType, DatapointType, RefreshIntervalMilliseconds) VALUES (1, 8401, 'Speed', 'DB1.DBW0', 12, 10, 50), (2, 8401, 'Mode', 'DB1.DBW2', 12, 20, 50);" +
+                "INSERT INTO tSMDatapointTypeConfig (DatapointType, DispParam, LowLimit, HighLimit, RangeFullStop, ScaleFactor, MinArg, MaxArg) VALUES (10, 2, 0, 100, 1000, 1, 0, 100), (20, 1, NULL, NULL, NULL, NULL, NULL, NULL);" +
+                "INSERT INTO tSMDatapointTypeConfig_Choose (ChooseID, DatapointType) VALUES (5, 20);" +
+                "INSERT INTO tSCDispCombi (ID, ChooseID, Text, LanguageID, CountryID, SortOrder) VALUES (0, 5, 'Off', 2, 'en-US', 1), (1, 5, 'On', 2, 'en-US', 2);" +
+                "INSERT INTO tSMSynoptics (ID, Name) VALUES (1, 'Line');" +
+                "INSERT INTO tSMSynopticsRows (ID, SynopticID, Name, RowOrder, DatapointID1, EnumType1) VALUES (11, 1, 'Speed', 1, 1, 0), (12, 1, 'Mode', 2, 2, 0);" +
+                "INSERT INTO tSPPartitionsUsers (PartitionID, UserID) SELECT 0, UserID FROM tSPUsers;", plc);
+            FieldInfo features = typeof(LicenseManager).GetField("features", BindingFlags.NonPublic | BindingFlags.Instance);
+            features.SetValue(Bootstrap.License, new LicenseFeatures(null, null, true, false, false));
+            try
+            {
+                var client = new Client();
+                await client.LogIn("admin", "secret");
+
+                JObject view = await client.Send("ViewDatapoints-Subscribe", new JProperty("WatchID", 1), new JProperty("SnapshotID", ""));
+                Assert.Equal("English", (string)view["DispCommandDescription"]["Name"]);
+                JToken rows = view["SynopticList"][0]["Synoptic"];
+                Assert.Equal(new[] { "Speed", "Mode" }, rows.Select(row => (string)row["Name"]));
+                Assert.Equal(100.0, (double)rows[0]["SynopticRow"][0]["MaxValue"]);
+                Assert.Equal("[{\"Value\":0,\"Text\":\"Off\"},{\"Value\":1,\"Text\":\"On\"}]", rows[1]["SynopticRow"][0]["SelectorEvents"].ToString(Formatting.None));
+                // The first read of the PLC brings the values.
+                Assert.Equal(2, (await client.Reply())["Synoptic"].Count());
+
+                PlcDataArea.Of(plc).Write("DB1.DBW0", new long[] { 500 });
+                Assert.Equal("11 500", Pushed(await client.Reply()));
+
+                JObject update = await client.Send("ViewDatapoints-Update", new JProperty("Updates", JObject.Parse("{'SynopticID':'1','UpdateTag':7,'Synoptic':[{'DispCommandCommandType':'11','Value':[25.0]}]}")));
+                Assert.Equal(7, (int)update["UpdateTag"]);
+                Assert.Equal("11 25", Pushed(await client.Reply()));
+                Assert.Equal(new long[] { 25 }, PlcDataArea.Of(plc).Read("DB1.DBW0"));
+
+                Assert.Null(await client.Send("ViewDatapoints-Cancel"));
+                PlcDataArea.Of(plc).Write("DB1.DBW0", new long[] { 700 });
+                Assert.Null(await client.Reply());
+            }
+            finally
+            {
+                features.SetValue(Bootstrap.License, null);
+            }
         }
 
         [Theory]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using App.Core;
@@ -27,10 +28,12 @@ namespace TelneRexServiceHost.Tests
         }
 
         /// <summary>
-        /// A new data directory, opened by the core as the host opens it.
+        /// A new data directory, opened by the core as the host opens it, in English.
         /// </summary>
         internal static string NewDataDirectory()
         {
+            AppEnvironment.LanguageId = 2;
+            AppEnvironment.Culture = CultureInfo.GetCultureInfo("en-US");
             string directory = Path.Combine(Path.GetTempPath(), "telnerex-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             HostInterface.Initialize(directory);

@@ -1005,7 +1005,7 @@ namespace App.Core
                                     using (var reader = command.ExecuteReader())
                                         while (reader.Read())
                                         {
-                                            var option = new EnumOption {Id = reader.GetInt64(reader.GetOrdinal(Resources.ApiKeyValue)), Label = reader.GetString(reader.GetOrdinal(Resources.ApiKeyText))};
+                                            var option = new EnumOption {Id = reader.GetInt64(reader.GetOrdinal("ID")), Label = reader.GetString(reader.GetOrdinal(Resources.ApiKeyText))};
                                             var datapointType = reader.GetInt64(reader.GetOrdinal("DatapointType"));
 
                                             // Each option is added to every enum datapoint with a

@@ -1,6 +1,8 @@
 -- The database a new data directory starts with: the tables and columns the core reads.
 CREATE TABLE tSPUsers (UserID INTEGER PRIMARY KEY, Loginname TEXT NOT NULL UNIQUE, FullName TEXT, PasswordHash TEXT, Permissions INTEGER NOT NULL DEFAULT 0, UserLanguageID INTEGER);
 CREATE TABLE tSSLocalise (ID INTEGER, Language INTEGER, Country TEXT, Name TEXT);
+-- The names of the user languages (the host's languages 1 de-DE and 2 en-US) in each of them.
+INSERT INTO tSSLocalise (ID, Language, Country, Name) VALUES (1, 1, 'de-DE', 'Deutsch'), (2, 1, 'de-DE', 'Englisch'), (1, 2, 'en-US', 'German'), (2, 2, 'en-US', 'English');
 CREATE TABLE tSMConfig (Partition INTEGER PRIMARY KEY, DatapointEventCount INTEGER);
 CREATE TABLE tSPPartitionsUsers (PartitionID INTEGER NOT NULL, UserID INTEGER NOT NULL);
 CREATE TABLE tSMSynopticsImages (ID INTEGER PRIMARY KEY, MimeType TEXT, SynopticFilename TEXT);

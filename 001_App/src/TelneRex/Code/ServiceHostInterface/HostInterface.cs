@@ -28,8 +28,8 @@ namespace TelneRex.Code.ServiceHostInterface
         }
 
         /// <summary>
-        /// Sets the administrator's password, creating the administrator when the database has
-        /// none.
+        /// Sets the administrator's password, creating the administrator, in the core's language,
+        /// when the database has none.
         /// </summary>
         public static void ResetAdminPassword(string password)
         {
@@ -43,9 +43,10 @@ namespace TelneRex.Code.ServiceHostInterface
                     DatabaseSettings.za(command, "pLogin", UserAccount.AdministratorLoginname);
                     if (command.ExecuteNonQuery() != 0)
                         return;
-                    command.CommandText = "INSERT INTO tSPUsers (Loginname, FullName, Permissions, PasswordHash) VALUES (:pLogin, :pFullName, :pPermissions, :pHash)";
+                    command.CommandText = "INSERT INTO tSPUsers (Loginname, FullName, Permissions, PasswordHash, UserLanguageID) VALUES (:pLogin, :pFullName, :pPermissions, :pHash, :pLanguage)";
                     DatabaseSettings.za(command, "pFullName", "Administrator");
                     DatabaseSettings.za(command, "pPermissions", (long)Permission.All);
+                    DatabaseSettings.za(command, "pLanguage", AppEnvironment.LanguageId);
                     command.ExecuteNonQuery();
                 }
             }
