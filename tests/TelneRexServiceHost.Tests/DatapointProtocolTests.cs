@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using App.Core;
 using App.Pipeline;
 using IPS7Lnk.Advanced;
 using Newtonsoft.Json;
@@ -111,6 +114,8 @@ namespace TelneRexServiceHost.Tests
                 "INSERT INTO tSCDispCombi (ID, ChooseID, Text, LanguageID, CountryID, SortOrder) VALUES (0, 5, 'Off', 2, 'en-US', 1), (1, 5, 'On', 2, 'en-US', 2);" +
                 "INSERT INTO tSMSynoptics (ID, Name) VALUES (1, 'Line');" +
                 "INSERT INTO tSMSynopticsRows (ID, SynopticID, Name, RowOrder, DatapointID1, EnumType1) VALUES (11, 1, 'Speed', 1, 1, 0), (12, 1, 'Mode', 2, 2, 0);" +
+                "INSERT INTO tSMSynopticsImages (ID, Name, Permissions) VALUES (3, 'Plan', 32);" +
+                "INSERT INTO tSPUsersSynopticsImages (UserID, SynopticImageID, ImageOrder) SELECT UserID, 3, 5 FROM tSPUsers;" +
                 "INSERT INTO tSPPartitionsUsers (PartitionID, UserID) SELECT 0, UserID FROM tSPUsers;", plc);
             FieldInfo features = typeof(LicenseManager).GetField("features", BindingFlags.NonPublic | BindingFlags.Instance);
             features.SetValue(Bootstrap.License, new LicenseFeatures(null, null, true, false, false));
@@ -125,6 +130,7 @@ namespace TelneRexServiceHost.Tests
                 Assert.Equal(new[] { "Speed", "Mode" }, rows.Select(row => (string)row["Name"]));
                 Assert.Equal(100.0, (double)rows[0]["SynopticRow"][0]["MaxValue"]);
                 Assert.Equal("[{\"Value\":0,\"Text\":\"Off\"},{\"Value\":1,\"Text\":\"On\"}]", rows[1]["SynopticRow"][0]["SelectorEvents"].ToString(Formatting.None));
+                Assert.Equal("Plan", (string)view["SynopticList"][1]["Name"]);
                 // The first read of the PLC brings the values.
                 Assert.Equal(2, (await client.Reply())["Synoptic"].Count());
 
@@ -144,6 +150,37 @@ namespace TelneRexServiceHost.Tests
             {
                 features.SetValue(Bootstrap.License, null);
             }
+        }
+
+        [Fact]
+        public async Task MessagesWaitingForTheSessionWhileItClosesAreDropped()
+        {
+            var channel = new StreamSession("session", true, true);
+            var session = new DatapointSession(channel);
+            await channel.SetWebSocketAsync("127.0.0.1");
+            var gate = (SemaphoreSlim)typeof(DatapointSession).GetField("gate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(session);
+
+            await gate.WaitAsync();
+            Task close = channel.Close();
+            Task[] messages = { channel.HandleMessageAsync("{'MessageClass':'EditMsg'}"), channel.HandleMessageAsync("{'MessageClass':'EditMsg'}") };
+            gate.Release();
+
+            await close;
+            Assert.True(Task.WaitAll(messages, 2000));
+        }
+
+        [Fact]
+        public async Task AButtonWhoseResetWriteFailsTakesPressesAgain()
+        {
+            var pendingWrites = (List<long>)typeof(DatapointSession).GetField("pendingWrites", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lock (pendingWrites)
+                pendingWrites.Insert(~pendingWrites.BinarySearch(13), 13);
+            OpcUaNodeBase plc = new PlcDevice { ID = 8501, Name = "Press", ipAddress = "plc-" + Guid.NewGuid().ToString("N") }.ResolveTyped();
+            var reset = new OpcUaNodeBase.NodeReference { attributes = new OpcUaNodeBase.VariableDescriptor { displayName = "Button", isReadOnly = true } };
+            MethodInfo deliver = typeof(DatapointSession).GetMethod("DeliverAfterDelayAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => (Task)deliver.Invoke(new Client().Session, new object[] { 13L, plc, reset, null, 0 }));
+            Assert.DoesNotContain(13L, pendingWrites);
         }
 
         [Theory]

@@ -54,6 +54,15 @@ namespace TelneRexServiceHost.Tests
                 server.Write(speed, 12.5);
                 Assert.Equal(12.5, speed.Value);
                 Assert.Equal(new[] { 12.5 }, PlcDataArea.Of(plc).Read("DB1.DBD0"));
+
+                // A display name item created with monitoring off was never counted, so deleting
+                // it after it was switched on releases nothing.
+                var item = new OpcMonitoredItem(OpcAttribute.DisplayName) { IsMonitoringEnabled = false };
+                var monitored = new OpcMonitoredItemEventArgs(null, speed, item);
+                var manager = Field<DatabaseNodeManager>(host, "nodeManager");
+                typeof(DatabaseNodeManager).GetMethod("OnMonitoredItemCreated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, new object[] { monitored });
+                item.IsMonitoringEnabled = true;
+                typeof(DatabaseNodeManager).GetMethod("OnMonitoredItemDeleted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, new object[] { monitored });
             }
             finally
             {

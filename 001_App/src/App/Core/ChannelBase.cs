@@ -229,9 +229,14 @@ namespace App.Core {
             // ReSharper disable once InvertIf
             if (this.handleSentMessages) {
                 // The flag must be set before the release, because the loop reads it right after
-                // waking.
+                // waking. A wait that times out in between sees the flag and disposes the lock, so
+                // the release may hit a disposed lock.
                 this.handleMessagesAreFinishing = true;
-                this.runningHandlersLock.Release();
+                try {
+                    this.runningHandlersLock.Release();
+                }
+                catch (ObjectDisposedException) {
+                }
                 this.sendMessagesTask.Wait();
             }
         }

@@ -323,17 +323,18 @@ namespace App.Core
                     {
                         if (e.Item.Attribute == OpcAttribute.DisplayName)
                         {
-                            // The release runs even when no matching creation was counted.
-                            Var.ReleaseSubscription();
-
-                            // This assumes OnMonitoredItemCreated counted the same item. If it did
-                            // not, index is -1 and the indexer throws. The entry is removed when
-                            // Count reaches 0.
+                            // An item that OnMonitoredItemCreated did not count, such as one
+                            // created with monitoring disabled, releases nothing. The entry is
+                            // removed when Count reaches 0.
                             int index = SubscriptionsManager.FindIndex(item => item.VarState == Var);
-                            var subInfo = SubscriptionsManager[index];
+                            if (index >= 0)
+                            {
+                                Var.ReleaseSubscription();
+                                var subInfo = SubscriptionsManager[index];
 
-                            if (--subInfo.Count == 0)
-                                SubscriptionsManager.RemoveAt(index);
+                                if (--subInfo.Count == 0)
+                                    SubscriptionsManager.RemoveAt(index);
+                            }
                         }
                     }
                 }

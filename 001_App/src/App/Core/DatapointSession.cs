@@ -397,15 +397,7 @@ namespace App.Core
                     this.kr(request, messageClass);
                 else if (messageClass == Resources.Msg_Util_Base)
                 {
-                    try
-                    {
-                        await this.messages.it(request);
-                    }
-                    catch (Exception e)
-                    {
-                        if (TaskRunner.IsFatal(e))
-                            throw;
-                    }
+                    await this.messages.it(request);
                     return;
                 }
 
@@ -630,7 +622,7 @@ namespace App.Core
                             using (var command = connection.CreateCommand())
                             {
                                 command.CommandText =
-                                    "SELECT tSPUsersSynopticsImages.SynopticImageID SynopticImageID, tSMSynopticsImages.MimeType, tSMSynopticsImages.SynopticFilename SynopticFilename FROM tSPUsersSynopticsImages INNER JOIN tSMSynopticsImages ON tSPUsersSynopticsImages.SynopticImageID = tSMSynopticsImages.ID WHERE tSPUsersSynopticsImages.UserID = :pWatch ORDER BY tSPUsersSynopticsImages.ImageOrder";
+                                    "SELECT tSPUsersSynopticsImages.SynopticImageID SynopticImageID, tSMSynopticsImages.Name, tSPUsersSynopticsImages.ImageOrder \"Order\", tSMSynopticsImages.Permissions, tSMSynopticsImages.MimeType, tSMSynopticsImages.SynopticFilename SynopticFilename FROM tSPUsersSynopticsImages INNER JOIN tSMSynopticsImages ON tSPUsersSynopticsImages.SynopticImageID = tSMSynopticsImages.ID WHERE tSPUsersSynopticsImages.UserID = :pWatch ORDER BY tSPUsersSynopticsImages.ImageOrder";
                                 DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
                                 DatabaseSettings.za(command, "pCountry", this.User.rq);
                                 DatabaseSettings.za(command, "pWatch", watchUserId);
@@ -1470,43 +1462,50 @@ namespace App.Core
         /// Applies a delayed write that returns a momentary button to its default. Waits up to
         /// timeoutMs on a semaphore that is handed to AppEnvironment.yj first, so that side can
         /// release it early, writes the single value, disposes the node, and finally removes the
-        /// key from pendingWrites. The removal assumes the key is still present. A negative
-        /// BinarySearch result would make RemoveAt throw.
+        /// key from pendingWrites, also when the write fails. The removal assumes the key is still
+        /// present. A negative BinarySearch result would make RemoveAt throw.
         /// </summary>
         private async Task DeliverAfterDelayAsync(long key, OpcUaNodeBase target, OpcUaNodeBase.NodeReference update, int? index, int timeoutMs)
         {
-            // The node came from ResolveTyped in the caller and belongs to this method, so it is
-            // disposed here once the write has been sent.
-            using (target)
-            {
-                using (var delay = new SemaphoreSlim(0))
-                {
-                    // The semaphore is registered before the wait and unregistered after it, so an
-                    // outside release can only reach it while it is being awaited.
-                    AppEnvironment.yj(delay);
-                    // WaitAsync(int) returns false on timeout and does not throw, so the write
-                    // goes ahead whether the delay ran out or was cut short.
-                    await delay.WaitAsync(timeoutMs);
-                    AppEnvironment.yk(delay);
-                }
-                var updates = new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>>();
-                updates.Add(new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(update, index));
-                target.vp(updates);
-            }
-            // The lock is taken only after the write has been sent. Until then the datapoint id
-            // stays in pendingWrites, and any new press of the same button is ignored.
-            var lockObject = pendingWrites;
-            var lockTaken = false;
             try
             {
-                Monitor.Enter(lockObject, ref lockTaken);
-                var position = pendingWrites.BinarySearch(key);
-                pendingWrites.RemoveAt(position);
+                // The node came from ResolveTyped in the caller and belongs to this method, so it
+                // is disposed here once the write has been sent.
+                using (target)
+                {
+                    using (var delay = new SemaphoreSlim(0))
+                    {
+                        // The semaphore is registered before the wait and unregistered after it, so
+                        // an outside release can only reach it while it is being awaited.
+                        AppEnvironment.yj(delay);
+                        // WaitAsync(int) returns false on timeout and does not throw, so the write
+                        // goes ahead whether the delay ran out or was cut short.
+                        await delay.WaitAsync(timeoutMs);
+                        AppEnvironment.yk(delay);
+                    }
+                    var updates = new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>>();
+                    updates.Add(new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(update, index));
+                    target.vp(updates);
+                }
             }
             finally
             {
-                if (lockTaken)
-                    Monitor.Exit(lockObject);
+                // The lock is taken only after the write has been sent or has failed. Until then
+                // the datapoint id stays in pendingWrites, and any new press of the same button is
+                // ignored.
+                var lockObject = pendingWrites;
+                var lockTaken = false;
+                try
+                {
+                    Monitor.Enter(lockObject, ref lockTaken);
+                    var position = pendingWrites.BinarySearch(key);
+                    pendingWrites.RemoveAt(position);
+                }
+                finally
+                {
+                    if (lockTaken)
+                        Monitor.Exit(lockObject);
+                }
             }
         }
 
@@ -1525,11 +1524,21 @@ namespace App.Core
 
         /// <summary>
         /// Every client message is handled while holding the gate, so message handling never
-        /// overlaps with value notifications or with close.
+        /// overlaps with value notifications or with close. A message that gets the gate after
+        /// close, or finds it disposed, is dropped as in RunExclusiveAsync.
         /// </summary>
         private async Task OnMessageAsync(string message)
         {
-            await this.gate.WaitAsync();
+            try
+            {
+                await this.gate.WaitAsync();
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            if (this.IsClosing)
+                return;
             try
             {
                 await this.ProcessMessageAsync(message);
@@ -1554,9 +1563,9 @@ namespace App.Core
             finally
             {
                 this.IsClosing = true;
-                // Release(1) hands the slot to one queued waiter before Dispose. That waiter's
-                // IsClosing check makes it back out.
-                this.gate.Release(1);
+                // The release hands a slot to every queued waiter before Dispose, which would
+                // leave them waiting forever. Their IsClosing checks make them back out.
+                this.gate.Release(int.MaxValue);
                 this.gate.Dispose();
             }
         }

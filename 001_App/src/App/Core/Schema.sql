@@ -5,7 +5,7 @@ CREATE TABLE tSSLocalise (ID INTEGER, Language INTEGER, Country TEXT, Name TEXT)
 INSERT INTO tSSLocalise (ID, Language, Country, Name) VALUES (1, 1, 'de-DE', 'Deutsch'), (2, 1, 'de-DE', 'Englisch'), (1, 2, 'en-US', 'German'), (2, 2, 'en-US', 'English');
 CREATE TABLE tSMConfig (Partition INTEGER PRIMARY KEY, DatapointEventCount INTEGER);
 CREATE TABLE tSPPartitionsUsers (PartitionID INTEGER NOT NULL, UserID INTEGER NOT NULL);
-CREATE TABLE tSMSynopticsImages (ID INTEGER PRIMARY KEY, MimeType TEXT, SynopticFilename TEXT);
+CREATE TABLE tSMSynopticsImages (ID INTEGER PRIMARY KEY, Name TEXT, Permissions INTEGER NOT NULL DEFAULT 0, MimeType TEXT, SynopticFilename TEXT);
 CREATE TABLE tSPUsersSynopticsImages (UserID INTEGER NOT NULL, SynopticImageID INTEGER NOT NULL, ImageOrder INTEGER);
 CREATE TABLE tSMSynoptics (ID INTEGER PRIMARY KEY, Name TEXT, PartitionID INTEGER NOT NULL DEFAULT 0, TextEmbedded INTEGER NOT NULL DEFAULT 0, DisplayActionsVisible INTEGER NOT NULL DEFAULT 0, SynopticOrder INTEGER NOT NULL DEFAULT 0, Enabled INTEGER NOT NULL DEFAULT 1);
 CREATE TABLE tSMSynopticsRows (ID INTEGER PRIMARY KEY, SynopticID INTEGER NOT NULL, Name TEXT, RowOrder INTEGER, UplinkUpdateIntervalMilliseconds1 REAL, UplinkUpdateIntervalMilliseconds2 REAL, DatapointID1 INTEGER, DatapointID2 INTEGER, DatapointID3 INTEGER, EnumType1 INTEGER, EnumType2 INTEGER, EnumType3 INTEGER);

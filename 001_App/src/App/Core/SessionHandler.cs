@@ -154,30 +154,41 @@ namespace App.Core
                                 var good = client.Outbox.TryDequeue(out QueuedMessage actual_message); // the Semaphore will ensure that we have a valid message instance
                                 ctx.Response.ContentType = EmbeddedResources2.GetString2(94623);
 
-                                using (Stream remoteStream = ctx.Response.OutputStream)
+                                try
                                 {
+                                    using (Stream remoteStream = ctx.Response.OutputStream)
                                     {
-                                        byte[] marker = new byte[1];
-                                        // The first byte tells the client whether the rest is raw
-                                        // text or Base64 binary.
-                                        marker[0] = (byte)(actual_message.IsText ? EmbeddedResources.GetFlag(19990) : EmbeddedResources.GetFlag(19986));
-                                        await remoteStream.WriteAsync(marker, 0, marker.Length);
-                                    }
-                                    if (actual_message.IsText)
-                                    {
-                                        await remoteStream.WriteAsync(actual_message.Payload, 0, actual_message.Payload.Length);
-                                    }
-                                    else
-                                    {  // send over a base64
+                                        {
+                                            byte[] marker = new byte[1];
+                                            // The first byte tells the client whether the rest is
+                                            // raw text or Base64 binary.
+                                            marker[0] = (byte)(actual_message.IsText ? EmbeddedResources.GetFlag(19990) : EmbeddedResources.GetFlag(19986));
+                                            await remoteStream.WriteAsync(marker, 0, marker.Length);
+                                        }
+                                        if (actual_message.IsText)
+                                        {
+                                            await remoteStream.WriteAsync(actual_message.Payload, 0, actual_message.Payload.Length);
+                                        }
+                                        else
+                                        {  // send over a base64
 
-                                        string base64 = Convert.ToBase64String(actual_message.Payload);
-                                        byte[] base64_raw = new byte[base64.Length];
-                                        // Base64 output is ASCII only, so casting each char to a
-                                        // byte gives its exact encoding; for example 3 payload
-                                        // bytes become 4 characters and 4 bytes.
-                                        for (int i = 0; i < base64.Length; i += 1) { base64_raw[i] = (byte)base64[i]; }
-                                        await remoteStream.WriteAsync(base64_raw, 0, base64_raw.Length);
+                                            string base64 = Convert.ToBase64String(actual_message.Payload);
+                                            byte[] base64_raw = new byte[base64.Length];
+                                            // Base64 output is ASCII only, so casting each char to
+                                            // a byte gives its exact encoding; for example 3
+                                            // payload bytes become 4 characters and 4 bytes.
+                                            for (int i = 0; i < base64.Length; i += 1) { base64_raw[i] = (byte)base64[i]; }
+                                            await remoteStream.WriteAsync(base64_raw, 0, base64_raw.Length);
+                                        }
                                     }
+                                }
+                                catch (Exception)
+                                {
+                                    // A message that was not delivered goes back for the next
+                                    // poll, and the write lock stays held until that poll sends it.
+                                    client.Outbox.Enqueue(actual_message);
+                                    client.QueuedItems.Release();
+                                    throw;
                                 }
 
                                 try

@@ -26,10 +26,12 @@ namespace App.Core {
 		readonly System.Threading.SemaphoreSlim signal =
 			new System.Threading.SemaphoreSlim(EmbeddedResources.GetFlag(8182));
 		
-		public AsyncFileLogger(bool addTimestamp, bool rotateDaily)
+		public AsyncFileLogger(string logPath, bool addTimestamp, bool rotateDaily)
 		{
+			this.logPath = logPath;
 			this.addTimestamp = addTimestamp;
 			this.rotateDaily = rotateDaily;
+			writerTask = StartWorkerAsync();
 		}
 		public void Dispose()
 		{
