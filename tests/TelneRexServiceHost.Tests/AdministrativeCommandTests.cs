@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
+using System.Configuration.Install;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using App.Pipeline;
+using TelneRexServiceHost.ServiceSupport;
 using Xunit;
 
 namespace TelneRexServiceHost.Tests
@@ -30,6 +34,24 @@ namespace TelneRexServiceHost.Tests
             string error;
             Assert.Equal(1, Run("RestartService", out error));
             Assert.Contains("Unknown command \"RestartService\"", error);
+        }
+
+        [Fact]
+        public void TheServiceIsRegisteredWithItsProgramInQuotes()
+        {
+            var installer = new ProjectInstaller { Context = new InstallContext() };
+            installer.Context.Parameters["assemblypath"] = "/opt/telnerex/TelneRexServiceHost.exe";
+            ProjectInstaller.EncodedArguments = "e30=";
+            try
+            {
+                typeof(ProjectInstaller).GetMethod("OnBeforeInstall", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(installer, new object[] { new Hashtable() });
+            }
+            finally
+            {
+                ProjectInstaller.EncodedArguments = null;
+            }
+
+            Assert.Equal("\"/opt/telnerex/TelneRexServiceHost.exe\" -RunAsService -Program=\"e30=\"", installer.Context.Parameters["assemblypath"]);
         }
 
         [Fact]

@@ -25,6 +25,12 @@ namespace TelneRexServiceHost.Tests
             Assert.Equal("/srv/telnerex", loaded.DataDirectory);
             Assert.Equal(1, loaded.LanguageId);
             Assert.Equal((ushort)8080, loaded.ServicePort);
+
+            // An empty settings file reads as no settings.
+            File.WriteAllText(file, "");
+            var empty = (SettingsStore)constructor.Invoke(new object[] { file });
+            Assert.Null(empty.DataDirectory);
+            Assert.Equal(2, empty.LanguageId);
         }
     }
 }

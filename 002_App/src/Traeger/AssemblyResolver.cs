@@ -142,12 +142,11 @@ namespace Traeger
             var thisAssembly = Assembly.GetExecutingAssembly();
             var manifestResourceNames = thisAssembly.GetManifestResourceNames();
 
-            // Every resource ending in the requested name plus ".dll" is loaded in turn and the
-            // last match wins; with no match the handler returns null and the runtime keeps
-            // looking or fails the load.
+            // The resource named the requested name plus ".dll" is loaded; with no match the
+            // handler returns null and the runtime keeps looking or fails the load.
             foreach( var resourceName in manifestResourceNames ) 
                 {
-                if( resourceName.EndsWith( requiredAssembly.Name + ".dll" ) )
+                if( resourceName == requiredAssembly.Name + ".dll" )
                     {
                     using( var stream = thisAssembly.GetManifestResourceStream( resourceName ) ) 
                         {

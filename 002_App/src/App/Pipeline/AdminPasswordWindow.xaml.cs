@@ -40,11 +40,10 @@ namespace App.Pipeline
 			{
 				string password = passwordBox.Password;
 
-				// An empty password resets nothing and the window still closes, because Cancel
-				// stays false.
+				// An empty password resets nothing and keeps the window open with a warning.
 				if (password.Length == 0)
 				{
-					e.Cancel = false;
+					e.Cancel = true;
 
 					new MessageDialog
 					{
@@ -69,16 +68,13 @@ namespace App.Pipeline
 
 		private void Button_Click(object sender, RoutedEventArgs e)
 		{
-			// Marking the password handled lets Cancel close the window without a reset. OK also
-			// sets it before Close, so Window_Closing resets only when the window is closed some
-			// other way.
+			// Marking the password handled lets Cancel close the window without a reset. OK leaves
+			// it unset, so Window_Closing applies the password.
 			passwordHandled = true;
 		}
 
 		private void btnOk_Click(object sender, RoutedEventArgs e)
 		{
-			passwordHandled = true;
-
 			Close();
 		}
 	}

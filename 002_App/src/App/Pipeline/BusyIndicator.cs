@@ -82,9 +82,8 @@ namespace App.Pipeline
 					// colour to the far colour and the other half stays at the far colour.
 					double ratio = 1.0 - Math.Min(1.0, ((i + owner.AnimationOffset) % 60) / fadeLength);
 
-					// Blending the alpha channel is skipped because the colour is built with alpha
-					// 255, so only the RGB mix of near and far is drawn.
-					Pen pen = new Pen(new SolidColorBrush(Color.FromArgb(255, (byte)(colorNear.R * ratio + colorFar.R * (1.0 - ratio)), (byte)(colorNear.G * ratio + colorFar.G * (1.0 - ratio)), (byte)(colorNear.B * ratio + colorFar.B * (1.0 - ratio)))), width);
+					// Near and far differ only in alpha, so the alpha is blended like the RGB channels.
+					Pen pen = new Pen(new SolidColorBrush(Color.FromArgb((byte)(colorNear.A * ratio + colorFar.A * (1.0 - ratio)), (byte)(colorNear.R * ratio + colorFar.R * (1.0 - ratio)), (byte)(colorNear.G * ratio + colorFar.G * (1.0 - ratio)), (byte)(colorNear.B * ratio + colorFar.B * (1.0 - ratio)))), width);
 					dc.DrawLine(pen, new Point(radius + Math.Cos(angle) * 20.0, radius - Math.Sin(angle) * 20.0), new Point(radius + Math.Cos(angle) * 30.0, radius - Math.Sin(angle) * 30.0));
 				}
 			}

@@ -201,8 +201,12 @@ namespace App.Pipeline
             Action<int> spAct = delegate(int exitCode)
             {
                 // Clears the busy flag before refreshing, or CheckButtons would return early and
-                // leave all buttons disabled.
+                // leave all buttons disabled. After a successful run the saved settings are the
+                // service's, so they no longer count as changed.
                 this.ProgramBusy = false;
+                if (exitCode == 0)
+                    this.SettingsChanged = false;
+                SetInfoHeader();
                 this.CheckButtons();
             };
             
@@ -251,8 +255,12 @@ namespace App.Pipeline
 			// Wait for the process and report its exit code on the UI thread.
 			new Thread(delegate()
 			{
-				setupProcess.WaitForExit();
-				int exitCode = setupProcess.ExitCode;
+				int exitCode;
+				using (setupProcess)
+				{
+					setupProcess.WaitForExit();
+					exitCode = setupProcess.ExitCode;
+				}
 
                 this.Dispatcher.Invoke(new Action(delegate
                 {
@@ -262,7 +270,7 @@ namespace App.Pipeline
 		
         }
 		
-		// Save the port and install the service.
+		// Save the settings and install the service.
 		private void btnInstallService_Click_1(object sender, RoutedEventArgs e)
 		{
 			if ((int)OwnerWindow.UserModeState == 2 || (int)OwnerWindow.UserModeState == 1)
@@ -309,8 +317,10 @@ namespace App.Pipeline
 
 			// Write new sub-settings.
 			this.ServiceSettings.ServicePort = port;
-			// The port must be stored before the configuration is built, and SettingsStore writes
-			// nothing by itself.
+			this.ServiceSettings.DataDirectory = this.DataDirectoryBox.Text;
+			this.ServiceSettings.LanguageId = ((LanguageInfo)this.LanguageBox.SelectedItem).Id;
+			// The settings must be stored before the configuration is built, and SettingsStore
+			// writes nothing by itself.
 			this.ServiceSettings.lb();
 						
 			// Update display.
@@ -410,7 +420,7 @@ namespace App.Pipeline
 		// Reset the administrator password.
 		private void btnResetPassword_Click(object sender, RoutedEventArgs e)
 		{
-			ResetUser(false);
+			ResetUser(true);
 		}
 		
 		// change user

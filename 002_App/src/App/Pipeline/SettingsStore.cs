@@ -53,8 +53,8 @@ namespace App.Pipeline
                 }
             }
 
-            // File not found or inaccessible: Create from scratch.
-            catch (IOException)
+            // File not found, inaccessible or not a JSON object: Create from scratch.
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is Newtonsoft.Json.JsonException)
             {
                 data = new JObject();
             }

@@ -521,8 +521,10 @@ namespace TelneRexServiceHost.Gui
 			string marker = Localizations.Strings.Segment;
 			// The service command line is expected to contain the marker followed by a quoted
 			// Base64 JSON argument. The process id is read from the first entry of its list. If no
-			// process matches, commandLine is null.
-			int markerIndex = commandLine.LastIndexOf(marker);
+			// process matches, commandLine is null, and then or without the marker the id is -1.
+			int markerIndex = commandLine == null ? -1 : commandLine.LastIndexOf(marker);
+			if (markerIndex < 0)
+				return -1;
 			int start = commandLine.IndexOf("\"", markerIndex + marker.Length) + 1;
 			int end = commandLine.IndexOf("\"", start);
 			string encoded = commandLine.Substring(start, end - start);
@@ -532,11 +534,13 @@ namespace TelneRexServiceHost.Gui
 
 		private static string GetServiceCommandLine(string serviceName)
 		{
-			var query = new ManagementObjectSearcher(new WqlObjectQuery(string.Format(Localizations.Strings.FormatQuery, serviceName)));
-
-			foreach (ManagementObject process in query.Get())
+			using (var query = new ManagementObjectSearcher(new WqlObjectQuery(string.Format(Localizations.Strings.FormatQuery, serviceName))))
+			using (ManagementObjectCollection processes = query.Get())
 			{
-				return process.GetPropertyValue(Localizations.Strings.CommandLine).ToString();
+				foreach (ManagementObject process in processes)
+				{
+					return process.GetPropertyValue(Localizations.Strings.CommandLine).ToString();
+				}
 			}
 
 			return null;

@@ -63,7 +63,7 @@ namespace TelneRexServiceHost.ServiceSupport
 					Context.Parameters[ @"assemblypath" ],
 					"-RunAsService" 
 					+ ( (EncodedArguments != null)
-					  ? " -Program=" + EncodedArguments + "\""
+					  ? " -Program=\"" + EncodedArguments + "\""
 					  : ""
 					  )
 					);
