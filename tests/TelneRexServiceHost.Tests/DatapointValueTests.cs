@@ -81,20 +81,20 @@ namespace TelneRexServiceHost.Tests
         [Fact]
         public void KjSendsTheValueAtTheRankAsOneElementArray()
         {
-            Assert.Equal(new JArray(3.5), DatapointSession.kj(new[] { 1.5, 2.5, 3.5 }, 2));
+            Assert.Equal(new JArray(3.5), DatapointSession.ValueAt(new[] { 1.5, 2.5, 3.5 }, 2));
         }
 
         [Fact]
         public void KjSendsNullBeforeAValueWasRead()
         {
-            Assert.Null(DatapointSession.kj(null, 0));
+            Assert.Null(DatapointSession.ValueAt(null, 0));
         }
 
         [Fact]
         public void OdScalesRawZeroToFullStopOntoTheLimitsTimesTheFactor()
         {
             double offset, gain;
-            Marker.od(-50, 50, 100, 2, out offset, out gain);
+            Marker.Compute(-50, 50, 100, 2, out offset, out gain);
             Assert.Equal(-100, offset, 12);
             Assert.Equal(2, gain, 12);
         }
@@ -103,15 +103,15 @@ namespace TelneRexServiceHost.Tests
         public void AfuFormatsScaledSamplesInTheCulture()
         {
             var datapoint = new DatapointSession.RealDatapoint { Samples = new[] { 13824.0, 27648.0 }, Format = "0.0" };
-            Marker.od(0, 100, 27648, 1, out datapoint.Offset, out datapoint.Gain);
-            Assert.Equal(new[] { "50,0", "100,0" }, datapoint.afu(new CultureInfo("de-DE")));
+            Marker.Compute(0, 100, 27648, 1, out datapoint.Offset, out datapoint.Gain);
+            Assert.Equal(new[] { "50,0", "100,0" }, datapoint.FormatSamples(new CultureInfo("de-DE")));
         }
 
         [Fact]
         public void AfuLeavesSamplesUnscaledWithoutDisplayParameters()
         {
             var datapoint = new DatapointSession.RealDatapoint { Samples = new[] { 1234.5 }, Offset = double.MaxValue, Gain = double.MinValue };
-            Assert.Equal(new[] { "1234.5" }, datapoint.afu(CultureInfo.InvariantCulture));
+            Assert.Equal(new[] { "1234.5" }, datapoint.FormatSamples(CultureInfo.InvariantCulture));
         }
     }
 }

@@ -13,7 +13,7 @@ namespace App.Core
         /// <summary>
         /// The channel opened: the session starts with a new, logged-out user.
         /// </summary>
-        private void kn(string message)
+        private void BeginSession(string message)
         {
             this.User = new UserAccount();
         }
@@ -21,16 +21,16 @@ namespace App.Core
         /// <summary>
         /// The channel closed: the view is dropped and the user logged out.
         /// </summary>
-        private void ky()
+        private void EndSession()
         {
-            this.kz();
-            this.ko(this.User);
+            this.DropView();
+            this.LogOut(this.User);
         }
 
         /// <summary>
         /// Sends a reply to the client as JSON text.
         /// </summary>
-        internal void lb(JObject reply)
+        internal void SendReply(JObject reply)
         {
             this.channel.QueueMessage(ChannelBase.Utf8.GetBytes(reply.ToString(Formatting.None)), false);
         }
@@ -39,7 +39,7 @@ namespace App.Core
         /// Logs the user in when the login name exists and the password matches its stored hash;
         /// otherwise the user stays logged out.
         /// </summary>
-        private void km(UserAccount user, string loginname, string password, bool forceLogoff)
+        private void LogIn(UserAccount user, string loginname, string password, bool forceLogoff)
         {
             using (DbConnection connection = DatabaseSettings.CreateConnection())
             {
@@ -56,7 +56,7 @@ namespace App.Core
             }
         }
 
-        private void ko(UserAccount user)
+        private void LogOut(UserAccount user)
         {
             user.LogOut();
         }
@@ -65,7 +65,7 @@ namespace App.Core
         /// Drops the current view. Clearing a subscription's callback detaches it, because
         /// updates skip subscriptions without one; the nodes the view resolved are released.
         /// </summary>
-        private void kz()
+        private void DropView()
         {
             if (this.subscriptions != null)
                 foreach (var subscription in this.subscriptions)
@@ -84,7 +84,7 @@ namespace App.Core
         /// ViewDatapoints messages beyond Subscribe, Cancel and Update are not part of this
         /// protocol; the error reply names the class.
         /// </summary>
-        private void kt(JObject request, string messageClass)
+        private void HandleViewDatapointsMessage(JObject request, string messageClass)
         {
             throw new NotSupportedException("Unsupported message class " + messageClass + ".");
         }
@@ -92,7 +92,7 @@ namespace App.Core
         /// <summary>
         /// User messages are not part of this protocol; the error reply names the class.
         /// </summary>
-        private void kr(JObject request, string messageClass)
+        private void HandleUserMessage(JObject request, string messageClass)
         {
             throw new NotSupportedException("Unsupported message class " + messageClass + ".");
         }
@@ -101,7 +101,7 @@ namespace App.Core
         /// The watch list of a subscription without a snapshot id is the logged-in user's own.
         /// A user without a row has none, which the error reply shows as such.
         /// </summary>
-        private long ku(DbCommand command)
+        private long OwnWatchUserId(DbCommand command)
         {
             command.CommandText = "SELECT UserID FROM tSPUsers WHERE UserID = :pUser";
             DatabaseSettings.za(command, "pUser", this.User.UserID);
@@ -116,7 +116,7 @@ namespace App.Core
         /// A user may view the given watch list when it is the user's own or they share a
         /// partition.
         /// </summary>
-        private bool la(long id, DbCommand command)
+        private bool CanViewWatchList(long id, DbCommand command)
         {
             if (this.User.UserID == id)
                 return true;
@@ -131,7 +131,7 @@ namespace App.Core
         /// <summary>
         /// Adds the event count of the watch user's partition, keyed by the partition.
         /// </summary>
-        private void ks(DbCommand command, JObject counts, long watchUserId, long partition)
+        private void AddEventCount(DbCommand command, JObject counts, long watchUserId, long partition)
         {
             command.CommandText = "SELECT tSMConfig.DatapointEventCount FROM tSPPartitionsUsers INNER JOIN tSMConfig ON tSPPartitionsUsers.PartitionID = tSMConfig.Partition WHERE tSPPartitionsUsers.UserID = :pWatch AND tSMConfig.Partition = :pPartition";
             DatabaseSettings.za(command, "pWatch", watchUserId);
@@ -144,7 +144,7 @@ namespace App.Core
         /// <summary>
         /// Looks up a user by login name and sends the full name, or null for an unknown name.
         /// </summary>
-        private async Task kq(string name)
+        private async Task SendFullNameAsync(string name)
         {
             using (DbConnection connection = DatabaseSettings.CreateConnection())
             {
@@ -154,7 +154,7 @@ namespace App.Core
                     command.CommandText = "SELECT FullName FROM tSPUsers WHERE Loginname = :pLogin";
                     DatabaseSettings.za(command, "pLogin", name);
                     object fullName = await command.ExecuteScalarAsync();
-                    this.lb(new JObject(
+                    this.SendReply(new JObject(
                         new JProperty(Resources.ApiKeyLoginname, name),
                         new JProperty(Resources.ApiKeyFullname, fullName as string)));
                 }

@@ -20,12 +20,12 @@ namespace App.Core
             return ReadVariable(reader, "ID", "Sign", "");
         }
 
-        private INamedEntity<OpcUaNodeBase> le(DbDataReader reader, string num)
+        private INamedEntity<OpcUaNodeBase> ReadItemProcessor(DbDataReader reader, string num)
         {
             return ReadProcessor(reader, "DPS", num);
         }
 
-        private OpcUaNodeBase.VariableDescriptor lf(DbDataReader reader, string num)
+        private OpcUaNodeBase.VariableDescriptor ReadItemVariable(DbDataReader reader, string num)
         {
             return ReadVariable(reader, "DatapointID", "DPName", num);
         }
@@ -74,7 +74,7 @@ namespace App.Core
         /// The value at rank of a datapoint's values, as the one-element array that clients send
         /// back in an update; null while no value was read.
         /// </summary>
-        internal static object kj(object values, int rank)
+        internal static object ValueAt(object values, int rank)
         {
             if (values == null)
                 return null;
@@ -93,12 +93,12 @@ namespace App.Core
             else if (datapoint is EnumDatapoint)
                 values = ((EnumDatapoint) datapoint).Values;
             else if (j == 1)
-                values = ((RealDatapoint) datapoint).afu(this.User.UserCulture);
+                values = ((RealDatapoint) datapoint).FormatSamples(this.User.UserCulture);
             else if (j == 0 && datapoint.Category == 2)
-                values = ((RealDatapoint) datapoint).afu(CultureInfo.InvariantCulture);
+                values = ((RealDatapoint) datapoint).FormatSamples(CultureInfo.InvariantCulture);
             else
                 values = ((RealDatapoint) datapoint).Samples;
-            return kj(values, item.Ranks[j]);
+            return ValueAt(values, item.Ranks[j]);
         }
 
         public abstract partial class DatapointBase
@@ -107,7 +107,7 @@ namespace App.Core
             /// Takes the reference's values as the datapoint's own: samples, option ids or texts.
             /// A reference without a value leaves them as they are.
             /// </summary>
-            internal void afa(OpcUaNodeBase.NodeReference reference, UserTexts strings)
+            internal void TakeValues(OpcUaNodeBase.NodeReference reference, UserTexts strings)
             {
                 var data = reference.value.data;
                 if (data == null)
@@ -124,7 +124,7 @@ namespace App.Core
             /// Puts a copy of the datapoint's values into the reference, so later changes to the
             /// datapoint do not reach it.
             /// </summary>
-            internal void afb(OpcUaNodeBase.NodeReference reference, UserTexts strings)
+            internal void PutValues(OpcUaNodeBase.NodeReference reference, UserTexts strings)
             {
                 Array values;
                 if (this is RealDatapoint)
@@ -152,7 +152,7 @@ namespace App.Core
             /// and Offset unless the datapoint has no display parameters (Offset double.MaxValue,
             /// Gain double.MinValue).
             /// </summary>
-            internal object afu(CultureInfo culture)
+            internal object FormatSamples(CultureInfo culture)
             {
                 if (this.Samples == null)
                     return null;
@@ -166,7 +166,7 @@ namespace App.Core
             /// <summary>
             /// The datapoint types of the row's three columns, null for an empty column.
             /// </summary>
-            internal object agi()
+            internal object DatapointTypes()
             {
                 return new JArray(this.Datapoints.Select(datapoint => datapoint == null ? null : (object) datapoint.Id));
             }
@@ -179,7 +179,7 @@ namespace App.Core
             /// each row with a change is sent with all its values, chosen as in the Subscribe
             /// reply.
             /// </summary>
-            public void aik()
+            public void NotifyChanges()
             {
                 var session = this.Context.Session;
                 if (session.groups == null)
@@ -194,7 +194,7 @@ namespace App.Core
                                 foreach (var reference in this.Updates)
                                     if (reference.attributes.nodeId == item.Fields[i].nodeId)
                                     {
-                                        item.Datapoints[i].afa(reference, session.User.UserSM);
+                                        item.Datapoints[i].TakeValues(reference, session.User.UserSM);
                                         changed = true;
                                     }
                         if (!changed)
@@ -207,7 +207,7 @@ namespace App.Core
                             new JProperty(Resources.ApiKeySynopticRow, values)));
                     }
                 if (rows.Count > 0)
-                    session.lb(new JObject(
+                    session.SendReply(new JObject(
                         new JProperty(Resources.ApiKeyReplyClass, Resources.Msg_ViewDatapoints),
                         new JProperty(Resources.ApiKeyReplySubclass, Resources.Reply_Update),
                         new JProperty(Resources.ApiKeyWatch, session.watchId),
@@ -222,7 +222,7 @@ namespace App.Core
         /// The linear scaling of a raw value to its display value, offset + gain * raw: raw 0 to
         /// rangeFullStop spans lowLimit to highLimit, and scaleFactor multiplies the result.
         /// </summary>
-        internal static void od(double lowLimit, double highLimit, double rangeFullStop, double scaleFactor, out double offset, out double gain)
+        internal static void Compute(double lowLimit, double highLimit, double rangeFullStop, double scaleFactor, out double offset, out double gain)
         {
             gain = (highLimit - lowLimit) / rangeFullStop * scaleFactor;
             offset = lowLimit * scaleFactor;

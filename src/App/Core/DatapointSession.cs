@@ -291,7 +291,7 @@ namespace App.Core
                 var closure = new NotifyClosure();
                 closure.Context = this;
                 closure.Updates = updates;
-                await this.Session.RunExclusiveAsync(closure.aik);
+                await this.Session.RunExclusiveAsync(closure.NotifyChanges);
             }
         }
 
@@ -365,7 +365,7 @@ namespace App.Core
         {
             try
             {
-                await this.kq(name);
+                await this.SendFullNameAsync(name);
             }
             catch (Exception e)
             {
@@ -385,16 +385,17 @@ namespace App.Core
             var messageClass = (string) request[Resources.ApiKeyMessageClass];
             try
             {
-                // ViewDatapoints and User classes that match by prefix go to kt and kr. The exact
-                // Subscribe, Cancel and Update checks further down run only for classes that pass
-                // these prefix branches.
+                // ViewDatapoints and User classes that match by prefix go to
+                // HandleViewDatapointsMessage and HandleUserMessage. The exact Subscribe, Cancel
+                // and Update checks further down run only for classes that pass these prefix
+                // branches.
                 if (messageClass.StartsWith(Resources.Msg_ViewDatapoints_Base))
                 {
-                    this.kt(request, messageClass);
+                    this.HandleViewDatapointsMessage(request, messageClass);
                     return;
                 }
                 if (messageClass.StartsWith(Resources.Msg_User_Base))
-                    this.kr(request, messageClass);
+                    this.HandleUserMessage(request, messageClass);
                 else if (messageClass == Resources.Msg_Util_Base)
                 {
                     await this.messages.it(request);
@@ -404,7 +405,7 @@ namespace App.Core
                 if (messageClass == Resources.Msg_Common_Logout)
                 {
                     this.channel.me();
-                    this.ko(this.User);
+                    this.LogOut(this.User);
                 }
                 else if (messageClass == Resources.Msg_Common_Login && !this.User.UserID.HasValue)
                 {
@@ -417,7 +418,7 @@ namespace App.Core
                     // Force logoff is honoured only when the client asks for it and allowForce is
                     // set.
                     var allowForce = true;
-                    km(this.User, loginname, password, allowForce & forceLogoff);
+                    LogIn(this.User, loginname, password, allowForce & forceLogoff);
                     var reply = new JObject(
                         new JProperty(Resources.ApiKeyReplyClass, Resources.Msg_Common),
                         new JProperty(Resources.ApiKeyReplySubclass, Resources.Reply_Login),
@@ -507,7 +508,7 @@ namespace App.Core
                     if (hasEntries)
                         extraEntries = entryList;
                     reply.Add(Resources.ApiKeyExtraMenuEntries, extraEntries);
-                    this.lb(reply);
+                    this.SendReply(reply);
                 }
                 else if (messageClass == Resources.Msg_Common_EditMsg)
                 {
@@ -518,12 +519,12 @@ namespace App.Core
                     }
                 }
 
-                // Subscribe rebuilds the whole view. kz runs first to drop any earlier
+                // Subscribe rebuilds the whole view. DropView runs first to drop any earlier
                 // subscription. groups and subscriptions are replaced before any rows are read, so
                 // a failure partway through leaves a partial view.
                 if (messageClass == Resources.Msg_ViewDatapoints_Subscribe)
                 {
-                    this.kz();
+                    this.DropView();
                     if (!AppEnvironment.CurrentLimits.xj)
                         throw new ArgumentException(
                             "This method is can only called if the LIVE_ANY_DP_UPDATE feature is available.");
@@ -541,12 +542,12 @@ namespace App.Core
                             this.watchId = (long) request[Resources.ApiKeyWatchID];
                             var snapshot = (string) request[Resources.ApiKeySnapshotID];
                             long watchUserId;
-                            // An empty snapshot id means the watch user is resolved through ku.
-                            // Otherwise the id is parsed as an invariant long.
+                            // An empty snapshot id means the watch user is resolved through
+                            // OwnWatchUserId. Otherwise the id is parsed as an invariant long.
                             if (snapshot.Length == 0)
                             {
                                 using (var command = connection.CreateCommand())
-                                    watchUserId = this.ku(command);
+                                    watchUserId = this.OwnWatchUserId(command);
                             }
                             else
                                 watchUserId = long.Parse(snapshot, CultureInfo.InvariantCulture);
@@ -581,8 +582,8 @@ namespace App.Core
                                         throw new ArgumentException(this.User.UserSM[SX.LogonErrorUserDoesNotExist]);
                                     userPermission = BootstrapHelper.sk(reader);
                                     // canView and allPartitions both start from the Permission.rj
-                                    // check. la can grant viewing afterwards, but that does not
-                                    // widen the partition filter.
+                                    // check. CanViewWatchList can grant viewing afterwards, but
+                                    // that does not widen the partition filter.
                                     allPartitions = canView = this.User.sf(userPermission, Permission.rj);
                                     description.Add(new JProperty(Resources.ApiKeyName, reader.GetString(reader.GetOrdinal(Resources.ApiKeyName))));
                                     partition = reader.IsDBNull(reader.GetOrdinal(Resources.ApiKeyUserPartition)) ? (long?) null : reader.GetInt64(reader.GetOrdinal(Resources.ApiKeyUserPartition));
@@ -591,7 +592,7 @@ namespace App.Core
                                 command.Parameters.Clear();
 
                                 if (!canView)
-                                    canView = this.la(watchUserId, command);
+                                    canView = this.CanViewWatchList(watchUserId, command);
                                 if (!canView)
                                     this.User.se(userPermission, Permission.rj);
                             }
@@ -614,7 +615,7 @@ namespace App.Core
                                         {
                                             var counts = new JObject();
                                             description.Add(Resources.ApiKeyEventCounts, counts);
-                                            ks(command, counts, watchUserId, partition.Value);
+                                            AddEventCount(command, counts, watchUserId, partition.Value);
                                         }
                                 }
                             else
@@ -644,7 +645,7 @@ namespace App.Core
                                 // that are still to be checked.
                                 for (var index = images.Count - 1; index >= 0; --index)
                                     if (!images[index].IsValid)
-                                        if (!this.la(images[index].Id, command))
+                                        if (!this.CanViewWatchList(images[index].Id, command))
                                             images.RemoveAt(index);
                             }
                             using (var command = connection.CreateCommand())
@@ -732,13 +733,13 @@ namespace App.Core
                                                 // so each address resolves only once.
                                                 if (!handles.TryGetValue(datapointId, out handle))
                                                 {
-                                                    handle = le(reader, num);
+                                                    handle = ReadItemProcessor(reader, num);
                                                     handles.Add(datapointId, handle);
                                                 }
                                                 item.Handles[i] = handle;
 
                                                 item.Ranks[i] = reader.GetInt32(reader.GetOrdinal("EnumType" + num));
-                                                item.Fields[i] = lf(reader, num);
+                                                item.Fields[i] = ReadItemVariable(reader, num);
                                                 item.Nodes[i] = item.Handles[i].ResolveTyped();
 
                                                 if (reader.IsDBNull(reader.GetOrdinal("DispParam" + num)))
@@ -796,7 +797,7 @@ namespace App.Core
                                                             var realDatapoint = new RealDatapoint();
                                                             item.Datapoints[i] = realDatapoint;
 
-                                                            Marker.od(reader.GetDouble(reader.GetOrdinal("LowLimit" + num)), reader.GetDouble(reader.GetOrdinal("HighLimit" + num)), reader.GetDouble(reader.GetOrdinal("RangeFullStop" + num)), reader.GetDouble(reader.GetOrdinal("ScaleFactor" + num)), out realDatapoint.Offset, out realDatapoint.Gain);
+                                                            Marker.Compute(reader.GetDouble(reader.GetOrdinal("LowLimit" + num)), reader.GetDouble(reader.GetOrdinal("HighLimit" + num)), reader.GetDouble(reader.GetOrdinal("RangeFullStop" + num)), reader.GetDouble(reader.GetOrdinal("ScaleFactor" + num)), out realDatapoint.Offset, out realDatapoint.Gain);
 
                                                             realDatapoint.MinValue = reader.IsDBNull(reader.GetOrdinal("MinArg" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("MinArg" + num));
                                                             realDatapoint.MaxValue = reader.IsDBNull(reader.GetOrdinal("MaxArg" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("MaxArg" + num));
@@ -1039,15 +1040,15 @@ namespace App.Core
                             subscription.Subscription = valueSubscription;
                             subscription.Key.vl(valueSubscription);
 
-                            // Each datapoint is bound to the reference for its node id so that afa
-                            // can attach its value.
+                            // Each datapoint is bound to the reference for its node id so that
+                            // TakeValues can attach its value.
                             foreach (var group in groupList)
                                 foreach (var item in group.Items)
                                     for (var i = 0; i < item.Datapoints.Length; ++i)
                                         if (item.Datapoints[i] != null)
                                             foreach (var reference in references)
                                                 if (reference.attributes.nodeId == item.Fields[i].nodeId)
-                                                    item.Datapoints[i].afa(reference, this.User.UserSM);
+                                                    item.Datapoints[i].TakeValues(reference, this.User.UserSM);
                         }
 
                         // Images and groups are merged by their order values. A group goes first
@@ -1084,7 +1085,7 @@ namespace App.Core
                                     var itemEntry = new JObject(
                                         new JProperty(Resources.ApiKeyDispCommandCommandType, item.Id.ToString(CultureInfo.InvariantCulture)),
                                         new JProperty(Resources.ApiKeyName, item.Name),
-                                        new JProperty(Resources.ApiKeyDispCmdTypes, item.agi()),
+                                        new JProperty(Resources.ApiKeyDispCmdTypes, item.DatapointTypes()),
                                         new JProperty(Resources.ApiKeySynopticRow, valueArray));
                                     itemArray.Add(itemEntry);
                                     for (var j = 0; j < item.Datapoints.Length; ++j)
@@ -1107,7 +1108,7 @@ namespace App.Core
                                                 try
                                                 {
                                                     valueEntry.Add(
-                                                        new JProperty(Resources.ApiKeyValue, kj(stringDatapoint.Strings, item.Ranks[j])));
+                                                        new JProperty(Resources.ApiKeyValue, ValueAt(stringDatapoint.Strings, item.Ranks[j])));
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -1123,7 +1124,7 @@ namespace App.Core
                                             if (error == null)
                                                 try
                                                 {
-                                                    valueEntry.Add(new JProperty(Resources.ApiKeyValue, kj(enumDatapoint.Values, item.Ranks[j])));
+                                                    valueEntry.Add(new JProperty(Resources.ApiKeyValue, ValueAt(enumDatapoint.Values, item.Ranks[j])));
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -1176,13 +1177,13 @@ namespace App.Core
                                                     // invariant culture. All other columns send raw
                                                     // Samples.
                                                     if (j == 1)
-                                                        value = realDatapoint.afu(this.User.UserCulture);
+                                                        value = realDatapoint.FormatSamples(this.User.UserCulture);
                                                     else if (j == 0 && realDatapoint.Category == 2)
-                                                        value = realDatapoint.afu(CultureInfo.InvariantCulture);
+                                                        value = realDatapoint.FormatSamples(CultureInfo.InvariantCulture);
                                                     else
                                                         value = realDatapoint.Samples;
                                                     valueEntry.Add(
-                                                        new JProperty(Resources.ApiKeyValue, kj(value, item.Ranks[j])));
+                                                        new JProperty(Resources.ApiKeyValue, ValueAt(value, item.Ranks[j])));
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -1198,7 +1199,7 @@ namespace App.Core
                                 }
                             }
 
-                        this.lb(reply);
+                        this.SendReply(reply);
                     }
                     catch (Exception e)
                     {
@@ -1216,12 +1217,12 @@ namespace App.Core
                             new JProperty(Resources.ApiKeyReplySubclass, Resources.Reply_Subscribe),
                             new JProperty(Resources.ApiKeyWatch, this.watchId),
                             new JProperty(Resources.ApiKeyErrorText, errorText));
-                        this.lb(errorReply);
+                        this.SendReply(errorReply);
                     }
                 }
                 else if (messageClass == Resources.Msg_ViewDatapoints_Cancel)
                 {
-                    this.kz();
+                    this.DropView();
                 }
                 else if (messageClass == Resources.Msg_ViewDatapoints_Update && this.groups != null)
                 {
@@ -1336,13 +1337,13 @@ namespace App.Core
                                                     var other = (write.Context.Enum.Options[0].Id == write.Context.Enum.DefaultId.Value
                                                         ? write.Context.Enum.Options[1]
                                                         : write.Context.Enum.Options[0]).Id;
-                                                    // Values is switched to the other option only long
-                                                    // enough for afb to serialise the reset payload into
-                                                    // write.Update. It is then set back to the pressed
-                                                    // value, so the immediate write below sends the
-                                                    // press.
+                                                    // Values is switched to the other option only
+                                                    // long enough for PutValues to serialise the
+                                                    // reset payload into write.Update. It is then
+                                                    // set back to the pressed value, so the
+                                                    // immediate write below sends the press.
                                                     write.Context.Enum.Values[write.Context.Index] = other;
-                                                    write.Context.Enum.afb(write.Update, this.User.UserSM);
+                                                    write.Context.Enum.PutValues(write.Update, this.User.UserSM);
                                                     write.Context.Enum.Values[write.Context.Index] = selected;
                                                     // The reset runs off the gate, so this message
                                                     // handler returns before the delay ends.
@@ -1423,9 +1424,9 @@ namespace App.Core
                             }
 
                             var reference = new OpcUaNodeBase.NodeReference {attributes = item.Fields[0]};
-                            // afb serialises the datapoint's current value into the reference
+                            // PutValues serialises the datapoint's current value into the reference
                             // before it is queued.
-                            item.Datapoints[0].afb(reference, this.User.UserSM);
+                            item.Datapoints[0].PutValues(reference, this.User.UserSM);
                             target.Pending.Add(new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(reference, item.Ranks[0]));
                         }
 
@@ -1443,7 +1444,7 @@ namespace App.Core
                             new JProperty(Resources.ApiKeyReplySubclass, Resources.Reply_Update),
                             new JProperty(Resources.ApiKeyUpdateTag, update[Resources.ApiKeyUpdateTag]),
                             new JProperty(Resources.ApiKeySynopticID, groupId.ToString(CultureInfo.InvariantCulture)));
-                        this.lb(updateReply);
+                        this.SendReply(updateReply);
                     }
                 }
             }
@@ -1454,7 +1455,7 @@ namespace App.Core
                 var errorReply = new JObject(
                     new JProperty(Resources.ApiKeySuccess, false),
                     new JProperty(Resources.ApiKeyErrorDescription, e.Message ?? e.GetType().ToString()));
-                this.lb(errorReply);
+                this.SendReply(errorReply);
             }
         }
 
@@ -1514,7 +1515,7 @@ namespace App.Core
             await this.gate.WaitAsync();
             try
             {
-                this.kn(message);
+                this.BeginSession(message);
             }
             finally
             {
@@ -1558,7 +1559,7 @@ namespace App.Core
             await this.gate.WaitAsync();
             try
             {
-                this.ky();
+                this.EndSession();
             }
             finally
             {

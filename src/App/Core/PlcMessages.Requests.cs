@@ -173,7 +173,7 @@ namespace App.Core
                 Done:
                     this.context.onChange = null;
                     this.Response.Add( Resources.ApiKeyValue, new JObject( this.deviceLock.Devices.Entries.Select( entry => new JProperty( entry.attributes.nodeId.ToString( CultureInfo.InvariantCulture ), new JArray( entry.value.data ) ) ) ) );
-                    owner.clientContext.lb( this.Response );
+                    owner.clientContext.SendReply( this.Response );
                     this.client.Dispose();
                 } catch ( Exception exception ) {
                     // The subscription is detached and the processor released on a fault too.
