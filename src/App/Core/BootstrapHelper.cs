@@ -14,7 +14,7 @@ namespace App.Core
         /// <summary>
         /// The Permissions column of the reader's current row.
         /// </summary>
-        internal static Permission sk(DbDataReader reader)
+        internal static Permission ReadPermissions(DbDataReader reader)
         {
             return (Permission)reader.GetInt64(reader.GetOrdinal("Permissions"));
         }

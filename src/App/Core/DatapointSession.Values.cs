@@ -194,7 +194,7 @@ namespace App.Core
                                 foreach (var reference in this.Updates)
                                     if (reference.attributes.nodeId == item.Fields[i].nodeId)
                                     {
-                                        item.Datapoints[i].TakeValues(reference, session.User.UserSM);
+                                        item.Datapoints[i].TakeValues(reference, session.User.Texts);
                                         changed = true;
                                     }
                         if (!changed)

@@ -425,11 +425,11 @@ namespace App.Core
                         new JProperty(Resources.ApiKeySuccess, this.User.UserID.HasValue),
                         new JProperty(Resources.ApiKeyPermissions,
                             new JObject(
-                                new JProperty(Resources.ApiKeyCommandFBSend, this.User.sf(Permission.ri)),
-                                new JProperty(Resources.ApiKeyCommandFBCancel, this.User.sf(Permission.re)),
-                                new JProperty(Resources.ApiKeyCommandFBAcknowledge, this.User.sf(Permission.rf)),
-                                new JProperty(Resources.ApiKeyCommandFBResubmit, this.User.sf(Permission.rh)),
-                                new JProperty(Resources.ApiKeyCommandFBBlock, this.User.sf(Permission.rg)))));
+                                new JProperty(Resources.ApiKeyCommandFBSend, this.User.HasPermission(Permission.Send)),
+                                new JProperty(Resources.ApiKeyCommandFBCancel, this.User.HasPermission(Permission.Cancel)),
+                                new JProperty(Resources.ApiKeyCommandFBAcknowledge, this.User.HasPermission(Permission.Acknowledge)),
+                                new JProperty(Resources.ApiKeyCommandFBResubmit, this.User.HasPermission(Permission.Resubmit)),
+                                new JProperty(Resources.ApiKeyCommandFBBlock, this.User.HasPermission(Permission.Block)))));
                     if (this.User.UserID.HasValue)
                     {
                         reply.Add(Resources.ApiKeyFullname, this.User.FullName);
@@ -445,63 +445,63 @@ namespace App.Core
                     entryList.Add(new JObject(
                         new JProperty(Resources.ApiKeyCommand, Resources.ApiCmdMsg),
                         new JProperty(Resources.ApiKeyCmdMsg, messageYes + Resources.Message_AllowNextCommand)));
-                    if (this.User.sf(Permission.re))
+                    if (this.User.HasPermission(Permission.Cancel))
                     {
                         hasEntries = true;
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBCancel]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBCancel]),
                             new JProperty(Resources.ApiKeyCmdMsg, messageNo + Resources.Message_FBCancel),
-                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandPrefix + this.User.UserSM[SX.MessageButtonFBHttpCommand])));
+                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandPrefix + this.User.Texts[UserTextKey.MessageButtonFBHttpCommand])));
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBCancelMarked]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBCancelMarked]),
                             new JProperty(Resources.ApiKeyCmdMsg, messageNo + Resources.Message_FBCancelMarked),
-                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandPrefix + this.User.UserSM[SX.MessageButtonFBHttpCommand])));
+                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandPrefix + this.User.Texts[UserTextKey.MessageButtonFBHttpCommand])));
                     }
-                    if (this.User.sf(Permission.rf))
+                    if (this.User.HasPermission(Permission.Acknowledge))
                     {
                         hasEntries = true;
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBAcknowledge]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBAcknowledge]),
                             new JProperty(Resources.ApiKeyCmdMsg, messageNo + Resources.Message_FBAcknowledge),
-                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandPrefix + this.User.UserSM[SX.MessageButtonFBHttpCommand])));
+                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandPrefix + this.User.Texts[UserTextKey.MessageButtonFBHttpCommand])));
                     }
-                    if (this.User.sf(Permission.rg))
+                    if (this.User.HasPermission(Permission.Block))
                     {
                         hasEntries = true;
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBRemark]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBRemark]),
                             new JProperty(Resources.ApiKeyCmdMsg, messageYes + Resources.Message_FBRemark),
                             new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCmdFBRemark)));
                     }
                     // A resubmit permission adds entries both here and after the send entries. The
                     // second block keeps its entry behind the send entries.
-                    if (this.User.sf(Permission.rh))
+                    if (this.User.HasPermission(Permission.Resubmit))
                     {
                         hasEntries = true;
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBResubmit]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBResubmit]),
                             new JProperty(Resources.ApiKeyCmdNoSuccessMsg, true)));
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBResubmitMarked]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBResubmitMarked]),
                             new JProperty(Resources.ApiKeyCmdMsg, messageNo + Resources.Message_FBResubmitMarked),
-                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandResubmitPrefix + this.User.UserSM[SX.MessageButtonFBResubmit])));
+                            new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCommandResubmitPrefix + this.User.Texts[UserTextKey.MessageButtonFBResubmit])));
                     }
-                    if (this.User.sf(Permission.ri))
+                    if (this.User.HasPermission(Permission.Send))
                     {
                         hasEntries = true;
                         entryList.Add(new JObject(
                             new JProperty(Resources.ApiKeyCommand, Resources.ApiCmdFBSend),
                             new JProperty(Resources.ApiKeyCmdNoSuccessMsg, true)));
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBSend]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBSend]),
                             new JProperty(Resources.ApiKeyCmdMsg, messageNo + Resources.Message_FBSend),
                             new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCmdFBSend)));
                     }
-                    if (this.User.sf(Permission.rh))
+                    if (this.User.HasPermission(Permission.Resubmit))
                     {
                         hasEntries = true;
                         entryList.Add(new JObject(
-                            new JProperty(Resources.ApiKeyCommand, this.User.UserSM[SX.MessageButtonFBResubmitSend]),
+                            new JProperty(Resources.ApiKeyCommand, this.User.Texts[UserTextKey.MessageButtonFBResubmitSend]),
                             new JProperty(Resources.ApiKeyCmdMsg, messageNo + Resources.Message_FBResubmitSend),
                             new JProperty(Resources.ApiKeyHttpCommand, Resources.ApiHttpCmdFBSend)));
                     }
@@ -515,7 +515,7 @@ namespace App.Core
                     if (this.User.UserID.HasValue)
                     {
                         this.messages.ix();
-                        this.User.sd();
+                        this.User.Reload();
                     }
                 }
 
@@ -572,19 +572,19 @@ namespace App.Core
                                 command.CommandText =
                                     "SELECT tSSLocalise.Name, tSPUsers.Permissions FROM tSPUsers LEFT JOIN tSSLocalise ON tSPUsers.UserLanguageID = tSSLocalise.ID AND tSSLocalise.Language = :pLanguage AND tSSLocalise.Country = :pCountry WHERE tSPUsers.UserID = :pWatch";
                                 DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                DatabaseSettings.za(command, "pCountry", this.User.rq);
+                                DatabaseSettings.za(command, "pCountry", this.User.Country);
                                 DatabaseSettings.za(command, "pWatch", watchUserId);
                                 using (var reader = command.ExecuteReader())
                                 {
                                     // A missing watch user throws, and the message goes into the
                                     // subscribe error reply.
                                     if (!reader.Read())
-                                        throw new ArgumentException(this.User.UserSM[SX.LogonErrorUserDoesNotExist]);
-                                    userPermission = BootstrapHelper.sk(reader);
-                                    // canView and allPartitions both start from the Permission.rj
+                                        throw new ArgumentException(this.User.Texts[UserTextKey.LogonErrorUserDoesNotExist]);
+                                    userPermission = BootstrapHelper.ReadPermissions(reader);
+                                    // canView and allPartitions both start from the Permission.ViewAll
                                     // check. CanViewWatchList can grant viewing afterwards, but
                                     // that does not widen the partition filter.
-                                    allPartitions = canView = this.User.sf(userPermission, Permission.rj);
+                                    allPartitions = canView = this.User.HasPermission(userPermission, Permission.ViewAll);
                                     description.Add(new JProperty(Resources.ApiKeyName, reader.GetString(reader.GetOrdinal(Resources.ApiKeyName))));
                                     partition = reader.IsDBNull(reader.GetOrdinal(Resources.ApiKeyUserPartition)) ? (long?) null : reader.GetInt64(reader.GetOrdinal(Resources.ApiKeyUserPartition));
                                     rowFlag = true;
@@ -594,7 +594,7 @@ namespace App.Core
                                 if (!canView)
                                     canView = this.CanViewWatchList(watchUserId, command);
                                 if (!canView)
-                                    this.User.se(userPermission, Permission.rj);
+                                    this.User.DemandPermission(userPermission, Permission.ViewAll);
                             }
                             // The partition filter excludes partition 0 unless the user has full
                             // rights.
@@ -625,18 +625,18 @@ namespace App.Core
                                 command.CommandText =
                                     "SELECT tSPUsersSynopticsImages.SynopticImageID SynopticImageID, tSMSynopticsImages.Name, tSPUsersSynopticsImages.ImageOrder \"Order\", tSMSynopticsImages.Permissions, tSMSynopticsImages.MimeType, tSMSynopticsImages.SynopticFilename SynopticFilename FROM tSPUsersSynopticsImages INNER JOIN tSMSynopticsImages ON tSPUsersSynopticsImages.SynopticImageID = tSMSynopticsImages.ID WHERE tSPUsersSynopticsImages.UserID = :pWatch ORDER BY tSPUsersSynopticsImages.ImageOrder";
                                 DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                DatabaseSettings.za(command, "pCountry", this.User.rq);
+                                DatabaseSettings.za(command, "pCountry", this.User.Country);
                                 DatabaseSettings.za(command, "pWatch", watchUserId);
                                 using (var reader = command.ExecuteReader())
                                     while (reader.Read())
                                     {
-                                        var imagePermission = BootstrapHelper.sk(reader);
+                                        var imagePermission = BootstrapHelper.ReadPermissions(reader);
                                         var image = new PendingEntry();
 
                                         image.Id = reader.GetInt64(reader.GetOrdinal(Resources.ApiKeySynopticImageID));
                                         image.Label = reader.GetString(reader.GetOrdinal(Resources.ApiKeyName));
                                         image.Version = reader.GetInt32(reader.GetOrdinal(Resources.ApiKeyOrder));
-                                        image.IsValid = this.User.sf(imagePermission, Permission.rj);
+                                        image.IsValid = this.User.HasPermission(imagePermission, Permission.ViewAll);
                                         images.Add(image);
                                     }
                                 command.Parameters.Clear();
@@ -675,7 +675,7 @@ namespace App.Core
                                 command.CommandText = sql.ToString();
                                 DatabaseSettings.za(command, "pWatch", watchUserId);
                                 DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                DatabaseSettings.za(command, "pCountry", this.User.rq);
+                                DatabaseSettings.za(command, "pCountry", this.User.Country);
                                 DatabaseSettings.za(command, "pEnabled", rowFlag);
 
                                 using (var reader = command.ExecuteReader())
@@ -756,7 +756,7 @@ namespace App.Core
                                                         enumDatapoint.Options.Add(
                                                             new EnumOption {Id = 0, Label = string.Empty});
                                                         enumDatapoint.Options.Add(
-                                                            new EnumOption {Id = 1, Label = this.User.UserSM[SX.LiveListFunc_2100108]});
+                                                            new EnumOption {Id = 1, Label = this.User.Texts[UserTextKey.LiveListFunc_2100108]});
                                                     }
                                                     else
                                                     {
@@ -993,7 +993,7 @@ namespace App.Core
                                         enumIds +
                                         ") AND tSCDispCombi.LanguageID = :pLanguage AND tSCDispCombi.CountryID = :pCountry ORDER BY tSCDispCombi.SortOrder";
                                     DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                    DatabaseSettings.za(command, "pCountry", this.User.rq);
+                                    DatabaseSettings.za(command, "pCountry", this.User.Country);
 
                                     using (var reader = command.ExecuteReader())
                                         while (reader.Read())
@@ -1048,7 +1048,7 @@ namespace App.Core
                                         if (item.Datapoints[i] != null)
                                             foreach (var reference in references)
                                                 if (reference.attributes.nodeId == item.Fields[i].nodeId)
-                                                    item.Datapoints[i].TakeValues(reference, this.User.UserSM);
+                                                    item.Datapoints[i].TakeValues(reference, this.User.Texts);
                         }
 
                         // Images and groups are merged by their order values. A group goes first
@@ -1209,7 +1209,7 @@ namespace App.Core
                         // A StorageException is shown as the no-watch-list text. Any other
                         // exception shows its own message.
                         if (e is StorageException)
-                            errorText = this.User.UserSM[SX.HTMLWatchListNoneDefined];
+                            errorText = this.User.Texts[UserTextKey.HTMLWatchListNoneDefined];
                         else
                             errorText = e.Message;
                         var errorReply = new JObject(
@@ -1242,7 +1242,7 @@ namespace App.Core
                     try
                     {
                         if (group == null)
-                            throw new ArgumentException(this.User.UserSM[SX.HTMLWatchListNotFound]);
+                            throw new ArgumentException(this.User.Texts[UserTextKey.HTMLWatchListNotFound]);
                         var changed = new List<DatapointItem>();
                         foreach (var token in update[Resources.ApiKeySynoptic])
                         {
@@ -1343,7 +1343,7 @@ namespace App.Core
                                                     // set back to the pressed value, so the
                                                     // immediate write below sends the press.
                                                     write.Context.Enum.Values[write.Context.Index] = other;
-                                                    write.Context.Enum.PutValues(write.Update, this.User.UserSM);
+                                                    write.Context.Enum.PutValues(write.Update, this.User.Texts);
                                                     write.Context.Enum.Values[write.Context.Index] = selected;
                                                     // The reset runs off the gate, so this message
                                                     // handler returns before the delay ends.
@@ -1426,7 +1426,7 @@ namespace App.Core
                             var reference = new OpcUaNodeBase.NodeReference {attributes = item.Fields[0]};
                             // PutValues serialises the datapoint's current value into the reference
                             // before it is queued.
-                            item.Datapoints[0].PutValues(reference, this.User.UserSM);
+                            item.Datapoints[0].PutValues(reference, this.User.Texts);
                             target.Pending.Add(new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(reference, item.Ranks[0]));
                         }
 

@@ -15,13 +15,13 @@ namespace App.Core
     internal enum Permission : long
     {
         None = 0,
-        ri = 1,
-        re = 2,
-        rf = 4,
-        rh = 8,
-        rg = 16,
-        rj = 32,
-        All = ri | re | rf | rh | rg | rj,
+        Send = 1,
+        Cancel = 2,
+        Acknowledge = 4,
+        Resubmit = 8,
+        Block = 16,
+        ViewAll = 32,
+        All = Send | Cancel | Acknowledge | Resubmit | Block | ViewAll,
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ namespace App.Core
         {
             LegacyUserLanguageID = AppEnvironment.LanguageId;
             UserCulture = AppEnvironment.Culture;
-            UserSM = new UserTexts(UserCulture);
+            Texts = new UserTexts(UserCulture);
         }
 
         public long? UserID { get; private set; }
@@ -58,21 +58,21 @@ namespace App.Core
         public int LegacyUserLanguageID { get; }
 
         /// <summary>The user's country, as the name of the culture.</summary>
-        public string rq
+        public string Country
         {
             get { return UserCulture.Name; }
         }
 
         public CultureInfo UserCulture { get; }
 
-        public UserTexts UserSM { get; }
+        public UserTexts Texts { get; }
 
-        public bool sf(Permission required)
+        public bool HasPermission(Permission required)
         {
-            return sf(permissions, required);
+            return HasPermission(permissions, required);
         }
 
-        public bool sf(Permission granted, Permission required)
+        public bool HasPermission(Permission granted, Permission required)
         {
             return (granted & required) == required;
         }
@@ -80,9 +80,9 @@ namespace App.Core
         /// <summary>
         /// Refuses access unless the granted rights hold the required ones.
         /// </summary>
-        public void se(Permission granted, Permission required)
+        public void DemandPermission(Permission granted, Permission required)
         {
-            if (!sf(granted, required))
+            if (!HasPermission(granted, required))
                 throw new UnauthorizedAccessException("Permission " + required + " is required.");
         }
 
@@ -90,7 +90,7 @@ namespace App.Core
         /// Reloads the user's name and rights after the user data was edited; a user whose row is
         /// gone is logged out.
         /// </summary>
-        public void sd()
+        public void Reload()
         {
             using (DbConnection connection = DatabaseSettings.CreateConnection())
             {
@@ -149,7 +149,7 @@ namespace App.Core
             UserID = reader.GetInt64(reader.GetOrdinal("UserID"));
             FullName = reader.IsDBNull(reader.GetOrdinal("FullName")) ? null : reader.GetString(reader.GetOrdinal("FullName"));
             Loginname = reader.GetString(reader.GetOrdinal("Loginname"));
-            permissions = BootstrapHelper.sk(reader);
+            permissions = BootstrapHelper.ReadPermissions(reader);
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace App.Core
             this.culture = culture;
         }
 
-        public string this[SX key]
+        public string this[UserTextKey key]
         {
             get { return Resources.ResourceManager.GetString(key.ToString(), culture); }
         }
@@ -212,7 +212,7 @@ namespace S
     /// <summary>
     /// The keys of the texts a user is shown; each names a string of the core's resources.
     /// </summary>
-    internal enum SX
+    internal enum UserTextKey
     {
         HTMLWatchListNoneDefined,
         HTMLWatchListNotFound,
