@@ -13,7 +13,7 @@ namespace TelneRexServiceHost.Tests
     {
         private static OpcUaNodeBase.VariableDescriptor Field(bool readOnly = false)
         {
-            return new OpcUaNodeBase.VariableDescriptor { nodeId = 1, displayName = "Count", description = "DB1.DBW0", dataType = OpcUaNodeBase.RawType.Int16, arrayLength = 2, width = 10, isReadOnly = readOnly };
+            return new OpcUaNodeBase.VariableDescriptor { nodeId = 1, displayName = "Count", address = "DB1.DBW0", dataType = OpcUaNodeBase.RawType.Int16, arrayLength = 2, refreshInterval = 10, isReadOnly = readOnly };
         }
 
         private static List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>> Write(OpcUaNodeBase.VariableDescriptor field, Array values, int? index)
@@ -41,9 +41,9 @@ namespace TelneRexServiceHost.Tests
 
             using (PlcConnection connection = new PlcDevice { ID = 8201, Name = "Press", ipAddress = plc }.ResolveTyped())
             {
-                connection.vl(subscription);
+                connection.Subscribe(subscription);
                 // Only the element at index 1 is written.
-                connection.vp(Write(field, new long[] { 5, 7 }, 1));
+                connection.Write(Write(field, new long[] { 5, 7 }, 1));
                 Assert.True(reported.Task.Wait(5000));
             }
 
@@ -56,7 +56,7 @@ namespace TelneRexServiceHost.Tests
         {
             string plc = "plc-" + Guid.NewGuid().ToString("N");
             using (PlcConnection connection = new PlcDevice { ID = 8202, Name = "Press", ipAddress = plc }.ResolveTyped())
-                Assert.Throws<InvalidOperationException>(() => connection.vp(Write(Field(readOnly: true), new long[] { 5, 7 }, null)));
+                Assert.Throws<InvalidOperationException>(() => connection.Write(Write(Field(readOnly: true), new long[] { 5, 7 }, null)));
             Assert.Null(PlcDataArea.Of(plc).Read("DB1.DBW0"));
         }
 

@@ -50,7 +50,7 @@ namespace TelneRexServiceHost.Tests
                 {
                     command.CommandText = sql;
                     for (int i = 0; i < values.Length; i++)
-                        DatabaseSettings.za(command, "p" + i, values[i]);
+                        DatabaseSettings.AddParameter(command, "p" + i, values[i]);
                     command.ExecuteNonQuery();
                 }
             }

@@ -39,7 +39,7 @@ namespace App.Core
             return new SqliteConnection(connectionString);
         }
 
-        internal static void za(DbCommand command, string name, object value)
+        internal static void AddParameter(DbCommand command, string name, object value)
         {
             DbParameter parameter = command.CreateParameter();
             parameter.ParameterName = name;

@@ -47,7 +47,7 @@ namespace App.Core
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = "SELECT UserID, FullName, Loginname, Permissions, PasswordHash FROM tSPUsers WHERE Loginname = :pLogin";
-                    DatabaseSettings.za(command, "pLogin", loginname);
+                    DatabaseSettings.AddParameter(command, "pLogin", loginname);
                     using (DbDataReader reader = command.ExecuteReader())
                         if (reader.Read() && !reader.IsDBNull(reader.GetOrdinal("PasswordHash"))
                             && UserAccount.CheckPassword(password, reader.GetString(reader.GetOrdinal("PasswordHash"))))
@@ -104,7 +104,7 @@ namespace App.Core
         private long OwnWatchUserId(DbCommand command)
         {
             command.CommandText = "SELECT UserID FROM tSPUsers WHERE UserID = :pUser";
-            DatabaseSettings.za(command, "pUser", this.User.UserID);
+            DatabaseSettings.AddParameter(command, "pUser", this.User.UserID);
             object id = command.ExecuteScalar();
             command.Parameters.Clear();
             if (id == null)
@@ -121,8 +121,8 @@ namespace App.Core
             if (this.User.UserID == id)
                 return true;
             command.CommandText = "SELECT COUNT(*) FROM tSPPartitionsUsers Own INNER JOIN tSPPartitionsUsers Other ON Own.PartitionID = Other.PartitionID WHERE Own.UserID = :pUser AND Other.UserID = :pWatch";
-            DatabaseSettings.za(command, "pUser", this.User.UserID);
-            DatabaseSettings.za(command, "pWatch", id);
+            DatabaseSettings.AddParameter(command, "pUser", this.User.UserID);
+            DatabaseSettings.AddParameter(command, "pWatch", id);
             var count = (long)command.ExecuteScalar();
             command.Parameters.Clear();
             return count > 0;
@@ -134,8 +134,8 @@ namespace App.Core
         private void AddEventCount(DbCommand command, JObject counts, long watchUserId, long partition)
         {
             command.CommandText = "SELECT tSMConfig.DatapointEventCount FROM tSPPartitionsUsers INNER JOIN tSMConfig ON tSPPartitionsUsers.PartitionID = tSMConfig.Partition WHERE tSPPartitionsUsers.UserID = :pWatch AND tSMConfig.Partition = :pPartition";
-            DatabaseSettings.za(command, "pWatch", watchUserId);
-            DatabaseSettings.za(command, "pPartition", partition);
+            DatabaseSettings.AddParameter(command, "pWatch", watchUserId);
+            DatabaseSettings.AddParameter(command, "pPartition", partition);
             object count = command.ExecuteScalar();
             command.Parameters.Clear();
             counts.Add(partition.ToString(CultureInfo.InvariantCulture), count == null || count is DBNull ? 0L : (long)count);
@@ -152,7 +152,7 @@ namespace App.Core
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = "SELECT FullName FROM tSPUsers WHERE Loginname = :pLogin";
-                    DatabaseSettings.za(command, "pLogin", name);
+                    DatabaseSettings.AddParameter(command, "pLogin", name);
                     object fullName = await command.ExecuteScalarAsync();
                     this.SendReply(new JObject(
                         new JProperty(Resources.ApiKeyLoginname, name),

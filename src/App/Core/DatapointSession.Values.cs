@@ -48,8 +48,8 @@ namespace App.Core
         }
 
         /// <summary>
-        /// A SlaveVar row's datapoint: the address is its description, DPLength its array length,
-        /// DPStringLength its rank and the refresh interval its width.
+        /// A SlaveVar row's datapoint: its address, DPLength its array length, DPStringLength its
+        /// string length and its refresh interval.
         /// </summary>
         private static OpcUaNodeBase.VariableDescriptor ReadVariable(DbDataReader reader, string id, string name, string num)
         {
@@ -58,13 +58,13 @@ namespace App.Core
             {
                 nodeId = reader.GetInt64(reader.GetOrdinal(id + num)),
                 displayName = reader.GetString(reader.GetOrdinal(name + num)),
-                description = reader["DPAddress" + num] as string,
+                address = reader["DPAddress" + num] as string,
                 dataType = (OpcUaNodeBase.RawType)reader.GetInt32(reader.GetOrdinal("DPRawType" + num)),
                 arrayLength = length,
                 isArray = length > 1,
-                rank = reader.IsDBNull(reader.GetOrdinal("DPStringLength" + num)) ? (int?)null : reader.GetInt32(reader.GetOrdinal("DPStringLength" + num)),
+                stringLength = reader.IsDBNull(reader.GetOrdinal("DPStringLength" + num)) ? (int?)null : reader.GetInt32(reader.GetOrdinal("DPStringLength" + num)),
                 encoding = (OpcUaNodeBase.IntegerEncoding)reader.GetInt32(reader.GetOrdinal("DPIntegerEncoding" + num)),
-                width = reader.IsDBNull(reader.GetOrdinal("RefreshIntervalMilliseconds" + num)) ? ServerConfiguration.DefaultPollInterval : reader.GetInt32(reader.GetOrdinal("RefreshIntervalMilliseconds" + num)),
+                refreshInterval = reader.IsDBNull(reader.GetOrdinal("RefreshIntervalMilliseconds" + num)) ? ServerConfiguration.DefaultPollInterval : reader.GetInt32(reader.GetOrdinal("RefreshIntervalMilliseconds" + num)),
                 isReadOnly = reader.GetBoolean(reader.GetOrdinal("ReadOnly" + num)),
                 isReadable = reader.GetBoolean(reader.GetOrdinal("IsActive" + num))
             };

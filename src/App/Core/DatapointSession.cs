@@ -571,9 +571,9 @@ namespace App.Core
                             {
                                 command.CommandText =
                                     "SELECT tSSLocalise.Name, tSPUsers.Permissions FROM tSPUsers LEFT JOIN tSSLocalise ON tSPUsers.UserLanguageID = tSSLocalise.ID AND tSSLocalise.Language = :pLanguage AND tSSLocalise.Country = :pCountry WHERE tSPUsers.UserID = :pWatch";
-                                DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                DatabaseSettings.za(command, "pCountry", this.User.Country);
-                                DatabaseSettings.za(command, "pWatch", watchUserId);
+                                DatabaseSettings.AddParameter(command, "pLanguage", this.User.LegacyUserLanguageID);
+                                DatabaseSettings.AddParameter(command, "pCountry", this.User.Country);
+                                DatabaseSettings.AddParameter(command, "pWatch", watchUserId);
                                 using (var reader = command.ExecuteReader())
                                 {
                                     // A missing watch user throws, and the message goes into the
@@ -605,7 +605,7 @@ namespace App.Core
                                         "SELECT COUNT(*) FROM tSPPartitionsUsers INNER JOIN tSMConfig ON tSPPartitionsUsers.PartitionID = tSMConfig.Partition WHERE tSPPartitionsUsers.UserID = :pWatch" +
                                         (allPartitions ? "" : " AND tSPPartitionsUsers.PartitionID <> 0") +
                                         " AND tSMConfig.DatapointEventCount IS NOT NULL";
-                                    DatabaseSettings.za(command, "pWatch", watchUserId);
+                                    DatabaseSettings.AddParameter(command, "pWatch", watchUserId);
                                     var eventCount = (long) command.ExecuteScalar();
                                     command.Parameters.Clear();
                                     var hasEvents = eventCount > 0;
@@ -624,9 +624,9 @@ namespace App.Core
                             {
                                 command.CommandText =
                                     "SELECT tSPUsersSynopticsImages.SynopticImageID SynopticImageID, tSMSynopticsImages.Name, tSPUsersSynopticsImages.ImageOrder \"Order\", tSMSynopticsImages.Permissions, tSMSynopticsImages.MimeType, tSMSynopticsImages.SynopticFilename SynopticFilename FROM tSPUsersSynopticsImages INNER JOIN tSMSynopticsImages ON tSPUsersSynopticsImages.SynopticImageID = tSMSynopticsImages.ID WHERE tSPUsersSynopticsImages.UserID = :pWatch ORDER BY tSPUsersSynopticsImages.ImageOrder";
-                                DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                DatabaseSettings.za(command, "pCountry", this.User.Country);
-                                DatabaseSettings.za(command, "pWatch", watchUserId);
+                                DatabaseSettings.AddParameter(command, "pLanguage", this.User.LegacyUserLanguageID);
+                                DatabaseSettings.AddParameter(command, "pCountry", this.User.Country);
+                                DatabaseSettings.AddParameter(command, "pWatch", watchUserId);
                                 using (var reader = command.ExecuteReader())
                                     while (reader.Read())
                                     {
@@ -673,10 +673,10 @@ namespace App.Core
                                     Resources.Sql_DispCommands_OrderBy);
 
                                 command.CommandText = sql.ToString();
-                                DatabaseSettings.za(command, "pWatch", watchUserId);
-                                DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                DatabaseSettings.za(command, "pCountry", this.User.Country);
-                                DatabaseSettings.za(command, "pEnabled", rowFlag);
+                                DatabaseSettings.AddParameter(command, "pWatch", watchUserId);
+                                DatabaseSettings.AddParameter(command, "pLanguage", this.User.LegacyUserLanguageID);
+                                DatabaseSettings.AddParameter(command, "pCountry", this.User.Country);
+                                DatabaseSettings.AddParameter(command, "pEnabled", rowFlag);
 
                                 using (var reader = command.ExecuteReader())
                                 {
@@ -940,8 +940,8 @@ namespace App.Core
                                                 }
 
                                                 if (i == 0 && item.Datapoints[i] is StringDatapoint)
-                                                    if (item.Fields[i].rank.HasValue)
-                                                        ((StringDatapoint) item.Datapoints[i]).MaxLength = item.Fields[i].rank.Value;
+                                                    if (item.Fields[i].stringLength.HasValue)
+                                                        ((StringDatapoint) item.Datapoints[i]).MaxLength = item.Fields[i].stringLength.Value;
 
                                                 // Fields are grouped by resolved node, so each node
                                                 // gets one subscription. The grouping uses a linear
@@ -992,8 +992,8 @@ namespace App.Core
                                         "SELECT tSCDispCombi.ID, tSCDispCombi.Text, tSMDatapointTypeConfig_Choose.DatapointType FROM tSCDispCombi INNER JOIN tSMDatapointTypeConfig_Choose ON tSCDispCombi.ChooseID = tSMDatapointTypeConfig_Choose.ChooseID WHERE tSMDatapointTypeConfig_Choose.DatapointType IN (" +
                                         enumIds +
                                         ") AND tSCDispCombi.LanguageID = :pLanguage AND tSCDispCombi.CountryID = :pCountry ORDER BY tSCDispCombi.SortOrder";
-                                    DatabaseSettings.za(command, "pLanguage", this.User.LegacyUserLanguageID);
-                                    DatabaseSettings.za(command, "pCountry", this.User.Country);
+                                    DatabaseSettings.AddParameter(command, "pLanguage", this.User.LegacyUserLanguageID);
+                                    DatabaseSettings.AddParameter(command, "pCountry", this.User.Country);
 
                                     using (var reader = command.ExecuteReader())
                                         while (reader.Read())
@@ -1038,7 +1038,7 @@ namespace App.Core
 
                             var valueSubscription = new OpcUaNodeBase.ValueSubscription {onChange = context.OnValuesChangedAsync, sourceNodes = references};
                             subscription.Subscription = valueSubscription;
-                            subscription.Key.vl(valueSubscription);
+                            subscription.Key.Subscribe(valueSubscription);
 
                             // Each datapoint is bound to the reference for its node id so that
                             // TakeValues can attach its value.
@@ -1386,8 +1386,8 @@ namespace App.Core
                                         var text = (string) row[Resources.ApiKeyValue][0];
 
                                         var stringDatapoint = (StringDatapoint) datapoint;
-                                        // A null text, or a text longer than MaxLength, is
-                                        // dropped. MaxLength is 0 unless the field carries a rank,
+                                        // A null text, or a text longer than MaxLength, is dropped.
+                                        // MaxLength is 0 unless the field carries a string length,
                                         // so in that case any non-empty text is refused.
                                         if (text == null || text.Length > stringDatapoint.MaxLength)
                                             break;
@@ -1399,7 +1399,7 @@ namespace App.Core
                             }
                         }
 
-                        // Writes are grouped per node, so each node gets one vp call with all of
+                        // Writes are grouped per node, so each node gets one Write call with all of
                         // its changed items. The keys are compared by reference.
                         var pending = new List<SubscriptionGroup>();
                         foreach (var item in changed)
@@ -1431,7 +1431,7 @@ namespace App.Core
                         }
 
                         foreach (var target in pending)
-                            target.Key.vp(target.Pending);
+                            target.Key.Write(target.Pending);
                     }
                     finally
                     {
@@ -1486,7 +1486,7 @@ namespace App.Core
                     }
                     var updates = new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>>();
                     updates.Add(new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(update, index));
-                    target.vp(updates);
+                    target.Write(updates);
                 }
             }
             finally

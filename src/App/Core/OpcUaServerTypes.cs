@@ -383,17 +383,17 @@ namespace App.Core
 
             public string displayName;
 
-            public string description;
+            public string address;
 
             public RawType dataType;
 
             public int arrayLength;
 
-            public int? rank;
+            public int? stringLength;
 
             public IntegerEncoding encoding;
 
-            public int width;
+            public int refreshInterval;
 
             public bool isReadable;
 

@@ -44,8 +44,8 @@ namespace App.Core
         protected override void Register(NodeRegistration registration)
         {
             this.polled.Add(registration);
-            if (registration.attributes.width > 0)
-                this.period = Math.Min(this.period, registration.attributes.width);
+            if (registration.attributes.refreshInterval > 0)
+                this.period = Math.Min(this.period, registration.attributes.refreshInterval);
             this.wake.Release();
         }
 
@@ -99,7 +99,7 @@ namespace App.Core
                     int end = change.Value.HasValue ? change.Value.Value + 1 : Math.Min(values.Length, data.Length);
                     for (int i = change.Value ?? 0; i < end; ++i)
                         data.SetValue(Convert.ChangeType(values.GetValue(i), data.GetType().GetElementType(), CultureInfo.InvariantCulture), i);
-                    this.area.Write(attributes.description, data);
+                    this.area.Write(attributes.address, data);
                 }
                 catch (Exception e)
                 {
@@ -133,7 +133,7 @@ namespace App.Core
         /// </summary>
         private Array Read(VariableDescriptor attributes)
         {
-            return this.area.Read(attributes.description) ?? Array.CreateInstance(ElementType(attributes.dataType), attributes.arrayLength);
+            return this.area.Read(attributes.address) ?? Array.CreateInstance(ElementType(attributes.dataType), attributes.arrayLength);
         }
 
         private static Type ElementType(RawType type)
@@ -207,7 +207,7 @@ namespace App.Core
         /// value known so far, and later changes go to the subscription's onChange. Subscriptions
         /// detached before (onChange cleared) are dropped here.
         /// </summary>
-        internal void vl(ValueSubscription subscription)
+        internal void Subscribe(ValueSubscription subscription)
         {
             lock (this.registrations)
                 foreach (NodeReference node in subscription.sourceNodes)
@@ -231,7 +231,7 @@ namespace App.Core
         /// Writes the references' values, each at its index (all of them for none). The first
         /// write that failed is thrown once the others are done.
         /// </summary>
-        internal void vp(List<KeyValuePair<NodeReference, int?>> updates)
+        internal void Write(List<KeyValuePair<NodeReference, int?>> updates)
         {
             Exception error = null;
             this.ApplyChanges(updates, e => error = error ?? e);
@@ -280,7 +280,7 @@ namespace App.Core
             /// <summary>
             /// The value as a node state, which a merge copies whole.
             /// </summary>
-            public NodeState aup
+            public NodeState State
             {
                 get { return new NodeState { value = this.value }; }
                 set { this.value = value.value; }
@@ -294,7 +294,7 @@ namespace App.Core
             /// <summary>
             /// Whether a value was read for the node.
             /// </summary>
-            public bool auj
+            public bool HasValue
             {
                 get { return this.value.data != null; }
             }

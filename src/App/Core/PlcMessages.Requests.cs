@@ -48,7 +48,7 @@ namespace App.Core
                     {
                         var reference = new OpcUaNodeBase.NodeReference();
                         reference.value.data = item.Value.Select( value => ( (JValue)value ).Value ).ToArray();
-                        DatabaseSettings.za( command, "pID", long.Parse( item.Name, CultureInfo.InvariantCulture ) );
+                        DatabaseSettings.AddParameter( command, "pID", long.Parse( item.Name, CultureInfo.InvariantCulture ) );
                         command.CommandText = "select * from SlaveVar where ID = :pID";
                         using ( DbDataReader reader = command.ExecuteReader() )
                         {
@@ -60,7 +60,7 @@ namespace App.Core
                         {
                             reader.Read();
                             using ( OpcUaNodeBase processor = DatapointSession.GetProcessorDescription( reader, "Processor" ).ResolveTyped() )
-                                processor.vp( new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>> { new KeyValuePair<OpcUaNodeBase.NodeReference, int?>( reference, null ) } );
+                                processor.Write( new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>> { new KeyValuePair<OpcUaNodeBase.NodeReference, int?>( reference, null ) } );
                         }
                         command.Parameters.Clear();
                     }
@@ -115,7 +115,7 @@ namespace App.Core
                         connection.Open();
                         using ( DbCommand command = connection.CreateCommand() ) {
                             command.CommandText = "select * from Processor where ID = :pID";
-                            DatabaseSettings.za( command, "pID", (long)this.Request[ "Processor" ] );
+                            DatabaseSettings.AddParameter( command, "pID", (long)this.Request[ "Processor" ] );
                             using ( DbDataReader reader = command.ExecuteReader() ) {
                                 reader.Read();
                                 this.client = DatapointSession.GetProcessorDescription( reader, "Processor" ).ResolveTyped();
@@ -151,10 +151,10 @@ namespace App.Core
                     this.Response.Add( "FbeDataIndex", owner.lastSeen );
                     DeviceSyncState sync = this.syncState;
                     this.context = new OpcUaNodeBase.ValueSubscription { sourceNodes = this.deviceLock.Devices.Entries, onChange = source => SyncDevices( sync, source ) };
-                    this.client.vl( this.context );
+                    this.client.Subscribe( this.context );
                     // The entries still without a value are counted before any merge may run;
                     // each one's first value releases the gate once.
-                    this.resumeState = this.deviceLock.Devices.Entries.Count( entry => !entry.aup.auj );
+                    this.resumeState = this.deviceLock.Devices.Entries.Count( entry => !entry.State.HasValue );
                     this.syncState.Ready.Set();
                 WaitValue:
                     if ( this.resumeState == 0 )

@@ -234,11 +234,11 @@ namespace App.Core
                                             // The flag is decided from the existing value before
                                             // it is overwritten, so it reflects whether this entry
                                             // already had a value before this merge.
-                                            if ( !existing.aup.auj )
+                                            if ( !existing.State.HasValue )
                                                 flag = EmbeddedResources.GetFlag( 20966 ) != 0;
                                             // The incoming value replaces the stored one on every
                                             // match, whether or not the gate is released.
-                                            existing.aup = incoming.aup;
+                                            existing.State = incoming.State;
                                             if ( flag ) {
                                                 // Each release lets one waiter on Gate proceed;
                                                 // whether a given merge releases depends on the flag

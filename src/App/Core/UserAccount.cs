@@ -98,7 +98,7 @@ namespace App.Core
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = "SELECT UserID, FullName, Loginname, Permissions FROM tSPUsers WHERE UserID = :pUser";
-                    DatabaseSettings.za(command, "pUser", UserID);
+                    DatabaseSettings.AddParameter(command, "pUser", UserID);
                     using (DbDataReader reader = command.ExecuteReader())
                         if (reader.Read())
                             Load(reader);

@@ -43,7 +43,7 @@ namespace App.Core
             };
             lock (this.subscriptions)
                 this.subscriptions.Push(subscription);
-            this.Processor.vl(subscription);
+            this.Processor.Subscribe(subscription);
             this.Show(reference.value);
         }
 
@@ -89,20 +89,20 @@ namespace App.Core
                     Bindings = group.Select(node => new KeyValuePair<VariableNode, OpcUaNodeBase.NodeReference>(node, new OpcUaNodeBase.NodeReference { attributes = node.Descriptor })).ToList()
                 };
                 update.Output = new OpcUaNodeBase.ValueSubscription { sourceNodes = update.Bindings.Select(binding => binding.Value).ToList() };
-                update.Processor2.vl(update.Output);
+                update.Processor2.Subscribe(update.Output);
                 foreach (var binding in update.Bindings)
                     binding.Key.Show(binding.Value.value);
             }
         }
 
         /// <summary>
-        /// Writes the values through the processors, one vp call per processor; a scalar is
+        /// Writes the values through the processors, one Write call per processor; a scalar is
         /// written as the first element.
         /// </summary>
         private void SaveVariables(List<KeyValuePair<VariableNode, object>> updates)
         {
             foreach (var group in updates.GroupBy(update => update.Key.Processor))
-                group.Key.vp(group.Select(update => new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(
+                group.Key.Write(group.Select(update => new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(
                     new OpcUaNodeBase.NodeReference { attributes = update.Key.Descriptor, value = new OpcUaNodeBase.NodeValue { data = update.Value as Array ?? new[] { update.Value } } },
                     null)).ToList());
         }

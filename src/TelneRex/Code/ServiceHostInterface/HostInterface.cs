@@ -39,14 +39,14 @@ namespace TelneRex.Code.ServiceHostInterface
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = "UPDATE tSPUsers SET PasswordHash = :pHash WHERE Loginname = :pLogin";
-                    DatabaseSettings.za(command, "pHash", UserAccount.HashPassword(password));
-                    DatabaseSettings.za(command, "pLogin", UserAccount.AdministratorLoginname);
+                    DatabaseSettings.AddParameter(command, "pHash", UserAccount.HashPassword(password));
+                    DatabaseSettings.AddParameter(command, "pLogin", UserAccount.AdministratorLoginname);
                     if (command.ExecuteNonQuery() != 0)
                         return;
                     command.CommandText = "INSERT INTO tSPUsers (Loginname, FullName, Permissions, PasswordHash, UserLanguageID) VALUES (:pLogin, :pFullName, :pPermissions, :pHash, :pLanguage)";
-                    DatabaseSettings.za(command, "pFullName", "Administrator");
-                    DatabaseSettings.za(command, "pPermissions", (long)Permission.All);
-                    DatabaseSettings.za(command, "pLanguage", AppEnvironment.LanguageId);
+                    DatabaseSettings.AddParameter(command, "pFullName", "Administrator");
+                    DatabaseSettings.AddParameter(command, "pPermissions", (long)Permission.All);
+                    DatabaseSettings.AddParameter(command, "pLanguage", AppEnvironment.LanguageId);
                     command.ExecuteNonQuery();
                 }
             }
