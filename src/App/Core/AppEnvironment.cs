@@ -29,7 +29,7 @@ namespace App.Core
         /// The debug log, written only while the data directory holds
         /// BackgroundLogWriter.DebugFlagFileName; null otherwise.
         /// </summary>
-        internal static BackgroundLogWriter ServiceState { get; private set; }
+        internal static BackgroundLogWriter DebugLog { get; private set; }
 
         /// <summary>
         /// The limits of the loaded licence; without a loaded licence every feature is absent.
@@ -45,8 +45,8 @@ namespace App.Core
 
         internal static void Initialize(string dataDirectory)
         {
-            ServiceState?.Dispose();
-            ServiceState = File.Exists(Path.Combine(dataDirectory, BackgroundLogWriter.DebugFlagFileName))
+            DebugLog?.Dispose();
+            DebugLog = File.Exists(Path.Combine(dataDirectory, BackgroundLogWriter.DebugFlagFileName))
                 ? new BackgroundLogWriter(Path.Combine(dataDirectory, "debug.log"))
                 : null;
         }
@@ -63,8 +63,8 @@ namespace App.Core
             lock (tasks)
                 pending = tasks.ToArray();
             Task.WaitAll(pending);
-            ServiceState?.Dispose();
-            ServiceState = null;
+            DebugLog?.Dispose();
+            DebugLog = null;
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace App.Core
                 throw new LicenseException("The licence is not valid.");
         }
 
-        internal static long PerformanceDemo()
+        internal static long Timestamp()
         {
             return Stopwatch.GetTimestamp();
         }
@@ -93,18 +93,18 @@ namespace App.Core
         /// <summary>
         /// Tracks a task whose faults are handled by TaskRunner rather than left unobserved.
         /// </summary>
-        internal static void yh(Task task)
+        internal static void TrackHandled(Task task)
         {
             Track(TaskRunner.RunAsync(() => task));
         }
 
-        internal static void yj(SemaphoreSlim delay)
+        internal static void AddDelay(SemaphoreSlim delay)
         {
             lock (delays)
                 delays.Add(delay);
         }
 
-        internal static void yk(SemaphoreSlim delay)
+        internal static void RemoveDelay(SemaphoreSlim delay)
         {
             lock (delays)
                 delays.Remove(delay);

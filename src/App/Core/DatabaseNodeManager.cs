@@ -18,7 +18,7 @@ namespace App.Core
         /// </summary>
         private class PendingUpdate
         {
-            public OpcUaNodeBase Processor2;
+            public OpcUaNodeBase Processor;
             public List<KeyValuePair<VariableNode, OpcUaNodeBase.NodeReference>> Bindings;
             public OpcUaNodeBase.ValueSubscription Output;
         }
@@ -76,7 +76,7 @@ namespace App.Core
         internal class FolderRecord
         {
             public INamedEntity<OpcUaNodeBase> Source;
-            public OpcUaNodeBase Processor3;
+            public OpcUaNodeBase Processor;
             public OpcFolderNode FolderNode;
             public List<NodeRecord> Children = new List<NodeRecord>();
         }
@@ -171,7 +171,7 @@ namespace App.Core
                             // Everything kept here is disposed in Dispose.
                             IDisposables.Add((IDisposable)pProc);
 
-                            var f = new FolderRecord() { Source = pDesc, Processor3 = pProc };
+                            var f = new FolderRecord() { Source = pDesc, Processor = pProc };
                             f.FolderNode = new OpcFolderNode(new OpcName(f.Source.Name, DefaultNamespaceIndex));
                             OpcReference rf = references.Add(f.FolderNode, ObjectIds.ObjectsFolder);
                             r.Add(f.FolderNode);
@@ -248,7 +248,7 @@ namespace App.Core
                             var v = DatapointSession.GetSlaveVarDescription(dtr, "Processor");
                             // The VariableNode is not added to r. It is reached only through the
                             // parent folder that its constructor receives.
-                            var Variable = new VariableNode(Field_DG_ID != null ? Devices[Field_DG_ID.Value].FolderNode : Folders[Device_ID].FolderNode, new OpcName(v.displayName), this, v, f.Processor3);
+                            var Variable = new VariableNode(Field_DG_ID != null ? Devices[Field_DG_ID.Value].FolderNode : Folders[Device_ID].FolderNode, new OpcName(v.displayName), this, v, f.Processor);
                         }
                     }
                 }
@@ -280,7 +280,7 @@ namespace App.Core
                 {
                     if (e.Item.Attribute == OpcAttribute.DisplayName)
                     {
-                        Var.InitPatronDataNDelegates(e.Context);
+                        Var.Subscribe(e.Context);
 
                         // The lookup is a linear search by reference. Each subscribed variable has
                         // one entry whose Count is at least 1.
@@ -377,9 +377,9 @@ namespace App.Core
 
             #region Debug Performance Control
 
-            long Stopwatch = AppEnvironment.PerformanceDemo();
+            long Stopwatch = AppEnvironment.Timestamp();
 
-            AppEnvironment.ServiceState?.WriteLine(string.Concat(string.Format("Thread {0} ", Thread.CurrentThread.ManagedThreadId), string.Format("On Write {0}", e.Tokens.Count)));
+            AppEnvironment.DebugLog?.WriteLine(string.Concat(string.Format("Thread {0} ", Thread.CurrentThread.ManagedThreadId), string.Format("On Write {0}", e.Tokens.Count)));
 
             #endregion
 
@@ -408,7 +408,7 @@ namespace App.Core
             SaveVariables(Updates);
 
             //调试打印
-            AppEnvironment.ServiceState?.WriteLine(string.Concat(string.Format("Thread {0} ", Thread.CurrentThread.ManagedThreadId), string.Format("On Write Finish: {0}", AppEnvironment.PerformanceDemo() - Stopwatch)));
+            AppEnvironment.DebugLog?.WriteLine(string.Concat(string.Format("Thread {0} ", Thread.CurrentThread.ManagedThreadId), string.Format("On Write Finish: {0}", AppEnvironment.Timestamp() - Stopwatch)));
         }
 
         #region Dispose

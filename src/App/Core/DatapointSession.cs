@@ -1347,8 +1347,8 @@ namespace App.Core
                                                     write.Context.Enum.Values[write.Context.Index] = selected;
                                                     // The reset runs off the gate, so this message
                                                     // handler returns before the delay ends.
-                                                    // AppEnvironment.yh takes the task.
-                                                    AppEnvironment.yh(Task.Run(write.WriteAsync));
+                                                    // AppEnvironment.TrackHandled takes the task.
+                                                    AppEnvironment.TrackHandled(Task.Run(write.WriteAsync));
                                                     break;
                                                 }
                                         }
@@ -1461,7 +1461,7 @@ namespace App.Core
 
         /// <summary>
         /// Applies a delayed write that returns a momentary button to its default. Waits up to
-        /// timeoutMs on a semaphore that is handed to AppEnvironment.yj first, so that side can
+        /// timeoutMs on a semaphore that is handed to AppEnvironment.AddDelay first, so that side can
         /// release it early, writes the single value, disposes the node, and finally removes the
         /// key from pendingWrites, also when the write fails. The removal assumes the key is still
         /// present. A negative BinarySearch result would make RemoveAt throw.
@@ -1478,11 +1478,11 @@ namespace App.Core
                     {
                         // The semaphore is registered before the wait and unregistered after it, so
                         // an outside release can only reach it while it is being awaited.
-                        AppEnvironment.yj(delay);
+                        AppEnvironment.AddDelay(delay);
                         // WaitAsync(int) returns false on timeout and does not throw, so the write
                         // goes ahead whether the delay ran out or was cut short.
                         await delay.WaitAsync(timeoutMs);
-                        AppEnvironment.yk(delay);
+                        AppEnvironment.RemoveDelay(delay);
                     }
                     var updates = new List<KeyValuePair<OpcUaNodeBase.NodeReference, int?>>();
                     updates.Add(new KeyValuePair<OpcUaNodeBase.NodeReference, int?>(update, index));

@@ -32,7 +32,7 @@ namespace App.Core
         /// Subscribes the variable's datapoint at its processor, for one monitored item: the
         /// value known so far and every change become the node's Value.
         /// </summary>
-        public void InitPatronDataNDelegates(OpcContext context)
+        public void Subscribe(OpcContext context)
         {
             var reference = new OpcUaNodeBase.NodeReference { attributes = this.Descriptor };
             var subscription = new OpcUaNodeBase.ValueSubscription { sourceNodes = new[] { reference } };
@@ -48,7 +48,7 @@ namespace App.Core
         }
 
         /// <summary>
-        /// Detaches one subscription of InitPatronDataNDelegates, if any is left.
+        /// Detaches one subscription of Subscribe, if any is left.
         /// </summary>
         public void ReleaseSubscription()
         {
@@ -85,11 +85,11 @@ namespace App.Core
             {
                 var update = new PendingUpdate
                 {
-                    Processor2 = group.Key,
+                    Processor = group.Key,
                     Bindings = group.Select(node => new KeyValuePair<VariableNode, OpcUaNodeBase.NodeReference>(node, new OpcUaNodeBase.NodeReference { attributes = node.Descriptor })).ToList()
                 };
                 update.Output = new OpcUaNodeBase.ValueSubscription { sourceNodes = update.Bindings.Select(binding => binding.Value).ToList() };
-                update.Processor2.Subscribe(update.Output);
+                update.Processor.Subscribe(update.Output);
                 foreach (var binding in update.Bindings)
                     binding.Key.Show(binding.Value.value);
             }
