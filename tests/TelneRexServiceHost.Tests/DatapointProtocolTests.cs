@@ -157,7 +157,7 @@ namespace TelneRexServiceHost.Tests
         {
             var channel = new StreamSession("session", true, true);
             var session = new DatapointSession(channel);
-            await channel.SetWebSocketAsync("127.0.0.1");
+            await channel.OpenAsync("127.0.0.1");
             var gate = (SemaphoreSlim)typeof(DatapointSession).GetField("gate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(session);
 
             await gate.WaitAsync();

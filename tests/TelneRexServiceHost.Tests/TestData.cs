@@ -72,7 +72,7 @@ namespace TelneRexServiceHost.Tests
         {
             clients.Add(this);
             Session = new DatapointSession(Channel);
-            Channel.SetWebSocketAsync("127.0.0.1").Wait();
+            Channel.OpenAsync("127.0.0.1").Wait();
         }
 
         internal async Task<JObject> Send(string messageClass, params JProperty[] properties)

@@ -8,33 +8,33 @@ using App.Pipeline;
 namespace App.Core {
     internal abstract partial class ChannelBase {
         private const long MaxMessageSize = 1024 * 1024 * 500;
-        private readonly bool handleReceivedMessages;
-        private readonly bool handleSentMessages;
+        private readonly bool queueMessages;
+        private readonly bool runKeepAlive;
         private readonly ConcurrentQueue<QueuedMessage> messagesToSend = new ConcurrentQueue<QueuedMessage>();
 
-        private readonly SemaphoreSlim receiveLock = new SemaphoreSlim(0);
-        private readonly SemaphoreSlim runningHandlersLock = new SemaphoreSlim(0);
-        private readonly SemaphoreSlim sendLock = new SemaphoreSlim(0);
+        private readonly SemaphoreSlim queueSignal = new SemaphoreSlim(0);
+        private readonly SemaphoreSlim keepAliveSignal = new SemaphoreSlim(0);
+        private readonly SemaphoreSlim sendLoopEnded = new SemaphoreSlim(0);
         private int currentBufferSize;
-        private volatile bool handleMessagesAreFinishing;
-        private Task receiveMessagesTask;
-        private Task sendMessagesTask;
+        private volatile bool keepAliveStopping;
+        private Task sendQueueTask;
+        private Task keepAliveTask;
         private DateTime lastQueued = DateTime.UtcNow;
 
         /// <summary>
         ///     Creates a new channel
         /// </summary>
-        /// <param name="_handleReceivedMessages">Indicates whether a background task should be started that sends the queued messages</param>
-        /// <param name="_handleSentMessages">Indicates whether a background task should be started that keeps the connection alive</param>
-        public ChannelBase(bool _handleReceivedMessages, bool _handleSentMessages) {
-            this.handleReceivedMessages = _handleReceivedMessages;
-            this.handleSentMessages = _handleSentMessages;
-            if (_handleReceivedMessages) {
-                receiveMessagesTask = Task.Run(HandleReceiveMessages);
+        /// <param name="queueMessages">Indicates whether a background task should be started that sends the queued messages</param>
+        /// <param name="runKeepAlive">Indicates whether a background task should be started that keeps the connection alive</param>
+        public ChannelBase(bool queueMessages, bool runKeepAlive) {
+            this.queueMessages = queueMessages;
+            this.runKeepAlive = runKeepAlive;
+            if (queueMessages) {
+                sendQueueTask = Task.Run(SendQueuedMessages);
             }
 
-            if (_handleSentMessages) {
-                sendMessagesTask = Task.Run(HandleSendMessages);
+            if (runKeepAlive) {
+                keepAliveTask = Task.Run(KeepAliveLoop);
             }
         }
 
@@ -55,13 +55,13 @@ namespace App.Core {
         /// </summary>
         public Func<Task> HandleClose { get; set; }
 
-        private async Task HandleReceiveMessages() {
+        private async Task SendQueuedMessages() {
             try {
                 while (true) {
-                    // Each release of receiveLock stands for exactly one queued item. An empty
+                    // Each release of queueSignal stands for exactly one queued item. An empty
                     // queue after a successful wait means the two counts disagree, so the loop
                     // stops with an exception.
-                    await receiveLock.WaitAsync();
+                    await queueSignal.WaitAsync();
                     if (messagesToSend.TryDequeue(out var message) == false) {
                         throw new InvalidOperationException();
                     }
@@ -86,28 +86,28 @@ namespace App.Core {
                 }
             }
             finally {
-                // Close waits on sendLock, so it must be released on every exit path, including a
-                // fatal exception. receiveLock is disposed only after the loop can no longer wait
-                // on it.
-                sendLock.Release();
-                receiveLock.Dispose();
+                // Close waits on sendLoopEnded, so it must be released on every exit path,
+                // including a fatal exception. queueSignal is disposed only after the loop can no
+                // longer wait on it.
+                sendLoopEnded.Release();
+                queueSignal.Dispose();
             }
         }
 
         protected abstract Task SendBytesAsync(byte[] data, bool binary);
 
-        public abstract Task ConnectAsync();
+        public abstract Task DisconnectAsync();
 
-        private async Task HandleSendMessages() {
+        private async Task KeepAliveLoop() {
             while (true) {
                 // A release wakes the loop at once. KeepAlive runs only after 100 ms pass with no
                 // release.
-                var acquiredLock = await runningHandlersLock.WaitAsync(100);
+                var acquiredLock = await keepAliveSignal.WaitAsync(100);
 
                 // The flag is checked before acquiredLock, so the release made by Close ends the
                 // loop instead of being skipped by the continue.
-                if (this.handleMessagesAreFinishing) {
-                    runningHandlersLock.Dispose();
+                if (this.keepAliveStopping) {
+                    keepAliveSignal.Dispose();
                     break;
                 }
 
@@ -128,7 +128,7 @@ namespace App.Core {
         /// <param name="endOfMessage">Flag passed on to the sender</param>
         public async Task Send(byte[] payload, bool endOfMessage) {
             // Direct sends are refused while the background queue task is in use.
-            if (this.handleReceivedMessages) {
+            if (this.queueMessages) {
                 throw new InvalidOperationException(EmbeddedResources2.GetString2(94315));
             }
 
@@ -153,26 +153,26 @@ namespace App.Core {
         /// </summary>
         internal void QueueMessage(byte[] data, bool endOfMessage) {
             this.lastQueued = DateTime.UtcNow;
-            if (!this.handleReceivedMessages) {
+            if (!this.queueMessages) {
                 var sending = TaskRunner.RunAsync(() => SendBytesAsync(data, endOfMessage));
                 return;
             }
 
             Interlocked.Add(ref currentBufferSize, data.Length);
             this.messagesToSend.Enqueue(new QueuedMessage { Data = data, EndOfMessage = endOfMessage });
-            this.receiveLock.Release();
+            this.queueSignal.Release();
         }
 
         /// <summary>
         ///     Discards the messages still waiting in the queue. Each taken release stands for one
         ///     queued item, so the counts stay in step; the terminator is put back.
         /// </summary>
-        internal void me() {
-            while (this.handleReceivedMessages && this.receiveLock.Wait(0)) {
+        internal void DiscardQueuedMessages() {
+            while (this.queueMessages && this.queueSignal.Wait(0)) {
                 this.messagesToSend.TryDequeue(out var message);
                 if (message.isTerminator) {
                     this.messagesToSend.Enqueue(message);
-                    this.receiveLock.Release();
+                    this.queueSignal.Release();
                     break;
                 }
 
@@ -214,30 +214,30 @@ namespace App.Core {
                 await HandleClose();
             }
 
-            if (this.handleReceivedMessages) {
+            if (this.queueMessages) {
                 // The terminator and its matching release must go in together. A release without
                 // an item makes the queue task throw.
                 this.messagesToSend.Enqueue(new QueuedMessage { isTerminator = true });
-                this.receiveLock.Release();
-                // This wait returns once the queue task has finished and released sendLock, so
-                // disposing sendLock afterwards races with nothing.
-                await this.sendLock.WaitAsync();
-                this.sendLock.Dispose();
-                this.receiveMessagesTask.Wait();
+                this.queueSignal.Release();
+                // This wait returns once the queue task has finished and released sendLoopEnded, so
+                // disposing sendLoopEnded afterwards races with nothing.
+                await this.sendLoopEnded.WaitAsync();
+                this.sendLoopEnded.Dispose();
+                this.sendQueueTask.Wait();
             }
 
             // ReSharper disable once InvertIf
-            if (this.handleSentMessages) {
+            if (this.runKeepAlive) {
                 // The flag must be set before the release, because the loop reads it right after
                 // waking. A wait that times out in between sees the flag and disposes the lock, so
                 // the release may hit a disposed lock.
-                this.handleMessagesAreFinishing = true;
+                this.keepAliveStopping = true;
                 try {
-                    this.runningHandlersLock.Release();
+                    this.keepAliveSignal.Release();
                 }
                 catch (ObjectDisposedException) {
                 }
-                this.sendMessagesTask.Wait();
+                this.keepAliveTask.Wait();
             }
         }
 

@@ -404,7 +404,7 @@ namespace App.Core
 
                 if (messageClass == Resources.Msg_Common_Logout)
                 {
-                    this.channel.me();
+                    this.channel.DiscardQueuedMessages();
                     this.LogOut(this.User);
                 }
                 else if (messageClass == Resources.Msg_Common_Login && !this.User.UserID.HasValue)

@@ -75,7 +75,7 @@ namespace App.Core
                     }
                     // The session is opened only after it is in Sessions, so its id is reachable
                     // while opening runs.
-                    await clientNew.SetWebSocketAsync(httpRequest.RemoteHostAddress);
+                    await clientNew.OpenAsync(httpRequest.RemoteHostAddress);
                     ctx.Response.ContentType = EmbeddedResources2.GetString2(94547) + Encoding.UTF8.WebName;
                     using (var writer = new StreamWriter(ctx.Response.OutputStream))
                     {
@@ -247,8 +247,7 @@ namespace App.Core
                         }
                         else if (hostProcedure == EmbeddedResources2.GetString2(94612))
                         {
-                            // This branch closes the session rather than opening it.
-                            await client.ConnectAsync();
+                            await client.DisconnectAsync();
                             ctx.Response.ContentType = EmbeddedResources2.GetString2(94623);
                         }
                     }

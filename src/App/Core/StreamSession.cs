@@ -33,13 +33,13 @@ namespace App.Core
         /// </summary>
         internal readonly SemaphoreSlim WriteLock = new SemaphoreSlim(1);
 
-        internal StreamSession(string userId, bool addService, bool authenticationRequired) :
-            base(addService, authenticationRequired)
+        internal StreamSession(string id, bool queueMessages, bool runKeepAlive) :
+            base(queueMessages, runKeepAlive)
         {
-            this.Id = userId;
+            this.Id = id;
         }
 
-        internal async Task SetWebSocketAsync(string remoteHostAddress)
+        internal async Task OpenAsync(string remoteHostAddress)
         {
             await OpenConnectionAsync(remoteHostAddress);
         }
@@ -144,7 +144,7 @@ namespace App.Core
             this.MakeInvalidAndDispose();
         }
 
-        public override async Task ConnectAsync()
+        public override async Task DisconnectAsync()
         {
             // Taking the read lock first makes the close wait for any message still being
             // processed.

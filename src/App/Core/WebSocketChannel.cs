@@ -12,7 +12,7 @@ namespace App.Core
     internal partial class WebSocketChannel : ChannelBase
     {
         private WebSocket webSocket;
-        public WebSocketChannel(bool handleReceivedMessages, bool handleSentMessages) : base(handleReceivedMessages, handleSentMessages) {
+        public WebSocketChannel(bool queueMessages, bool runKeepAlive) : base(queueMessages, runKeepAlive) {
 
         }
 
@@ -79,7 +79,7 @@ namespace App.Core
             }
 
             await this.Close();
-            // Clearing the socket makes ConnectAsync a no-op once processing has ended.
+            // Clearing the socket makes DisconnectAsync a no-op once processing has ended.
             this.webSocket = null;
         }
 
@@ -94,7 +94,7 @@ namespace App.Core
             PingWhenIdle();
         }
 
-        public override async Task ConnectAsync() {
+        public override async Task DisconnectAsync() {
             if (this.webSocket == null) {
                 return;
             }
