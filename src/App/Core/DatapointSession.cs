@@ -398,7 +398,7 @@ namespace App.Core
                     this.HandleUserMessage(request, messageClass);
                 else if (messageClass == Resources.Msg_Util_Base)
                 {
-                    await this.messages.it(request);
+                    await this.messages.HandleUtilRequest(request);
                     return;
                 }
 
@@ -514,7 +514,7 @@ namespace App.Core
                 {
                     if (this.User.UserID.HasValue)
                     {
-                        this.messages.ix();
+                        this.messages.ForgetLastSeen();
                         this.User.Reload();
                     }
                 }

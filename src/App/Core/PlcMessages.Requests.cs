@@ -17,7 +17,7 @@ namespace App.Core
         /// The user edited messages: the last seen index is forgotten, so the next request starts
         /// over.
         /// </summary>
-        internal void ix()
+        internal void ForgetLastSeen()
         {
             this.lastSeen = 0;
         }
@@ -28,7 +28,7 @@ namespace App.Core
         /// the PLC's name, the applied index and the values of the row's datapoints by ID, once
         /// each has one.
         /// </summary>
-        internal Task it( JObject request )
+        internal Task HandleUtilRequest( JObject request )
         {
             var stateMachine = new RequestStateMachine { Builder = AsyncTaskMethodBuilder.Create(), Owner = this, Request = request, State = -1 };
             stateMachine.Builder.Start( ref stateMachine );
@@ -38,7 +38,7 @@ namespace App.Core
         /// <summary>
         /// The commands name SlaveVar rows by ID, each with the values to write to its datapoint.
         /// </summary>
-        private async Task iu( JObject commands )
+        private async Task ApplyCommandsAsync( JObject commands )
         {
             using ( DbConnection connection = DatabaseSettings.CreateConnection() )
             {
@@ -173,7 +173,7 @@ namespace App.Core
                 Done:
                     this.context.onChange = null;
                     this.Response.Add( Resources.ApiKeyValue, new JObject( this.deviceLock.Devices.Entries.Select( entry => new JProperty( entry.attributes.nodeId.ToString( CultureInfo.InvariantCulture ), new JArray( entry.value.data ) ) ) ) );
-                    owner.clientContext.SendReply( this.Response );
+                    owner.session.SendReply( this.Response );
                     this.client.Dispose();
                 } catch ( Exception exception ) {
                     // The subscription is detached and the processor released on a fault too.

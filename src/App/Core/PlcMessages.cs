@@ -48,7 +48,7 @@ namespace App.Core
         private static long StartTicks;
         private static int RetryLimit;
         private static object StateLock;
-        private readonly DatapointSession clientContext;
+        private readonly DatapointSession session;
         private long lastSeen;
         private CallbackHolder callbackHolder;
         public const string AclGroupNames = "ACL_UserGroups, ACL_EveryoneGroups";
@@ -70,10 +70,10 @@ namespace App.Core
                 EmbeddedResources.GetFlag( 528 ), EmbeddedResources.GetFlag( 536 ),
             } );
         }
-        public PlcMessages( DatapointSession session ) { this.clientContext = session; }
-        private UserAccount ActiveSession
+        public PlcMessages( DatapointSession session ) { this.session = session; }
+        private UserAccount ActiveUser
         {
-            get { return this.clientContext.User; }
+            get { return this.session.User; }
         }
         public class DeviceEntry
         {
@@ -135,9 +135,9 @@ namespace App.Core
                         // A missing or non-object Commands value throws here, and the exception is
                         // handed to the builder and faults the returned task.
                         JObject commands = (JObject)this.Payload[ "Commands" ];
-                        awaiter = owner.iu( commands ).GetAwaiter();
-                        // When iu completes synchronously the machine falls through to GetResult
-                        // without suspending or changing State.
+                        awaiter = owner.ApplyCommandsAsync( commands ).GetAwaiter();
+                        // When ApplyCommandsAsync completes synchronously the machine falls through
+                        // to GetResult without suspending or changing State.
                         if ( !awaiter.IsCompleted ) {
                             int num2 = 0;
                             this.State = num2;
