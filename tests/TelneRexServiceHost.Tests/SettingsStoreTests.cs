@@ -18,7 +18,7 @@ namespace TelneRexServiceHost.Tests
             settings.LanguageId = 1;
             settings.ServicePort = 8080;
 
-            settings.lb();
+            settings.Save();
 
             Assert.Contains("\"/srv/telnerex\"", File.ReadAllText(file));
             var loaded = (SettingsStore)constructor.Invoke(new object[] { file });

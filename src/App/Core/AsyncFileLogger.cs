@@ -174,8 +174,8 @@ namespace App.Core {
 		public BackgroundLogWriter(string path)
 		{
 			this.path = path;
-			aae();
-			worker = new System.Threading.Thread(aaf);
+			OpenLog();
+			worker = new System.Threading.Thread(WriteLines);
 			worker.Start();
 		}
 		public void Dispose()

@@ -21,7 +21,7 @@ namespace App.Core
         /// <summary>
         /// Opens the log for appending, so a file that cannot be opened fails the constructor.
         /// </summary>
-        private void aae()
+        private void OpenLog()
         {
             this.writer = new StreamWriter(this.path, true);
         }
@@ -30,7 +30,7 @@ namespace App.Core
         /// The worker: writes the queued lines every second until the stop signal is released,
         /// then the lines left, and closes the log.
         /// </summary>
-        private void aaf()
+        private void WriteLines()
         {
             bool stopping;
             do

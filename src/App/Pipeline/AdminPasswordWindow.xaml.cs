@@ -55,7 +55,7 @@ namespace App.Pipeline
 						CommonButtons = MessageDialog.ButtonSet.Ok,
 						Flags = MessageDialog.DialogFlags.AllowClosingOnEscape,
 					}
-					.ol(this);
+					.Show(this);
 
 					return;
 				}

@@ -21,7 +21,7 @@ namespace App.Pipeline
 
 			timer = new System.Windows.Threading.DispatcherTimer();
 			timer.Interval = TimeSpan.FromMilliseconds(25.0);
-			timer.Tick += lh;
+			timer.Tick += OnTick;
 			timer.IsEnabled = true;
 
 			spinnerPanel.Margin = new Thickness(3.0);
@@ -29,7 +29,7 @@ namespace App.Pipeline
 
 		// Moves the fade pattern one tick along the ring, so it goes round in AnimationPeriod
 		// ticks, and redraws.
-		private void lh(object sender, EventArgs e)
+		private void OnTick(object sender, EventArgs e)
 		{
 			AnimationOffset = (AnimationOffset + 60 / AnimationPeriod) % 60;
 			spinnerPanel.InvalidateVisual();

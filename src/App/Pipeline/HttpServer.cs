@@ -70,12 +70,12 @@ namespace App.Pipeline {
         /// </summary>
         static async Task RespondWithStatus(
             HttpListenerContext hlc,
-            int hsc,
-            string rm)
+            int statusCode,
+            string message)
             {
             var response = hlc.Response;
-            response.StatusCode = hsc;
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(rm);
+            response.StatusCode = statusCode;
+            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(message);
             response.ContentLength64 = buffer.Length;
             var output = response.OutputStream;
             await output.WriteAsync(buffer, 0, buffer.Length);

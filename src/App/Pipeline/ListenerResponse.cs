@@ -76,12 +76,12 @@ namespace App.Pipeline
 			get
 			{
 				// Return the cached value or create the stream on first use.
-				return this.output ?? (this.output = new DeferredWriteStream(new Func<System.IO.Stream>(this.ka)));
+				return this.output ?? (this.output = new DeferredWriteStream(this.CreateOutputStream));
 			}
 		}
 
 		// The underlying output stream, created by the first write.
-		private System.IO.Stream ka()
+		private System.IO.Stream CreateOutputStream()
 		{
 			return this.context.Response.OutputStream;
 		}

@@ -40,13 +40,13 @@ namespace App.Pipeline
 
 		// Show the message: the main instruction above the content. A message box always closes on
 		// Escape.
-		public void ol(Window owner)
+		public void Show(Window owner)
 		{
 			string text = MainInstruction == null ? Content : MainInstruction + "\n\n" + Content;
 			MessageBox.Show(owner, text, Title, (MessageBoxButton)CommonButtons, (MessageBoxImage)MainIcon);
 		}
 
-		public static void ol(Window owner, string content, string mainInstruction, string title, ButtonSet buttons, MessageIcon icon)
+		public static void Show(Window owner, string content, string mainInstruction, string title, ButtonSet buttons, MessageIcon icon)
 		{
 			new MessageDialog
 			{
@@ -56,7 +56,7 @@ namespace App.Pipeline
 				MainIcon = icon,
 				CommonButtons = buttons,
 			}
-			.ol(owner);
+			.Show(owner);
 		}
 	}
 }

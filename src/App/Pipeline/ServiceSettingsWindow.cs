@@ -198,7 +198,7 @@ namespace App.Pipeline
 		// Install or uninstall the service.
         private void OpenSetupProcess(bool install, string args)
         {
-            Action<int> spAct = delegate(int exitCode)
+            Action<int> onExit = delegate(int exitCode)
             {
                 // Clears the busy flag before refreshing, or CheckButtons would return early and
                 // leave all buttons disabled. After a successful run the saved settings are the
@@ -215,16 +215,16 @@ namespace App.Pipeline
 
             OpenSetupProcess(
 				install ? StringTable.ge(10) + args : StringTable.ge(100),
-				spAct
+				onExit
 			);
         }
 
 		// Run the program elevated with the given command.
-		private void OpenSetupProcess(string supplementUrl, Action<int> spAct)
+		private void OpenSetupProcess(string command, Action<int> onExit)
 		{
 			var processStartInfo = new ProcessStartInfo(
 				Assembly.GetEntryAssembly().Location, 
-				(StringTable.ge(2678) + Convert.ToBase64String(Encoding.UTF8.GetBytes(supplementUrl)) + StringTable.ge(507))
+				(StringTable.ge(2678) + Convert.ToBase64String(Encoding.UTF8.GetBytes(command)) + StringTable.ge(507))
 			);
             
 			// UseShellExecute is required for the elevation verb to take effect.
@@ -245,7 +245,7 @@ namespace App.Pipeline
                 // Elevation was refused.
                 if (ex is Win32Exception)
                 {
-                    spAct(1);
+                    onExit(1);
                     return;
                 }
 
@@ -264,7 +264,7 @@ namespace App.Pipeline
 
                 this.Dispatcher.Invoke(new Action(delegate
                 {
-                    spAct(exitCode);
+                    onExit(exitCode);
                 }));
             }).Start();
 		
@@ -273,9 +273,9 @@ namespace App.Pipeline
 		// Save the settings and install the service.
 		private void btnInstallService_Click_1(object sender, RoutedEventArgs e)
 		{
-			if ((int)OwnerWindow.UserModeState == 2 || (int)OwnerWindow.UserModeState == 1)
+			if (OwnerWindow.UserModeState == RequestStage.Stopping || OwnerWindow.UserModeState == RequestStage.Starting)
             {
-                MessageDialog.ol(
+                MessageDialog.Show(
                     this,
                     StringTable.ge(2748),
                     null,
@@ -303,7 +303,7 @@ namespace App.Pipeline
 				if (TaskRunner.IsFatal(ex))
 					throw;
 
-				MessageDialog.ol(
+				MessageDialog.Show(
 					this, 
 					ex.Message, 
 					StringTable.ge(2880), 
@@ -321,7 +321,7 @@ namespace App.Pipeline
 			this.ServiceSettings.LanguageId = ((LanguageInfo)this.LanguageBox.SelectedItem).Id;
 			// The settings must be stored before the configuration is built, and SettingsStore
 			// writes nothing by itself.
-			this.ServiceSettings.lb();
+			this.ServiceSettings.Save();
 						
 			// Update display.
 			this.ProgramBusy = true;
@@ -359,7 +359,7 @@ namespace App.Pipeline
 				this.OpenSetupProcess(true, configuration.ToString(Formatting.None));
 			};
 
-			if ((int)this.OwnerWindow.UserModeState != 0)
+			if (this.OwnerWindow.UserModeState != RequestStage.Idle)
 			{
 				this.OwnerWindow.StartHostWithCallback(installAction);
 				return;
@@ -442,7 +442,7 @@ namespace App.Pipeline
 		{
 			this.ServiceSettings.DataDirectory = this.DataDirectoryBox.Text;
 			this.ServiceSettings.LanguageId = ((LanguageInfo)this.LanguageBox.SelectedItem).Id;
-			this.ServiceSettings.lb();
+			this.ServiceSettings.Save();
 
 			Close();
 		}

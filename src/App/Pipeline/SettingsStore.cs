@@ -72,7 +72,7 @@ namespace App.Pipeline
 
 
 		// Write the settings file.
-		public void lb()
+		public void Save()
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(fileName));
 			File.WriteAllText(fileName, data.ToString(), Encoding.UTF8);

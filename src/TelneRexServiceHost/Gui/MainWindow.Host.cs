@@ -9,7 +9,7 @@ namespace TelneRexServiceHost.Gui
 	public partial class MainWindow
 	{
 		// The navigation buttons follow the browser: shown with it, and enabled where it can go.
-		private void KD()
+		private void UpdateNavigation()
 		{
 			SetNavigationVisibility(webBrowser == null ? Visibility.Hidden : Visibility.Visible);
 
@@ -25,7 +25,7 @@ namespace TelneRexServiceHost.Gui
 
 		// Shows the host's pages in a browser, or removes the browser. The home page is the
 		// user-mode host on its port, or the service on its configured port.
-		private void AD(bool show)
+		private void ShowBrowser(bool show)
 		{
 			if (show == true)
 			{
@@ -48,14 +48,14 @@ namespace TelneRexServiceHost.Gui
 				webBrowser = null;
 			}
 
-			KD();
+			UpdateNavigation();
 		}
 
 		private sealed partial class HostStartContext
 		{
 			// Starts the host on the worker thread and reports the outcome on the UI thread. The
 			// stop callback runs either way, so a close requested meanwhile is carried out.
-			public void vw()
+			public void StartOnWorker()
 			{
 				Exception failure = null;
 
@@ -86,7 +86,7 @@ namespace TelneRexServiceHost.Gui
 		private sealed partial class RunContext
 		{
 			// Runs on the UI thread once the host has stopped, then hands on to the caller's action.
-			public void wc()
+			public void OnStopped()
 			{
 				owner.userModeState = RequestStage.Idle;
 				owner.hostSession = null;
@@ -104,7 +104,7 @@ namespace TelneRexServiceHost.Gui
 		private sealed partial class ThreadContext
 		{
 			// Stops the host on the worker thread, then reports on the UI thread.
-			public void wh()
+			public void StopOnWorker()
 			{
 				try
 				{
@@ -126,7 +126,7 @@ namespace TelneRexServiceHost.Gui
 
 		private sealed partial class RestartContext
 		{
-			public void wk()
+			public void Restart()
 			{
 				restartAction();
 			}

@@ -158,7 +158,7 @@ namespace TelneRexServiceHost.Gui
 			serviceStatusTimer.Tick += HandleServiceStatusCheckTimer;
 
 			urlCheckTimer.Interval = TimeSpan.FromSeconds(5.0);
-			urlCheckTimer.Tick += (_s, _o) => KD();
+			urlCheckTimer.Tick += HandleUrlCheckTick;
 
 			Title = Localizations.Strings.LicenseWindowTitle;
 
@@ -277,7 +277,7 @@ namespace TelneRexServiceHost.Gui
 
 				hostSession = new ThemeSession(settings.DataDirectory, settings.LanguageId, LanguageInfo.LanguageItems[settings.LanguageId].Culture);
 
-				new System.Threading.Thread(context.vw).Start();
+				new System.Threading.Thread(context.StartOnWorker).Start();
 
 				UpdateSettingsAvailability();
 
@@ -298,7 +298,7 @@ namespace TelneRexServiceHost.Gui
 			{
 				ThreadContext threadContext = new ThreadContext();
 				threadContext.context = context;
-				threadContext.threadStart = threadContext.context.wc;
+				threadContext.threadStart = threadContext.context.OnStopped;
 
 				// Stopping is only valid from Running. The stop runs on a worker thread, so the UI
 				// shows Stopping until the callback fires.
@@ -310,7 +310,7 @@ namespace TelneRexServiceHost.Gui
 
 				threadContext.hostRunner = hostSession;
 
-				new System.Threading.Thread(threadContext.wh).Start();
+				new System.Threading.Thread(threadContext.StopOnWorker).Start();
 
 				return;
 			}
@@ -334,7 +334,7 @@ namespace TelneRexServiceHost.Gui
 			{
 				serviceMode = false;
 
-				KD();
+				UpdateNavigation();
 
 				ProgramStatus = Localizations.Strings.ServiceHostStatusNotRunning;
 			}
@@ -468,7 +468,7 @@ namespace TelneRexServiceHost.Gui
 			{
 				if (viewMode == ViewMode.UserHost)
 				{
-					AD(false);
+					ShowBrowser(false);
 				}
 			}
 
@@ -482,7 +482,7 @@ namespace TelneRexServiceHost.Gui
 			{
 				if (mode == ViewMode.UserHost)
 				{
-					AD(true);
+					ShowBrowser(true);
 				}
 			}
 		}
@@ -550,7 +550,7 @@ namespace TelneRexServiceHost.Gui
 		{
 			webBrowser.Navigate(homeUrl);
 
-			KD();
+			UpdateNavigation();
 
 			bool focused = webBrowser.Focus();
 		}
@@ -569,7 +569,7 @@ namespace TelneRexServiceHost.Gui
 				}
 			}
 
-			KD();
+			UpdateNavigation();
 
 			bool focused = webBrowser.Focus();
 		}
@@ -588,14 +588,14 @@ namespace TelneRexServiceHost.Gui
 				}
 			}
 
-			KD();
+			UpdateNavigation();
 
 			bool focused = webBrowser.Focus();
 		}
 
 		private void webbrowser_Navigated(object sender, NavigationEventArgs e)
 		{
-			KD();
+			UpdateNavigation();
 		}
 
 		private void Window_Closing(object sender, CancelEventArgs e)
@@ -652,7 +652,7 @@ namespace TelneRexServiceHost.Gui
 
 					if (userModeState != RequestStage.Idle)
 					{
-						StartHostWithCallback(restart.wk);
+						StartHostWithCallback(restart.Restart);
 					}
 					else
 					{
@@ -710,7 +710,7 @@ namespace TelneRexServiceHost.Gui
 				dialog.Flags = MessageDialog.DialogFlags.AllowClosingOnEscape;
 				dialog.MainIcon = MessageDialog.MessageIcon.Information;
 				dialog.CommonButtons = MessageDialog.ButtonSet.Ok;
-				dialog.ol(this);
+				dialog.Show(this);
 			}
 		}
 
@@ -733,7 +733,7 @@ namespace TelneRexServiceHost.Gui
 
 		private void HandleUrlCheckTick(object _s, EventArgs _o)
 		{
-			KD();
+			UpdateNavigation();
 		}
 
 		private void HandleHostStopped()
