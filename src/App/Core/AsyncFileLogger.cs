@@ -41,7 +41,7 @@ namespace App.Core {
 			try {
 				// The release may hit an already disposed semaphore if the loop has ended, so that
 				// exception is swallowed.
-				int released = signal.Release();
+				signal.Release();
 			}
 			catch (System.ObjectDisposedException)
 			{
@@ -180,7 +180,7 @@ namespace App.Core {
 		}
 		public void Dispose()
 		{
-			var released = stopSignal.Release();
+			stopSignal.Release();
 			// Waits for the worker thread to finish after signalling it to stop.
 			worker.Join();
 		}

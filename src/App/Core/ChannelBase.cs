@@ -154,7 +154,7 @@ namespace App.Core {
         internal void QueueMessage(byte[] data, bool endOfMessage) {
             this.lastQueued = DateTime.UtcNow;
             if (!this.queueMessages) {
-                var sending = TaskRunner.RunAsync(() => SendBytesAsync(data, endOfMessage));
+                TaskRunner.RunAsync(() => SendBytesAsync(data, endOfMessage));
                 return;
             }
 

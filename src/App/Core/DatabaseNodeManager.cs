@@ -167,13 +167,12 @@ namespace App.Core
                         {
                             var pDesc = DatapointSession.GetProcessorDescription(dtr, "Processor");
                             var pProc = pDesc.ResolveTyped();
-                            // The cast throws if a resolved processor is not IDisposable.
                             // Everything kept here is disposed in Dispose.
-                            IDisposables.Add((IDisposable)pProc);
+                            IDisposables.Add(pProc);
 
                             var f = new FolderRecord() { Source = pDesc, Processor = pProc };
                             f.FolderNode = new OpcFolderNode(new OpcName(f.Source.Name, DefaultNamespaceIndex));
-                            OpcReference rf = references.Add(f.FolderNode, ObjectIds.ObjectsFolder);
+                            references.Add(f.FolderNode, ObjectIds.ObjectsFolder);
                             r.Add(f.FolderNode);
                             // A duplicate processor ID throws here and aborts node creation.
                             Folders.Add(f.Source.ID.Value, f);
@@ -212,17 +211,17 @@ namespace App.Core
                     // Declared as null first so the lambda can call itself. The recursion only
                     // ends if the Field_DG_ID links contain no cycle.
                     Action<OpcFolderNode, List<NodeRecord>> arrange = null;
-                    arrange = new Action<OpcFolderNode, List<NodeRecord>>((parentNode, devices) =>
+                    arrange = (parentNode, devices) =>
                     {
                         foreach (var d in devices)
                         {
                             var n = new OpcFolderNode(new OpcName(d.DisplayName, DefaultNamespaceIndex));
-                            OpcReference rf = parentNode.References.Add(n);
+                            parentNode.References.Add(n);
                             d.FolderNode = n;
 
                             arrange(n, d.Children);
                         }
-                    });
+                    };
 
                     // The nested folders get a FolderNode only here. The variable pass below reads
                     // that field, so this loop must run first.
@@ -248,7 +247,7 @@ namespace App.Core
                             var v = DatapointSession.GetSlaveVarDescription(dtr, "Processor");
                             // The VariableNode is not added to r. It is reached only through the
                             // parent folder that its constructor receives.
-                            var Variable = new VariableNode(Field_DG_ID != null ? Devices[Field_DG_ID.Value].FolderNode : Folders[Device_ID].FolderNode, new OpcName(v.displayName), this, v, f.Processor);
+                            new VariableNode(Field_DG_ID != null ? Devices[Field_DG_ID.Value].FolderNode : Folders[Device_ID].FolderNode, new OpcName(v.displayName), this, v, f.Processor);
                         }
                     }
                 }

@@ -803,8 +803,8 @@ namespace App.Core
                                                             realDatapoint.MaxValue = reader.IsDBNull(reader.GetOrdinal("MaxArg" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("MaxArg" + num));
                                                             realDatapoint.DefaultValue = reader.IsDBNull(reader.GetOrdinal("DecimalPlaces" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("DecimalPlaces" + num));
 
-                                                            realDatapoint.Format = reader.IsDBNull(reader.GetOrdinal("FormatArg" + num)) ? (string) null : reader.GetString(reader.GetOrdinal("FormatArg" + num));
-                                                            realDatapoint.Unit = reader.IsDBNull(reader.GetOrdinal("TitlesArg" + num)) ? (string) null : reader.GetString(reader.GetOrdinal("TitlesArg" + num));
+                                                            realDatapoint.Format = reader.IsDBNull(reader.GetOrdinal("FormatArg" + num)) ? null : reader.GetString(reader.GetOrdinal("FormatArg" + num));
+                                                            realDatapoint.Unit = reader.IsDBNull(reader.GetOrdinal("TitlesArg" + num)) ? null : reader.GetString(reader.GetOrdinal("TitlesArg" + num));
 
                                                             break;
                                                     }
@@ -1302,11 +1302,8 @@ namespace App.Core
                                                     // still pending, a second press on the same
                                                     // datapoint from any session is dropped.
                                                     var added = false;
-                                                    var lockObject = pendingWrites;
-                                                    var lockTaken = false;
-                                                    try
+                                                    lock (pendingWrites)
                                                     {
-                                                        Monitor.Enter(lockObject, ref lockTaken);
                                                         // pendingWrites is kept sorted so that BinarySearch
                                                         // works. A negative result is the bitwise complement
                                                         // of the insert point, so -position - 1 is that
@@ -1318,11 +1315,6 @@ namespace App.Core
                                                             added = true;
                                                             pendingWrites.Insert(-position - 1, context.Binding.Datapoint.Id);
                                                         }
-                                                    }
-                                                    finally
-                                                    {
-                                                        if (lockTaken)
-                                                            Monitor.Exit(lockObject);
                                                     }
                                                     if (!added)
                                                         break;
@@ -1392,7 +1384,7 @@ namespace App.Core
                                         if (text == null || text.Length > stringDatapoint.MaxLength)
                                             break;
 
-                                        ((StringDatapoint) datapoint).Strings[rank] = text;
+                                        stringDatapoint.Strings[rank] = text;
                                     }
                                     break;
                                 }
@@ -1494,18 +1486,10 @@ namespace App.Core
                 // The lock is taken only after the write has been sent or has failed. Until then
                 // the datapoint id stays in pendingWrites, and any new press of the same button is
                 // ignored.
-                var lockObject = pendingWrites;
-                var lockTaken = false;
-                try
+                lock (pendingWrites)
                 {
-                    Monitor.Enter(lockObject, ref lockTaken);
                     var position = pendingWrites.BinarySearch(key);
                     pendingWrites.RemoveAt(position);
-                }
-                finally
-                {
-                    if (lockTaken)
-                        Monitor.Exit(lockObject);
                 }
             }
         }

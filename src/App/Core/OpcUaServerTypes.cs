@@ -124,7 +124,7 @@ namespace App.Core
 
         public ConnectionMonitor()
         {
-            runTask = Task.Run(new Func<Task>(Run));
+            runTask = Task.Run(Run);
 
             AppEnvironment.Track(runTask);
         }

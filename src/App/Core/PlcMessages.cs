@@ -139,8 +139,7 @@ namespace App.Core
                         // When ApplyCommandsAsync completes synchronously the machine falls through
                         // to GetResult without suspending or changing State.
                         if ( !awaiter.IsCompleted ) {
-                            int num2 = 0;
-                            this.State = num2;
+                            this.State = 0;
                             this.awaiter = awaiter;
                             this.Builder.AwaitUnsafeOnCompleted<TaskAwaiter, PlcMessages.ConfigApplyStateMachine>( ref awaiter, ref this );
                             return;
@@ -150,9 +149,7 @@ namespace App.Core
                         // The stored awaiter is cleared after resuming, and State goes to -1 to
                         // mark the machine as running again.
                         this.awaiter = default( TaskAwaiter );
-                        int num3 = -1;
-                        num = num3;
-                        this.State = num3;
+                        this.State = num = -1;
                     }
                     awaiter.GetResult();
                 } catch ( Exception exception ) {
@@ -243,7 +240,7 @@ namespace App.Core
                                                 // Each release lets one waiter on Gate proceed;
                                                 // whether a given merge releases depends on the flag
                                                 // read above.
-                                                int num2 = owner.Lock.Gate.Release();
+                                                owner.Lock.Gate.Release();
                                             }
                                         }
                                     }

@@ -151,7 +151,7 @@ namespace App.Core
                                 // Each successful wait consumes exactly one Release from the
                                 // enqueue side, and that Release follows its Enqueue, so the queue
                                 // is not empty here.
-                                var good = client.Outbox.TryDequeue(out QueuedMessage actual_message); // the Semaphore will ensure that we have a valid message instance
+                                client.Outbox.TryDequeue(out QueuedMessage actual_message); // the Semaphore will ensure that we have a valid message instance
                                 ctx.Response.ContentType = EmbeddedResources2.GetString2(94623);
 
                                 try

@@ -25,7 +25,7 @@ namespace App.Pipeline
 			// treated as already handled.
 			passwordHandled = standalone == false;
 
-			bool focused = passwordBox.Focus();
+			passwordBox.Focus();
 		}
 
 		private void ResetAdminPassword(string password, string dataDirectory)

@@ -120,7 +120,7 @@ namespace App.Pipeline {
                 Task request = Task.Run(() => registry.InvokeAsync(hlc));
                 lock (requests)
                     requests.Add(hlc, request);
-                var ended = request.ContinueWith(t => { lock (requests) requests.Remove(hlc); });
+                request.ContinueWith(t => { lock (requests) requests.Remove(hlc); });
                 }
             Task[] pending;
             lock (requests)

@@ -428,7 +428,7 @@ namespace App.Pipeline
 		{
             var resetUserWin = new AdminPasswordWindow(addUser, OwnerWindow, this);
             
-			Nullable<bool> dialogResult = resetUserWin.ShowDialog();
+			resetUserWin.ShowDialog();
 		}
 
 		// Show in the title whether a setup process runs or the settings are not saved.

@@ -495,7 +495,7 @@ namespace TelneRexServiceHost.Gui
 				// The spinner takes the host container's margin so it overlays the same area.
 				busyIndicator.SpinnerView.Margin = hostContainer.Margin;
 
-				int index = contentGrid.Children.Add(busyIndicator.SpinnerView);
+				contentGrid.Children.Add(busyIndicator.SpinnerView);
 			}
 			else
 			{
@@ -552,7 +552,7 @@ namespace TelneRexServiceHost.Gui
 
 			UpdateNavigation();
 
-			bool focused = webBrowser.Focus();
+			webBrowser.Focus();
 		}
 
 		private void btnGoBack_Click(object sender, RoutedEventArgs e)
@@ -571,7 +571,7 @@ namespace TelneRexServiceHost.Gui
 
 			UpdateNavigation();
 
-			bool focused = webBrowser.Focus();
+			webBrowser.Focus();
 		}
 
 		private void btnGoForward_Click(object sender, RoutedEventArgs e)
@@ -590,7 +590,7 @@ namespace TelneRexServiceHost.Gui
 
 			UpdateNavigation();
 
-			bool focused = webBrowser.Focus();
+			webBrowser.Focus();
 		}
 
 		private void webbrowser_Navigated(object sender, NavigationEventArgs e)
@@ -728,7 +728,7 @@ namespace TelneRexServiceHost.Gui
 		{
 			AboutWindow window = new AboutWindow(this);
 
-			System.Nullable<bool> result = window.ShowDialog();
+			window.ShowDialog();
 		}
 
 		private void HandleUrlCheckTick(object _s, EventArgs _o)
