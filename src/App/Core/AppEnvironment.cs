@@ -113,7 +113,7 @@ namespace App.Core
         /// <summary>
         /// Removes the sessions that were invalidated from the session table.
         /// </summary>
-        internal static Task InterlockedRemoveClient(IHttpRequest request, bool flag)
+        internal static Task RemoveInvalidatedSessions(IHttpRequest request, bool flag)
         {
             lock (SessionHandler.Sessions)
                 foreach (string id in SessionHandler.Sessions.Where(s => s.Value.IsAborted).Select(s => s.Key).ToList())

@@ -376,7 +376,7 @@ namespace App.Core
 
             #region Debug Performance Control
 
-            long Stopwatch = AppEnvironment.Timestamp();
+            long start = AppEnvironment.Timestamp();
 
             AppEnvironment.DebugLog?.WriteLine(string.Concat(string.Format("Thread {0} ", Thread.CurrentThread.ManagedThreadId), string.Format("On Write {0}", e.Tokens.Count)));
 
@@ -407,7 +407,7 @@ namespace App.Core
             SaveVariables(Updates);
 
             //调试打印
-            AppEnvironment.DebugLog?.WriteLine(string.Concat(string.Format("Thread {0} ", Thread.CurrentThread.ManagedThreadId), string.Format("On Write Finish: {0}", AppEnvironment.Timestamp() - Stopwatch)));
+            AppEnvironment.DebugLog?.WriteLine(string.Concat(string.Format("Thread {0} ", Thread.CurrentThread.ManagedThreadId), string.Format("On Write Finish: {0}", AppEnvironment.Timestamp() - start)));
         }
 
         #region Dispose

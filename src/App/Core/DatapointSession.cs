@@ -62,9 +62,9 @@ namespace App.Core
         {
             public long Id;
             public string Name;
-            public bool IsEnabled;
-            public bool IsLocked;
-            public long Version;
+            public bool TextEmbedded;
+            public bool DisplayActionsVisible;
+            public long Order;
 
             public List<DatapointItem> Items = new List<DatapointItem>();
         }
@@ -108,7 +108,7 @@ namespace App.Core
             public double Offset;
             public double? MinValue;
             public double? MaxValue;
-            public double? DefaultValue;
+            public double? DecimalPlaces;
 
             public string Unit;
             public string Format;
@@ -155,7 +155,7 @@ namespace App.Core
         {
             public long Id;
             public string Label;
-            public long Version;
+            public long Order;
             public bool IsValid;
         }
 
@@ -635,7 +635,7 @@ namespace App.Core
 
                                         image.Id = reader.GetInt64(reader.GetOrdinal(Resources.ApiKeySynopticImageID));
                                         image.Label = reader.GetString(reader.GetOrdinal(Resources.ApiKeyName));
-                                        image.Version = reader.GetInt32(reader.GetOrdinal(Resources.ApiKeyOrder));
+                                        image.Order = reader.GetInt32(reader.GetOrdinal(Resources.ApiKeyOrder));
                                         image.IsValid = this.User.HasPermission(imagePermission, Permission.ViewAll);
                                         images.Add(image);
                                     }
@@ -697,9 +697,9 @@ namespace App.Core
                                             {
                                                 Id = groupId,
                                                 Name = reader.GetString(reader.GetOrdinal("SynopticName")),
-                                                IsEnabled = reader.GetBoolean(reader.GetOrdinal("TextEmbedded")),
-                                                IsLocked = reader.GetBoolean(reader.GetOrdinal("DisplayActionsVisible")),
-                                                Version = reader.GetInt64(reader.GetOrdinal("SynopticUpdateInterval"))
+                                                TextEmbedded = reader.GetBoolean(reader.GetOrdinal("TextEmbedded")),
+                                                DisplayActionsVisible = reader.GetBoolean(reader.GetOrdinal("DisplayActionsVisible")),
+                                                Order = reader.GetInt64(reader.GetOrdinal("SynopticUpdateInterval"))
                                             };
                                             groupList.Add(group);
                                         }
@@ -766,7 +766,7 @@ namespace App.Core
                                                             if (i == 0)
                                                             {
                                                                 realDatapoint.Format = Resources.Display_Process_defaultFormatArg;
-                                                                realDatapoint.DefaultValue = 0;
+                                                                realDatapoint.DecimalPlaces = 0;
                                                             }
                                                         item.Datapoints[i] = realDatapoint;
 
@@ -801,7 +801,7 @@ namespace App.Core
 
                                                             realDatapoint.MinValue = reader.IsDBNull(reader.GetOrdinal("MinArg" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("MinArg" + num));
                                                             realDatapoint.MaxValue = reader.IsDBNull(reader.GetOrdinal("MaxArg" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("MaxArg" + num));
-                                                            realDatapoint.DefaultValue = reader.IsDBNull(reader.GetOrdinal("DecimalPlaces" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("DecimalPlaces" + num));
+                                                            realDatapoint.DecimalPlaces = reader.IsDBNull(reader.GetOrdinal("DecimalPlaces" + num)) ? (double?) null : reader.GetDouble(reader.GetOrdinal("DecimalPlaces" + num));
 
                                                             realDatapoint.Format = reader.IsDBNull(reader.GetOrdinal("FormatArg" + num)) ? null : reader.GetString(reader.GetOrdinal("FormatArg" + num));
                                                             realDatapoint.Unit = reader.IsDBNull(reader.GetOrdinal("TitlesArg" + num)) ? null : reader.GetString(reader.GetOrdinal("TitlesArg" + num));
@@ -1052,12 +1052,12 @@ namespace App.Core
                         }
 
                         // Images and groups are merged by their order values. A group goes first
-                        // unless its Version is greater than the image's order. Both lists must
+                        // unless its Order is greater than the image's order. Both lists must
                         // already be sorted for the merge to hold.
                         var imageIndex = 0;
                         var groupIndex = 0;
                         while (imageIndex < images.Count || groupIndex < groupList.Count)
-                            if (imageIndex < images.Count && (groupIndex >= groupList.Count || groupList[groupIndex].Version > images[imageIndex].Version))
+                            if (imageIndex < images.Count && (groupIndex >= groupList.Count || groupList[groupIndex].Order > images[imageIndex].Order))
                             {
                                 var image = images[imageIndex++];
                                 var imageEntry = new JObject(
@@ -1075,8 +1075,8 @@ namespace App.Core
                                     new JProperty(Resources.ApiKeyName, group.Name),
                                     new JProperty(Resources.ApiKeySynoptic, itemArray),
                                     new JProperty(Resources.ApiKeyDispCommandCommandType, group.Id.ToString(CultureInfo.InvariantCulture)),
-                                    new JProperty(Resources.ApiKeyDispCommandTextEmbedded, group.IsEnabled),
-                                    new JProperty(Resources.ApiKeyDisplayActionsVisible, group.IsLocked));
+                                    new JProperty(Resources.ApiKeyDispCommandTextEmbedded, group.TextEmbedded),
+                                    new JProperty(Resources.ApiKeyDisplayActionsVisible, group.DisplayActionsVisible));
                                 entries.Add(groupEntry);
                                 for (var i = 0; i < group.Items.Count; ++i)
                                 {
@@ -1166,7 +1166,7 @@ namespace App.Core
                                             valueEntry.Add(
                                                 new JProperty(Resources.ApiKeyMaxValue, realDatapoint.MaxValue.HasValue ? (object) realDatapoint.MaxValue.Value : null));
                                             valueEntry.Add(
-                                                new JProperty(Resources.ApiKeyDecimalPlaces, realDatapoint.DefaultValue.HasValue ? (object) realDatapoint.DefaultValue.Value : null));
+                                                new JProperty(Resources.ApiKeyDecimalPlaces, realDatapoint.DecimalPlaces.HasValue ? (object) realDatapoint.DecimalPlaces.Value : null));
                                             valueEntry.Add(new JProperty(Resources.ApiKeyFormatString, realDatapoint.Unit));
                                             if (error == null)
                                                 try

@@ -228,7 +228,7 @@ namespace App.Core
                                 if ((strBuff.Length + res) > EmbeddedResources.GetFlag(20086))
                                 {
                                     client.MakeInvalidAndDispose();
-                                    await AppEnvironment.InterlockedRemoveClient(httpRequest, EmbeddedResources.GetFlag(20090) != 0);
+                                    await AppEnvironment.RemoveInvalidatedSessions(httpRequest, EmbeddedResources.GetFlag(20090) != 0);
                                     return;
                                 }
 

@@ -187,11 +187,11 @@ namespace App.Pipeline
 		// Start or stop the service.
 		private void OpenSetupProcess(bool start)
 		{
-			Action<int> action2 = delegate(int exitCode) { this.CheckButtons(); };
+			Action<int> refresh = delegate(int exitCode) { this.CheckButtons(); };
 			
 			this.OpenSetupProcess(
 				start ? StringTable.ge(133) : StringTable.ge(158), 
-				action2
+				refresh
 			);
 		}
 		
@@ -353,7 +353,7 @@ namespace App.Pipeline
 			);
 
 			// Wrapped in a delegate so that, depending on UserModeState, it runs either after the
-			// host starts or at once.
+			// host stops or at once.
 			Action installAction = delegate
 			{
 				this.OpenSetupProcess(true, configuration.ToString(Formatting.None));
@@ -361,7 +361,7 @@ namespace App.Pipeline
 
 			if (this.OwnerWindow.UserModeState != RequestStage.Idle)
 			{
-				this.OwnerWindow.StartHostWithCallback(installAction);
+				this.OwnerWindow.StopHostWithCallback(installAction);
 				return;
 			}
 

@@ -120,7 +120,7 @@ namespace TelneRexServiceHost.Gui
 					TaskRunner.HandleException(ex);
 				}
 
-				context.owner.Dispatcher.Invoke(threadStart);
+				context.owner.Dispatcher.Invoke(afterStop);
 			}
 		}
 

@@ -288,7 +288,7 @@ namespace TelneRexServiceHost.Gui
 			throw new System.InvalidOperationException();
 		}
 
-		internal void StartHostWithCallback(Action onStopped)
+		internal void StopHostWithCallback(Action onStopped)
 		{
 			RunContext context = new RunContext();
 			context.owner = this;
@@ -298,7 +298,7 @@ namespace TelneRexServiceHost.Gui
 			{
 				ThreadContext threadContext = new ThreadContext();
 				threadContext.context = context;
-				threadContext.threadStart = threadContext.context.OnStopped;
+				threadContext.afterStop = threadContext.context.OnStopped;
 
 				// Stopping is only valid from Running. The stop runs on a worker thread, so the UI
 				// shows Stopping until the callback fires.
@@ -612,7 +612,7 @@ namespace TelneRexServiceHost.Gui
 
 				if (userModeState == RequestStage.Running)
 				{
-					StartHostWithCallback(null);
+					StopHostWithCallback(null);
 				}
 			}
 
@@ -652,7 +652,7 @@ namespace TelneRexServiceHost.Gui
 
 					if (userModeState != RequestStage.Idle)
 					{
-						StartHostWithCallback(restart.Restart);
+						StopHostWithCallback(restart.Restart);
 					}
 					else
 					{
@@ -746,7 +746,7 @@ namespace TelneRexServiceHost.Gui
 				// running; the window closes only after the host has stopped.
 				if (UserModeState == RequestStage.Running)
 				{
-					StartHostWithCallback(null);
+					StopHostWithCallback(null);
 
 					return;
 				}
@@ -779,7 +779,7 @@ namespace TelneRexServiceHost.Gui
 		private sealed partial class ThreadContext
 		{
 			public ThemeSession hostRunner;
-			public System.Action threadStart;
+			public System.Action afterStop;
 			public RunContext context;
 			public System.Action completion;
 		}
