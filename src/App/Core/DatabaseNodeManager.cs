@@ -352,12 +352,12 @@ namespace App.Core
 
             foreach (OpcNodeAccessToken t in e.Tokens)
             {
-                var ots = t.Node as VariableNode;
+                var variable = t.Node as VariableNode;
 
-                if (ots != null)
+                if (variable != null)
                 {
                     if (t.Attribute == OpcAttribute.StatusCode)
-                        List.Add(ots);
+                        List.Add(variable);
                 }
             }
 
@@ -391,14 +391,14 @@ namespace App.Core
                     if (t.Node is VariableNode && t.Attribute == OpcAttribute.Value)
                     {
 
-                        var ots = t.Node as VariableNode;
+                        var variable = t.Node as VariableNode;
 
                         // Both the value and the timestamp are set inside the lock, so a
                         // concurrent reader sees them together.
-                        ots.Value = t.Value.Value;
-                        ots.Timestamp = DateTime.UtcNow;
+                        variable.Value = t.Value.Value;
+                        variable.Timestamp = DateTime.UtcNow;
 
-                        Updates.Add(new KeyValuePair<VariableNode, object>(ots, t.Value.Value));
+                        Updates.Add(new KeyValuePair<VariableNode, object>(variable, t.Value.Value));
                     }
                 }
             }

@@ -536,7 +536,7 @@ namespace App.Core
 
         private class DeviceCacheEntry
         {
-            public int index;
+            public int holders;
 
             public PlcConnection device;
         }

@@ -169,7 +169,7 @@ namespace App.Core
                     entry = new DeviceCacheEntry { device = new PlcConnection(this) };
                     deviceCache.Add(this.ID.Value, entry);
                 }
-                entry.index++;
+                entry.holders++;
                 return entry.device;
             }
         }
@@ -192,7 +192,7 @@ namespace App.Core
         {
             lock (deviceCache)
             {
-                if (--deviceCache[this.ID.Value].index > 0)
+                if (--deviceCache[this.ID.Value].holders > 0)
                     return false;
                 deviceCache.Remove(this.ID.Value);
                 return true;
